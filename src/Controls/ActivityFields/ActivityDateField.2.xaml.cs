@@ -1,0 +1,22 @@
+using Microsoft.Maui.Controls;
+using Selvaro.Model.API.FetchActivityDetailApiModel;
+using Selvaro.Resx;
+using Selvaro.ViewModel;
+using Label = Microsoft.Maui.Controls.Label;
+
+namespace Selvaro.Controls.ActivityFields;
+
+public partial class ActivityDateField : DatePickerField
+{
+    ResponseActivitySectionField Field;
+    public ActivityDateField(ResponseActivitySectionField field, EditActivityViewModel _)
+    {
+        InitializeComponent();
+
+        Field = field;
+        BindingContext = Field;
+        if (Field.required)
+            SemanticProperties.SetHint(this, AppResources.Required);
+    }
+    
+}

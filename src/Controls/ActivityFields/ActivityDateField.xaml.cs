@@ -1,0 +1,54 @@
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Graphics;
+using Selvaro.Model.API;
+using static Selvaro.Model.API.FetchActivityDetailApiModel;
+using Selvaro.Resx;
+using Selvaro.Utilities;
+using InputKit.Shared.Validations;
+using Microsoft.Extensions.Localization;
+using Selvaro.Controls.UraniumUI;
+
+namespace Selvaro.Controls.ActivityFields
+{
+    public partial class ActivityDateField : CustomDatePickerField, IFieldWithTitle, ICanResetColour
+    {
+        private ResponseActivitySectionField Field;
+
+        public ActivityDateField(ResponseActivitySectionField field)
+        {
+            InitializeComponent();
+
+            Field = field;
+            BindingContext = Field;
+
+            if (Field.required)
+            {
+                SemanticProperties.SetHint(this, AppResources.Required);
+                Validations.Add(new RequiredFieldValidation(Field));
+            }
+
+            inputField.Validations.Add(new MinValueValidation { MinValue = Field.fieldValue?.dateValue?.minValue });
+            inputField.Validations.Add(new MaxValueValidation { MaxValue = Field.fieldValue?.dateValue?.maxValue });
+
+            SemanticProperties.SetDescription(iconClear, AppResources.Clear);
+        }
+
+        protected override void OnDateChanged()
+        {
+            if (endIconsContainer == null)
+                return;
+
+            base.OnDateChanged();
+
+            if (CanResetColour)
+            {
+                Field.HighlightFFA = false;
+                CanResetColour = false;
+            }
+        }
+
+        public Label LabelTitle => labelTitle;
+
+        public bool CanResetColour { get; set; }
+    }
+}

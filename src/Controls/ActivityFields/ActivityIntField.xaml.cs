@@ -1,0 +1,46 @@
+using InputKit.Shared.Validations;
+using System;
+using Selvaro.Model.API;
+using Selvaro.Resx;
+using Selvaro.Utilities;
+
+namespace Selvaro.Controls.ActivityFields;
+
+public partial class ActivityIntField : ICanResetColour, IDisposable
+{
+    private FetchActivityDetailApiModel.ResponseActivitySectionField Field;
+
+    public ActivityIntField(FetchActivityDetailApiModel.ResponseActivitySectionField field)
+    {
+        InitializeComponent();
+        Field = field;
+        BindingContext = Field;
+
+        if (Field.required)
+        {
+            SemanticProperties.SetHint(this, Selvaro.Resx.AppResources.Required);
+            Validations.Add(new RequiredFieldValidation(Field));
+        }
+
+        inputField.Validations.Add(new IntValidation(Field));
+
+        TextChanged += ActivityIntField_TextChanged;
+    }
+
+    private void ActivityIntField_TextChanged(object? sender, TextChangedEventArgs e)
+    {
+        if (CanResetColour)
+        {
+            Field.HighlightFFA = false;
+            CanResetColour = false;
+        }
+    }
+
+    public Label LabelTitle => labelTitle;
+    public bool CanResetColour { get; set; }
+
+    public void Dispose()
+    {
+        TextChanged -= ActivityIntField_TextChanged;
+    }
+}

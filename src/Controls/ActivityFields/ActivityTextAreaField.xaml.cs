@@ -1,0 +1,23 @@
+using Microsoft.Maui.Controls;
+using Selvaro.Model.API.FetchActivityDetailApiModel;
+using Selvaro.Resx;
+using Selvaro.ViewModel;
+using Label = Microsoft.Maui.Controls.Label;
+
+namespace Selvaro.Controls.ActivityFields;
+
+public partial class ActivityTextAreaField : TextAreaField
+{
+    private ResponseActivitySectionField Field;
+    public ActivityTextAreaField(ResponseActivitySectionField field, EditActivityViewModel _)
+    {
+        InitializeComponent();
+        
+        Field = field;
+        BindingContext = Field;
+        if (Field.required)
+            SemanticProperties.SetHint(this, AppResources.Required);
+
+    }
+
+}

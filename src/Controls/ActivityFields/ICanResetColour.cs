@@ -1,0 +1,7 @@
+namespace Selvaro.Controls.ActivityFields
+{
+    public interface ICanResetColour
+    {
+        bool CanResetColour { get; set; }
+    }
+}

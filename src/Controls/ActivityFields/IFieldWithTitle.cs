@@ -1,0 +1,7 @@
+namespace Selvaro.Controls.ActivityFields
+{
+    public interface IFieldWithTitle
+    {
+        Label LabelTitle { get; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Selvaro.Controls.Popups;
+
+using Selvaro.ViewModel;
+
+public partial class LoginAdvancedPopup
+{
+	public LoginAdvancedPopup(LoginViewModel vm)
+	{
+		InitializeComponent();
+		BindingContext = vm;
+    }
+}

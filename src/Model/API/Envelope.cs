@@ -1,0 +1,7 @@
+namespace Selvaro.Model.API
+{
+    public class Envelope
+    {
+        public EnvelopeHeader Header { get; set; }
+    }
+}

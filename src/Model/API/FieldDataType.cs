@@ -1,0 +1,35 @@
+namespace Selvaro.Model.API
+{
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.Tools.ServiceModel.Svcutil", "2.1.0")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://vendor.example/selvaro/ws/1.0")]
+    public enum fieldDataType
+    {
+
+        /// <remarks/>
+        date,
+
+        /// <remarks/>
+        integer,
+
+        /// <remarks/>
+        list,
+
+        /// <remarks/>
+        text,
+
+        /// <remarks/>
+        @bool,
+
+        /// <remarks/>
+        calendar,
+
+        /// <remarks/>
+        timespan,
+
+        /// <remarks/>
+        scale,
+
+        /// <remarks/>
+        checkbox,
+    }
+}

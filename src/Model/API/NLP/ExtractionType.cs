@@ -1,0 +1,9 @@
+namespace Selvaro.Model.API.NLP
+{
+    public enum ExtractionType
+    {
+        None,
+        Text,
+        Image,
+    }
+}

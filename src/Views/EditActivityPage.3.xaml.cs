@@ -1,0 +1,215 @@
+using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Maui.Core.Extensions;
+using CommunityToolkit.Maui.Views;
+using Selvaro.Controls;
+using Selvaro.Model.API;
+using Selvaro.Services;
+using Selvaro.Utils;
+using Selvaro.ViewModel;
+using Selvaro.Helpers;
+using Plugin.Firebase.Analytics;
+using MemoryToolkit.Maui;
+using Newtonsoft.Json;
+using Selvaro.Model.API.NLP;
+using static Selvaro.Model.API.FetchActivityDetailApiModel;
+using Selvaro.Model.API.Activity_Management;
+
+namespace Selvaro.Views;
+
+public partial class EditActivityPage : ContentPage
+{
+    async Task ShowNLPExtractionBindingPartial1(
+        FetchActivityDetailApiModel activity,
+        Dictionary<string, List<FieldValueModel>> fieldUsage)
+    {
+        var sections = activity.ResponseActivitySections;
+
+        var hasExtractionFields =
+            sections.Any(s =>
+                s.ActivitySectionOrder < 4 &&
+                s.Fields.Any(f =>
+                    f.sidePanelExtraction == true ||
+                    f.extraction == true));
+
+        // Those already transferred via FILL: FORM
+        var alreadyUsedFieldIds =
+            fieldUsage.Keys.ToHashSet();
+
+        // Airing UNUSED Field
+        var unbindNLPFieldId =
+            (activity
+                .knownFields?
+                .NLP?
+                .requestValue?
+                .fieldValues ?? [])
+            .Where(x => !alreadyUsedFieldIds.Contains(x.FieldId))
+            .Select(x => x.FieldId)
+            .ToHashSet();
+
+        var showAddNLPFieldButton =
+            hasExtractionFields &&
+            unbindNLPFieldId.Count > 0;
+
+        // The current state is used to determine whether a new Dialog needs to be opened
+        var currentNoteState =
+            $"{showAddNLPFieldButton}_{string.Join(",", unbindNLPFieldId)}";
+
+        // The same button has been opened, no Dialog is being opened repeatedly
+        if (currentNoteState == _lastNLPNoteState)
+            return;
+
+        _lastNLPNoteState = currentNoteState;
+    }
+    
+    Task<bool?> ShowNLPExtractionBindingDialogAsync(
+    FetchActivityDetailApiModel activity,
+    Dictionary<string, List<FieldValueModel>> fieldUsage)
+    {
+        var tcs = new TaskCompletionSource<bool?>();
+
+        var sections = activity.ResponseActivitySections;
+        var page = new BindNlpFieldsPage();
+
+        // The key change was to keep track of only the values of those that are already marked as FillForm by the sideview on this page
+        var alreadyUsedFieldIds =
+            fieldUsage.Keys.ToHashSet();
+
+        // Field values from Note
+        var noteFieldValues =
+            activity?.knownFields?.NLP?.requestValue?.fieldValues
+            ?? new List<FieldValueModel>();
+        
+        // Sections of type 0 to 3
+        var validSections = sections
+            .Where(s => s.ActivitySectionOrder < 4)
+            .ToList();
+
+        foreach (var section in validSections)
+        {
+            // Show only the fields marked as extraction
+            var extractionFields = section.Fields
+                .Where(f =>
+                    f.sidePanelExtraction == true ||
+                    f.extraction == true)
+                .ToList();
+
+            if (!extractionFields.Any())
+                continue;
+
+            var extractionFieldIds = extractionFields
+                .Select(f => f.fieldId)
+                .ToHashSet();
+
+            // Matching values in NLP
+            var matchedValues = noteFieldValues
+                .Where(v => extractionFieldIds.Contains(v.FieldId))
+                // Filtering Field that has been used
+                .Where(v => !alreadyUsedFieldIds.Contains(v.FieldId))
+                .ToList();
+
+            if (!matchedValues.Any())
+                continue;
+
+            // group on field value
+            var grouped = matchedValues
+                .GroupBy(v => v.Value, StringComparer.OrdinalIgnoreCase);
+
+            int groupIndex = 0;
+
+            var color = page.GenerateColorForSection(section.Id);
+
+            foreach (var group in grouped)
+            {
+                var fieldIds = group.Select(v => v.FieldId).ToList();
+
+                var fieldNames = extractionFields.Where(f => fieldIds.Contains(f.fieldId)).Select(f => f.fieldName).ToList();
+
+                if (!page.hasAddedSectionSeparator(section.Id.ToString()))
+                {
+                    Label fieldLabel = new Label
+                    {
+                        Text = section.Name,
+                        FontSize = 14,
+                        TextColor = Colors.White,
+                        IsVisible = false,
+                        StyleId = $"label{section.Id.ToString()}"
+                    };
+
+                    page.DynamicColumn.Add(fieldLabel, 0);
+
+                    BoxView boxView2 = new BoxView
+                    {
+                        Color = color.bgColor,
+                        CornerRadius = 10
+                    };
+
+                    page.DynamicColumn.Add(boxView2, 0, 0);
+
+                    Label node1headerLabel = new Label
+                    {
+                        Text = section.Name,
+                        FontSize = 14,
+                        TextColor = Colors.White,
+                        StyleId = $"label{section.Id.ToString()}"
+                    };
+
+
+                    page.DynamicColumn.Add(node1headerLabel, 0);
+
+                }
+
+                // Create UI
+                page.AddGroupedBindField(
+                    string.Join(" / ", fieldNames),
+                    group.Key,
+                    fieldIds,
+                    section.Id.ToString(),
+                    color.bgColor,
+                    color.borderColor);
+
+                // ⭐ Auto pair 2 cols
+                if (groupIndex % 2 == 1)
+                    page.TryPairLastTwo();
+
+                groupIndex++;
+            }
+        }
+
+        if (!page.reGroupCheckboxs().Any(g => g.Checkboxes.Count > 0))
+        {
+            tcs.SetResult(false);
+            return tcs.Task;
+        }
+
+        bool shown = false;
+
+        void TrySetDismissHandler()
+        {
+            if (shown) return;
+            shown = true;
+
+            page.PageModal?.SetDismissWithPopAnimation(false);
+            page.PageModal?.SetDismissWithDismissAnimation(false);
+
+            if (page.PageModal != null)
+            {
+                page.PageModal.Dismissed += async (sender, result) =>
+                {
+                    if (result is bool b)
+                        tcs.SetResult(b);
+                    else
+                        tcs.SetResult(false);
+                };
+            }
+        }
+
+        // Ensure the handler is set up even if ShowPopup begins to block the following code
+        MainThread.BeginInvokeOnMainThread(async () =>
+        {
+            await this.ShowPopupAsync(page);
+            TrySetDismissHandler();
+        });
+
+        return tcs.Task;
+    }
+}

@@ -1,0 +1,59 @@
+using CommunityToolkit.Maui.Behaviors;
+using CommunityToolkit.Mvvm.Messaging;
+using Selvaro.Utilities;
+
+namespace Selvaro.Views;
+
+public partial class SettingsTabView : ContentView {
+    public SettingsTabView() {
+        InitializeComponent();
+
+        Application.Current!.RequestedThemeChanged += OnRequestedThemeChanged;
+
+        WeakReferenceMessenger.Default.Register<ChangeLanguageMessage>(
+            this,
+            async (_, _) => {
+                await Task.Delay(100);
+                PckDefaultFont.RefreshBorder();
+            });
+
+        if (string.IsNullOrEmpty(App.Brand.FacebookID)) {
+            ImgBtnFacebook.IsVisible = false;
+            // With no Facebook, only the support email button is displayed so reduce the size of the grid cell
+            GrdSupportButtons.ColumnDefinitions[0].Width = new GridLength(0);
+        }
+        if (string.IsNullOrEmpty(App.Brand.RoadmapURL)) {
+            BtnFeatureRequest.IsVisible = false;
+        }
+        if (string.IsNullOrEmpty(App.Brand.DefaultNLPUrl)) {
+            FfaSettings.IsVisible = false;
+        }
+    }
+
+    private void OnRequestedThemeChanged(object? sender, AppThemeChangedEventArgs e) {
+        // Facebook icon needs to be visible on the dark background. The user is typically a dark/light background as
+        // it's the opposite of the app theme.
+        //
+        // N.B. The custom color using AppThemeColor doesn't update the icon.
+        if (ImgBtnFacebook.Behaviors.FirstOrDefault() is IconTintColorBehavior b) {
+            b.TintColor = e.RequestedTheme == AppTheme.Dark ? Colors.Black : Colors.White;
+            return;
+        }
+
+        ImgBtnFacebook.Behaviors.Clear();
+        IconTintColorBehavior newBehavior = new();
+        newBehavior.SetAppThemeColor(IconTintColorBehavior.TintColorProperty, Colors.Black, Colors.White);
+        ImgBtnFacebook.Behaviors.Add(newBehavior);
+    }
+
+    /// <summary>
+    /// When expanding the help section, the help microphone needs to be refreshed on iOS (only). Otherwise, issues
+    /// occur with the microphone displaying as "transparent".
+    /// </summary>
+    private void HelpExpander_ExpandedChanged(object sender, EventArgs e) {
+        if (DeviceInfo.Platform == DevicePlatform.iOS) {
+            loadingMicButton.Margin = 1;
+            loadingMicButton.Margin = 0;
+        }
+    }
+}
