@@ -2,7 +2,6 @@ using Duende.IdentityModel.OidcClient;
 using Duende.IdentityModel.OidcClient.Results;
 using Plugin.Firebase.Crashlytics;
 using System.Threading.Tasks;
-using Selvaro.Helpers.Extensions;
 using Selvaro.Model.SQL;
 
 namespace Selvaro.Authentication;

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace Selvaro.Authentication;
 
-internal class WebAuthenticatorBrowser : IBrowser
+internal class WebAuthenticatorBrowser : Duende.IdentityModel.OidcClient.Browser.IBrowser
 {
     readonly string _callbackUrl = "";
 

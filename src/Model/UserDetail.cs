@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Selvaro.Constant;
 using Selvaro.Model.API.NLP;
 
-namespace Selvaro.Model
+namespace Selvaro.Model.SQL
 {
     public partial class UserDetail : ObservableObject
     {

@@ -12,8 +12,7 @@ using Selvaro.Constant;
 using Selvaro.Model.API;
 using Selvaro.Model.SQL;
 using Selvaro.Model.SQL.NLP;
-using Selvaro.Resources.Strings;
-using Selvaro.Utilities.HelperSearchSummaryText;
+using static Selvaro.Utilities.HelperSearchSummaryText;
 using static SQLite.SQLiteConnection;
 
 namespace Selvaro.Services

@@ -7,8 +7,6 @@ using Selvaro.Constant;
 using Selvaro.Interface;
 using Selvaro.Model;
 using Selvaro.Model.SQL;
-using Selvaro.Model.Static;
-using Selvaro.Popup;
 using Selvaro.Resx;
 using Selvaro.Services;
 using Selvaro.Utilities;

@@ -14,17 +14,12 @@ using Selvaro.Controls.ActivityFields;
 using Selvaro.Controls.Popups;
 using Selvaro.Model;
 using Selvaro.Model.API;
-using Selvaro.Model.API.Dictionaries;
 using Selvaro.Model.API.NLP;
 using Selvaro.Model.API.NLP.Prompts;
 using Selvaro.Model.SQL;
 using Selvaro.Model.SQL.NLP;
 using Selvaro.Resx;
 using Selvaro.Utilities;
-using Selvaro.Utilities.API;
-using Selvaro.Utilities.Database;
-using Selvaro.Utilities.Identity;
-using Selvaro.Utilities.Mappings;
 using Selvaro.Views;
 using static Selvaro.Model.API.FetchActivityDetailApiModel;
 

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using Plugin.Firebase.Analytics;
 using Selvaro.Constant;
 using Selvaro.Interface;
-using Selvaro.Model.Static;
 using Selvaro.Resx;
 using Selvaro.Services;
 using Selvaro.Utilities;

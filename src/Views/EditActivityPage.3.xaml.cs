@@ -4,15 +4,12 @@ using CommunityToolkit.Maui.Views;
 using Selvaro.Controls;
 using Selvaro.Model.API;
 using Selvaro.Services;
-using Selvaro.Utils;
 using Selvaro.ViewModel;
-using Selvaro.Helpers;
 using Plugin.Firebase.Analytics;
 using MemoryToolkit.Maui;
 using Newtonsoft.Json;
 using Selvaro.Model.API.NLP;
 using static Selvaro.Model.API.FetchActivityDetailApiModel;
-using Selvaro.Model.API.Activity_Management;
 
 namespace Selvaro.Views;
 

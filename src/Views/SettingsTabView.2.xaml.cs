@@ -4,7 +4,6 @@ using CommunityToolkit.Maui.Core;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Controls.Xaml;
-using Selvaro.Constants;
 using Selvaro.Controls;
 using Selvaro.Utilities;
 using Selvaro.ViewModel;
@@ -37,7 +36,7 @@ public partial class SettingsTabView : ContentView
 	{
 		if (sender is Expander expander)
 		{
-			string tooltip = expander.IsExpanded ? AppStrings.CollapseHelp : AppStrings.ExpandHelp;
+			string tooltip = expander.IsExpanded ? AppResources.CollapseHelp : AppResources.ExpandHelp;
 			SemanticProperties.SetHint(expander, tooltip);
 		}
 	}

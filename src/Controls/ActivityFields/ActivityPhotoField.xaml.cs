@@ -5,12 +5,10 @@ using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Media;
 using System.Collections.Specialized;
-using Selvaro.Controls.FormFieldControls;
 using Selvaro.Model.API.FetchActivityDetailApiModel;
 using Selvaro.Resx;
 using Selvaro.Services;
 using Selvaro.Utilities;
-using Selvaro.View;
 using Selvaro.ViewModel;
 using Label = Microsoft.Maui.Controls.Label;
 

@@ -45,7 +45,7 @@ public class MainActivity : MauiAppCompatActivity
 
         // The ID is derived from the package, for example "<package>.general". Creating a channel
         // that already exists does not change its importance.
-        var channelId = Application.Context.PackageName + ".general";
+        var channelId = Android.App.Application.Context.PackageName + ".general";
         if (GetSystemService(NotificationService) is NotificationManager notificationManager)
         {
             var channel = new NotificationChannel(channelId, "General", NotificationImportance.Default)

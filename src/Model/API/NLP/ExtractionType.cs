@@ -5,5 +5,6 @@ namespace Selvaro.Model.API.NLP
         None,
         Text,
         Image,
+        Note,
     }
 }
