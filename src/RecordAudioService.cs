@@ -93,4 +93,14 @@ public class RecordAudioService : IRecordAudioService
 
         return audioFilePath;
     }
+
+    /// <summary>
+    /// Drops the current recording without keeping its file.
+    /// </summary>
+    public void ResetRecord()
+    {
+        mediaRecorder?.Reset();
+        mediaRecorder = null;
+        IsRecording = false;
+    }
 }

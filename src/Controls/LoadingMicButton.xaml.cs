@@ -205,7 +205,7 @@ public partial class LoadingMicButton : Grid, IDisposable
             var tcs = new TaskCompletionSource<string>();
             // The callback is bridged to tcs, so Record only completes when the service invokes
             // this action.
-            BackGroundServicesCaller.NoteDictationService(formId, activityGuid, audioFilePath, audioMimeType, action: (response, ex) =>
+            BackGroundServicesCaller.NoteDictationService(formId, activityGuid, audioFilePath, audioMimeType, callback: (response, ex) =>
             {
                 try
                 {

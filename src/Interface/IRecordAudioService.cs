@@ -9,8 +9,12 @@ namespace Selvaro.Interface
         AudioFileType AudioFileType { get; }
     }
 
-    public enum AudioFileType {
-        M4A,
-        WAV
+    /// <summary>
+    /// The file extension and MIME type of what the recorder writes.
+    /// </summary>
+    public class AudioFileType
+    {
+        public string Extension { get; set; } = string.Empty;
+        public string MimeType { get; set; } = string.Empty;
     }
 }
