@@ -556,12 +556,16 @@ public partial class App : Application
     }
     private void EditHandlers() {
         DatePickerHandler.Mapper.AppendToMapping("Borderless", (handler, view) => {
+#if ANDROID
             handler.PlatformView.Background = null;
             handler.PlatformView.SetBackgroundColor(Android.Graphics.Color.Transparent);
+#endif
         });
         TimePickerHandler.Mapper.AppendToMapping("Borderless", (handler, view) => {
+#if ANDROID
             handler.PlatformView.Background = null;
             handler.PlatformView.SetBackgroundColor(Android.Graphics.Color.Transparent);
+#endif
         });
     }
 }

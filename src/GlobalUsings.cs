@@ -4,6 +4,7 @@ global using CommunityToolkit.Maui.Core;
 global using CommunityToolkit.Mvvm.ComponentModel;
 global using CommunityToolkit.Mvvm.Input;
 global using CommunityToolkit.Mvvm.Messaging;
+global using Selvaro.Interface;
 global using Selvaro.Model.SQL;
 global using Selvaro.Resx;
 global using Selvaro.Services;

@@ -26,7 +26,8 @@ internal class WebAuthenticatorBrowser : Duende.IdentityModel.OidcClient.Browser
         {
             App.Log(e);
             var result = new BrowserResult();
-            result.ResultType = BrowserResultType.UnknownError;
+            // WebAuthenticator ends a closed browser with a cancellation.
+            result.ResultType = e is OperationCanceledException ? BrowserResultType.UserCancel : BrowserResultType.UnknownError;
             result.Error = e.ToString();
             return result;
         }
@@ -34,7 +35,7 @@ internal class WebAuthenticatorBrowser : Duende.IdentityModel.OidcClient.Browser
 
     public string ToRawIdentityUrl(string redirectUrl, WebAuthenticatorResult result)
     {
-        var parameters = result.Properties.Select(pair => pair.Key + "=" + pair.Value);
+        var parameters = result.Properties.Select(pair => pair.Key + "=" + Uri.EscapeDataString(pair.Value));
         var values = string.Join("&", parameters);
         return redirectUrl + "#" + values;
     }

@@ -46,6 +46,16 @@ public class CommonClass
         try
         {
             var credentials = await GetOidcIdentityService().Authenticate(userName, idTokenToLogout);
+            // A failed, refused or cancelled sign-in stores nothing and leaves the login page as it is.
+            if (credentials.IsError || string.IsNullOrEmpty(credentials.AccessToken) || string.IsNullOrEmpty(credentials.UserName))
+            {
+                App.Log(" -> LOGIN: sign-in failed: " + credentials.Error);
+                if (!credentials.Error.Contains(nameof(Duende.IdentityModel.OidcClient.Browser.BrowserResultType.UserCancel)))
+                {
+                    _ = Shell.Current.DisplayAlert(AppResources.Error, string.Format(AppResources.AuthenticationError, App.Brand.BrandName), AppResources.Ok);
+                }
+                return false;
+            }
             var currentUser = App.UserManager.GetCurrentUser();
             if (credentials.UserName == currentUser?.UserName && currentUser.DiscoveryURL == App.Brand.DiscoveryURL)
             {

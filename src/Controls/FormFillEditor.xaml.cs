@@ -100,6 +100,7 @@ namespace Selvaro.Controls
         public FormFillEditor()
         {
             InitializeComponent();
+#if ANDROID
             editor.HandlerChanged += (s, e) =>
             {
                 if (editor.Handler is EditorHandler handler)
@@ -107,6 +108,7 @@ namespace Selvaro.Controls
                     handler.PlatformView.BackgroundTintList = Android.Content.Res.ColorStateList.ValueOf(Android.Graphics.Color.Transparent);
                 }
             };
+#endif
         }
 
         public void DisposeRecorder()

@@ -202,15 +202,15 @@ namespace Selvaro.Services
                                 evaluationStatus == EvaluationStatusValue.complete.ToString())
                             {
                                 bool includeRecentHistory = !string.IsNullOrWhiteSpace(associatedActivityId);
-                                Shell.Current?.Navigation?.PushAsync(new EditActivityPage(new EditActivityViewModel(preActivity, status, includeRecentHistory, associatedActivityId, false as bool?, true, true)));
+                                Shell.Current?.Navigation?.PushAsync(new EditActivityPage(new EditActivityViewModel(preActivity, status, includeRecentHistory, associatedActivityId, false, true, true)));
                             }
                             else if (evaluationStatus == EvaluationStatusValue.changed.ToString())
                             {
-                                Shell.Current?.Navigation?.PushAsync(new EditActivityPage(new EditActivityViewModel(associatedActivity ?? preActivity, status, false, "", false as bool?, true, true)));
+                                Shell.Current?.Navigation?.PushAsync(new EditActivityPage(new EditActivityViewModel(associatedActivity ?? preActivity, status, false, "", false, true, true)));
                             }
                             else
                             {
-                                Shell.Current?.Navigation?.PushAsync(new EditActivityPage(new EditActivityViewModel(preActivity, status, false, "", false as bool?, true, true)));
+                                Shell.Current?.Navigation?.PushAsync(new EditActivityPage(new EditActivityViewModel(preActivity, status, false, "", false, true, true)));
                             }
 
                             App.Log($" -> NOTIFICATIONS: Going to ActivityId: {activityId}");
@@ -592,7 +592,7 @@ namespace Selvaro.Services
                         }
 
                         string status = TranslationHelper.EvaluationStatusDisplay(activity.evaluationStatus?.ToLower() ?? string.Empty);
-                        Shell.Current.Navigation.PushAsync(new EditActivityPage(new EditActivityViewModel(activity, status, false, "", false as bool?, true, true), errorFieldIds: errorFieldIds));
+                        Shell.Current.Navigation.PushAsync(new EditActivityPage(new EditActivityViewModel(activity, status, false, "", false, true, true), errorFieldIds: errorFieldIds));
                     }
                     else
                     {

@@ -199,7 +199,8 @@ public class ServiceCaller : IServiceCaller
                                             }
 
                                             callback.Invoke(jsonResponse, new InvalidSecurityException());
-                                            await App.UserManager.RemoveAccount(disableAutoSignIn: false);
+                                            // The expired account is signed out without asking again; its data is kept for the next sign-in.
+                                            await App.UserManager.RemoveAccount(confirmRemove: false, removeData: false);
                                         }
                                     }
                                 }

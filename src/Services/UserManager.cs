@@ -82,6 +82,11 @@ public class UserManager
     {
         try
         {
+            // A failed sign-in or refresh changes nothing.
+            if (credentials.IsError)
+            {
+                return;
+            }
             bool isNewUser = isfromLogin && !string.IsNullOrEmpty(credentials.UserName) && !string.IsNullOrEmpty(credentials.AccessToken);
             bool wasNoCurrentUser = CurrentUser is null;
             isNewUser |= wasNoCurrentUser;
@@ -91,7 +96,8 @@ public class UserManager
                 {
                     await UpdateLastLoginUser();
                 }
-                CurrentUser = new UserDetail();
+                // The new user keeps the server addresses it signed in with.
+                CurrentUser = new UserDetail { DiscoveryURL = App.Brand.DiscoveryURL, ServerURL = App.Brand.ServerURL, NLPUrl = App.Brand.NLPUrl };
             }
 
             if (!string.IsNullOrEmpty(credentials.IdentityToken))
@@ -155,7 +161,8 @@ public class UserManager
                     }
                     else
                     {
-                        CurrentUser.SqlCipherKey = EncryptionHelper.GetRandomKey();
+                        // An account still in the list keeps its database key.
+                        CurrentUser.SqlCipherKey = FindUser(CurrentUser.DisplayUserName)?.SqlCipherKey ?? EncryptionHelper.GetRandomKey();
                     }
                 }
 
@@ -342,12 +349,14 @@ public class UserManager
                 }
 
                 // Track account switch EVENT_MOBILE_ACCOUNT_SELECTED event in Firebase Analytics
-                FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_MOBILE_ACCOUNT_SELECTED, FirebaseAnalytics.GetFireBasePreData(), null);
+                FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_MOBILE_ACCOUNT_SELECTED, FirebaseAnalytics.GetFireBasePreData(true), null);
             }
         }
         else
         {
-            if (userDetail.DisplayUserName == CurrentUser?.DisplayUserName)
+            // Already the active user: nothing to do. A user just added by sign-in is CurrentUser
+            // but not active yet, so it goes on to be switched to.
+            if (userDetail.DisplayUserName == CurrentUser?.DisplayUserName && CurrentUser.IsCurrentUser)
             {
                 return;
             }
@@ -422,7 +431,7 @@ public class UserManager
                         await SecureStorage.SetAsync("CurrentUser", userDetailsString);
 
                         // Track EVENT_MOBILE_ACCOUNT_SELECTED event in Firebase Analytics
-                        FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_MOBILE_ACCOUNT_SELECTED, FirebaseAnalytics.GetFireBasePreData(), null);
+                        FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_MOBILE_ACCOUNT_SELECTED, FirebaseAnalytics.GetFireBasePreData(true), null);
 
                         // Switching Accounts - Load Calendar and Inbox (that page triggers the sync)
                         await App.ResetToNewUser();
@@ -503,7 +512,7 @@ public class UserManager
 
 
                 // Track event: EVENT_MOBILE_ACCOUNT_REMOVED (Firebase)
-                FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_MOBILE_ACCOUNT_REMOVED, FirebaseAnalytics.GetFireBasePreData(), null);
+                FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_MOBILE_ACCOUNT_REMOVED, FirebaseAnalytics.GetFireBasePreData(true), null);
 
                 if (isCurrentUserBeingRemoved)
                 {
@@ -562,7 +571,7 @@ public class UserManager
             await SecureStorage.SetAsync("UserList", JsonConvert.SerializeObject(AllUsers));
 
             // Track event: EVENT_MOBILE_ACCOUNT_ADDED (Firebase)
-            FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_MOBILE_ACCOUNT_ADDED, FirebaseAnalytics.GetFireBasePreData(), null);
+            FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_MOBILE_ACCOUNT_ADDED, FirebaseAnalytics.GetFireBasePreData(true), null);
 
             await SwitchAccount(userDetail);
         }

@@ -150,21 +150,33 @@ namespace Selvaro.ViewModel
 
                 IsBusy = true;
                 isNavigating = true;
-                BackGroundServicesCaller.ViewUserAgreement(async (response, Ex) =>
+                // The answer comes back off the main thread, with or without an agreement: the spinner ends either way.
+                BackGroundServicesCaller.ViewUserAgreement((response, Ex) => MainThread.BeginInvokeOnMainThread(async () =>
                 {
-                    Shell.Current.FlyoutIsPresented = false;
-                    if (string.IsNullOrEmpty(response?.UserAgreement))
+                    try
+                    {
+                        IsBusy = false;
+                        Shell.Current.FlyoutIsPresented = false;
+                        if (!string.IsNullOrEmpty(response?.UserAgreement))
+                        {
+                            await Shell.Current.Navigation.PushAsync(new WebViewPage(AppResources.FormFillAssistant, false, true, response.UserAgreement));
+                            await Task.Delay(500);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        App.Log(" -> SHELL: Error showing the agreement: " + ex);
+                    }
+                    finally
                     {
                         isNavigating = false;
-                        return;
                     }
-                    await Shell.Current.Navigation.PushAsync(new WebViewPage(AppResources.FormFillAssistant, false, true, response.UserAgreement));
-                    await Task.Delay(500);
-                    isNavigating = false;
-                });
+                }));
             }
             catch (Exception ex)
             {
+                IsBusy = false;
+                isNavigating = false;
                 App.Log(" -> SHELL: Error in OpenFFAAgreementPage: " + ex);
             }
         }

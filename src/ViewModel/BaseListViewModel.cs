@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using Syncfusion.Maui.Toolkit.Popup;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using Selvaro.Constant;
@@ -224,6 +223,8 @@ namespace Selvaro.ViewModel
                     PageTitleRefresh();
                     NoRecordsFound = true;
                     IsListVisible = false;
+                    if (displayToast)
+                        App.DisplayToastAsync(Resx.AppResources.RecordNotFound);
                 }
 
                 IsSearchOpen = false;
@@ -335,15 +336,14 @@ namespace Selvaro.ViewModel
             try
             {
                 var formList = await BackGroundServicesCaller.GetOfflineFormList(false);
-                // With no offline forms at all, it returns without a toast.
-                if (formList.Count == 0)
-                    return;
 
-                // Teachers only see forms for the chosen role: observation forms for evaluations,
-                // self-evaluation forms otherwise. Forms are de-duplicated by name and sorted.
+                // Teachers only see forms for the chosen role: their evaluation forms (the role that
+                // makes a teacher in SQLServices.GetUserType) for evaluations, forms without an
+                // evaluation role (what their Activities tab lists) otherwise. Forms are
+                // de-duplicated by name and sorted.
                 if (App.UserManager.GetCurrentUser()?.UserType == UserType.Teacher)
                 {
-                    var role = isEvaluation ? Model.API.formEvalRole.teacherObservation : Model.API.formEvalRole.selfEvaluation;
+                    var role = isEvaluation ? Model.API.formEvalRole.evaluation : Model.API.formEvalRole.noEvalRole;
                     formList = formList.Where(x => x.EvalRole == role.ToString()).DistinctBy(x => x.FormName).OrderBy(x => x.FormName).ToList();
                 }
                 else

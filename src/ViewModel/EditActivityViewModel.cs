@@ -15,13 +15,13 @@ using Selvaro.Controls.Popups;
 using Selvaro.Model;
 using Selvaro.Model.API;
 using Selvaro.Model.API.NLP;
-using Selvaro.Model.API.NLP.Prompts;
 using Selvaro.Model.SQL;
 using Selvaro.Model.SQL.NLP;
 using Selvaro.Resx;
 using Selvaro.Utilities;
 using Selvaro.Views;
-using static Selvaro.Model.API.FetchActivityDetailApiModel;
+using Selvaro.Model.API.FetchActivityDetailApiModel;
+using FetchActivityDetailApiModel = Selvaro.Model.API.FetchActivityDetailApiModel;
 
 namespace Selvaro.ViewModel;
 
@@ -95,10 +95,15 @@ public partial class EditActivityViewModel : BaseViewModel
     /// <summary>
     /// The evaluation status is shown only for existing activities with an evaluation role and a
     /// status other than notEvaluated.
+    /// An activity not opened from the device's store (a form's template) is new. A read-only one
+    /// has no actions and no form-fill assistant. This page has no "view associated activity" button
+    /// to hide.
     /// </summary>
     public EditActivityViewModel(FetchActivityDetailApiModel.ResponseActivity? responseActivity, string evaluationStatus = "", bool showViewEvaluationButton = false, string associatedGuid = "",
-        bool isNew = false, bool isActionVisible = true, bool showNLPService = true, bool isDraft = false)
+        bool isReadOnly = false, bool isOpenOffline = false, bool hideViewAssociatedActivityButton = false, bool isDraft = false)
     {
+        bool isNew = !isOpenOffline, isActionVisible = !isReadOnly, showNLPService = !isReadOnly;
+
         this.responseActivity = responseActivity;
 
         EvaluationStatus = evaluationStatus;
@@ -152,6 +157,12 @@ public partial class EditActivityViewModel : BaseViewModel
         IsNLPServiceEnabled = false;
 
         InitializeNLPService();
+    }
+
+    /// <summary>The field preview's: an activity given as "responseActivity", if any, read-only.</summary>
+    public EditActivityViewModel(Dictionary<string, object> parameters)
+        : this(parameters.GetValueOrDefault("responseActivity") as FetchActivityDetailApiModel.ResponseActivity, isReadOnly: true, isOpenOffline: true)
+    {
     }
 
     #endregion
@@ -294,7 +305,7 @@ public partial class EditActivityViewModel : BaseViewModel
                             responseActivity = await BackGroundServicesCaller.TryUpdateActivityForm(responseActivity);
                         }
 
-                        _ = Shell.Current.Navigation.PushAsync(new EditActivityPage(new EditActivityViewModel(responseActivity, EvaluationStatus, ShowViewEvaluationButton, associatedGuid, isNew, IsActionVisible, true, false), ExtractionType.None, errorFieldIds));
+                        _ = Shell.Current.Navigation.PushAsync(new EditActivityPage(new EditActivityViewModel(responseActivity, EvaluationStatus, ShowViewEvaluationButton, associatedGuid, !IsActionVisible, !isNew, true, false), ExtractionType.None, errorFieldIds));
                     }
                 }
             }
@@ -742,7 +753,7 @@ public partial class EditActivityViewModel : BaseViewModel
                 {
                     IsBusy = false;
 
-                    _ = Shell.Current.Navigation.PushAsync(new EditActivityPage(new EditActivityViewModel(_responseActivity, EvaluationStatus, false, "", false, false, false, false), ExtractionType.None));
+                    _ = Shell.Current.Navigation.PushAsync(new EditActivityPage(new EditActivityViewModel(_responseActivity, EvaluationStatus, false, "", true, true, true, false), ExtractionType.None));
                 }
             }
         }
@@ -792,9 +803,23 @@ public partial class EditActivityViewModel : BaseViewModel
 
     public void InitializeTitle(Label label, FetchActivityDetailApiModel.ResponseActivitySectionField field)
     {
+        // A read-only field's title carries a lock; ReEnableFields clears it when the field becomes editable.
+        label.FormattedText = field.ReadOnly ? new FormattedString { Spans = { new Span { Text = field.name + " " }, new Span { Text = "\uE897", FontFamily = "MaterialSharpFilled" } } } : null;
+    }
 
-        bool required = field.required;
+    /// <summary>A button picker chooses from its list like a list field.</summary>
+    public IAsyncRelayCommand<object[]> ButtonPickerFieldCommand => OpenListCommand;
 
+    /// <summary>A signature is taken as the signer's typed name, kept as the field's text.</summary>
+    [RelayCommand]
+    async Task SignatureField(object[] values)
+    {
+        if (values[0] is FetchActivityDetailApiModel.ResponseActivitySectionField { fieldValue: { } fieldValue } field)
+        {
+            string? name = await Shell.Current.DisplayPromptAsync(field.name, null, AppResources.Ok, AppResources.Cancel, initialValue: fieldValue.textValue?.Value ?? string.Empty);
+            if (name is not null)
+                (fieldValue.textValue ??= new()).Value = name;
+        }
     }
 
     /// <summary>
@@ -840,6 +865,7 @@ public partial class EditActivityViewModel : BaseViewModel
                     {
                         // The scale stores its choice in the first list entry, overwriting its id
                         // and hint.
+                        getScaleBinding.fieldValue.listValue.AddSelectPlaceholderIfNeeded();
                         getScaleBinding.fieldValue.listValue.value[0].id = listItem.ItemID;
                         getScaleBinding.fieldValue.listValue.value[0].hint = listItem.Name;
                     }

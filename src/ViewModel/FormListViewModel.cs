@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using Selvaro.Constant;
 using Selvaro.Interface;
 using Selvaro.Model.API;
+using FetchActivityDetailApiModel = Selvaro.Model.API.FetchActivityDetailApiModel;
 using Selvaro.Model.SQL;
 using Selvaro.Services;
 using Selvaro.Utilities;
@@ -47,7 +48,7 @@ namespace Selvaro.ViewModel
                     activityInfo.guid = Guid.NewGuid().ToString();
                     activityInfo = HelperFormDateSetToday.SetTodayDate(activityInfo);
 
-                    Shell.Current.Navigation.PushAsync(new EditActivityPage(new EditActivityViewModel(activityInfo)));
+                    Shell.Current.Navigation.PushAsync(new EditActivityPage(new EditActivityViewModel(activityInfo, isNew: true)));
                 }
                 catch (Exception ex)
                 {

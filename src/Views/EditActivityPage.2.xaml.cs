@@ -21,12 +21,6 @@ public partial class EditActivityPage : ContentPage
     private ScrollView MainScrollView = null!;
     private VerticalStackLayout MainContent = null!;
 
-    private async void RegisterPageForExtraction(object? sender, EventArgs e)
-    {
-        if ((BindingContext as EditActivityViewModel)?.IsExtraction == true)
-            await FixAfterKeyboardAsync();
-    }
-
     public EditActivityPage()
     {
         try
@@ -417,5 +411,12 @@ public partial class EditActivityPage : ContentPage
         await MainScrollView.ScrollToAsync(BtnFillForm, ScrollToPosition.End, false);
         await FixAfterKeyboard(MainScrollView, delay: 25);
         MainContent.Padding = new Thickness(0);
+    }
+
+    /// <summary>After the keyboard closes, waits and puts the scroll view back at its own position so its layout is redone.</summary>
+    private static async Task FixAfterKeyboard(ScrollView scrollView, int delay)
+    {
+        await Task.Delay(delay);
+        await scrollView.ScrollToAsync(scrollView.ScrollX, scrollView.ScrollY, false);
     }
 }

@@ -9,24 +9,24 @@ using Plugin.Firebase.Analytics;
 using MemoryToolkit.Maui;
 using Newtonsoft.Json;
 using Selvaro.Model.API.NLP;
-using static Selvaro.Model.API.FetchActivityDetailApiModel;
+using Selvaro.Model.API.FetchActivityDetailApiModel;
 
 namespace Selvaro.Views;
 
 public partial class EditActivityPage : ContentPage
 {
+    string? _lastNLPNoteState;
+
+    // The model has no section order nor extraction flags: the first four sections count, and every
+    // field there can take an extracted value. The extracted values are the page's extraction's.
     async Task ShowNLPExtractionBindingPartial1(
-        FetchActivityDetailApiModel activity,
+        ResponseActivity activity,
         Dictionary<string, List<FieldValueModel>> fieldUsage)
     {
-        var sections = activity.ResponseActivitySections;
+        var sections = activity.sections?.Take(4).ToList() ?? [];
 
         var hasExtractionFields =
-            sections.Any(s =>
-                s.ActivitySectionOrder < 4 &&
-                s.Fields.Any(f =>
-                    f.sidePanelExtraction == true ||
-                    f.extraction == true));
+            sections.Any(s => s.field?.Length > 0);
 
         // Those already transferred via FILL: FORM
         var alreadyUsedFieldIds =
@@ -34,11 +34,7 @@ public partial class EditActivityPage : ContentPage
 
         // Airing UNUSED Field
         var unbindNLPFieldId =
-            (activity
-                .knownFields?
-                .NLP?
-                .requestValue?
-                .fieldValues ?? [])
+            (vm.Extraction?.Fields ?? [])
             .Where(x => !alreadyUsedFieldIds.Contains(x.FieldId))
             .Select(x => x.FieldId)
             .ToHashSet();
@@ -59,12 +55,12 @@ public partial class EditActivityPage : ContentPage
     }
     
     Task<bool?> ShowNLPExtractionBindingDialogAsync(
-    FetchActivityDetailApiModel activity,
+    ResponseActivity activity,
     Dictionary<string, List<FieldValueModel>> fieldUsage)
     {
         var tcs = new TaskCompletionSource<bool?>();
 
-        var sections = activity.ResponseActivitySections;
+        var sections = activity.sections?.Take(4).ToList() ?? [];
         var page = new BindNlpFieldsPage();
 
         // The key change was to keep track of only the values of those that are already marked as FillForm by the sideview on this page
@@ -73,28 +69,21 @@ public partial class EditActivityPage : ContentPage
 
         // Field values from Note
         var noteFieldValues =
-            activity?.knownFields?.NLP?.requestValue?.fieldValues
-            ?? new List<FieldValueModel>();
+            vm.Extraction?.Fields ?? [];
         
         // Sections of type 0 to 3
-        var validSections = sections
-            .Where(s => s.ActivitySectionOrder < 4)
-            .ToList();
+        var validSections = sections;
 
         foreach (var section in validSections)
         {
             // Show only the fields marked as extraction
-            var extractionFields = section.Fields
-                .Where(f =>
-                    f.sidePanelExtraction == true ||
-                    f.extraction == true)
-                .ToList();
+            var extractionFields = section.field?.ToList() ?? [];
 
             if (!extractionFields.Any())
                 continue;
 
             var extractionFieldIds = extractionFields
-                .Select(f => f.fieldId)
+                .Select(f => f.id)
                 .ToHashSet();
 
             // Matching values in NLP
@@ -109,27 +98,27 @@ public partial class EditActivityPage : ContentPage
 
             // group on field value
             var grouped = matchedValues
-                .GroupBy(v => v.Value, StringComparer.OrdinalIgnoreCase);
+                .GroupBy(v => v.FieldValue?.ToString() ?? string.Empty, StringComparer.OrdinalIgnoreCase);
 
             int groupIndex = 0;
 
-            var color = page.GenerateColorForSection(section.Id);
+            var color = page.GenerateColorForSection(section.name);
 
             foreach (var group in grouped)
             {
                 var fieldIds = group.Select(v => v.FieldId).ToList();
 
-                var fieldNames = extractionFields.Where(f => fieldIds.Contains(f.fieldId)).Select(f => f.fieldName).ToList();
+                var fieldNames = extractionFields.Where(f => fieldIds.Contains(f.id)).Select(f => f.name).ToList();
 
-                if (!page.hasAddedSectionSeparator(section.Id.ToString()))
+                if (!page.hasAddedSectionSeparator(section.name))
                 {
                     Label fieldLabel = new Label
                     {
-                        Text = section.Name,
+                        Text = section.name,
                         FontSize = 14,
                         TextColor = Colors.White,
                         IsVisible = false,
-                        StyleId = $"label{section.Id.ToString()}"
+                        StyleId = $"label{section.name}"
                     };
 
                     page.DynamicColumn.Add(fieldLabel, 0);
@@ -144,10 +133,10 @@ public partial class EditActivityPage : ContentPage
 
                     Label node1headerLabel = new Label
                     {
-                        Text = section.Name,
+                        Text = section.name,
                         FontSize = 14,
                         TextColor = Colors.White,
-                        StyleId = $"label{section.Id.ToString()}"
+                        StyleId = $"label{section.name}"
                     };
 
 
@@ -160,7 +149,7 @@ public partial class EditActivityPage : ContentPage
                     string.Join(" / ", fieldNames),
                     group.Key,
                     fieldIds,
-                    section.Id.ToString(),
+                    section.name,
                     color.bgColor,
                     color.borderColor);
 
@@ -203,8 +192,8 @@ public partial class EditActivityPage : ContentPage
         // Ensure the handler is set up even if ShowPopup begins to block the following code
         MainThread.BeginInvokeOnMainThread(async () =>
         {
-            await this.ShowPopupAsync(page);
             TrySetDismissHandler();
+            await this.ShowPopupAsync(page);
         });
 
         return tcs.Task;

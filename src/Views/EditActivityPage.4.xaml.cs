@@ -1,16 +1,15 @@
 using CommunityToolkit.Maui.Core;
 using Selvaro.Controls.ActivityFields;
 using Selvaro.Model.API.NLP;
+using Selvaro.Model.API.FetchActivityDetailApiModel;
 using Selvaro.Model.SQL;
 using Selvaro.ViewModel;
 using Selvaro.Resx;
-using Syncfusion.Maui.Toolkit.Carousel;
 using Microsoft.Maui.Layouts;
 using Selvaro.Model.API;
 using Microsoft.Extensions.Localization;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls.PlatformConfiguration;
-using Syncfusion.Maui.Toolkit.Graphics.Internals;
 using Microsoft.Maui.Controls;
 using CommunityToolkit.Maui.Views;
 
@@ -37,10 +36,10 @@ public partial class EditActivityPage : ContentPage
                     sectionView = new ActivitySectionExpander()
                     {
                         BindingContext = section,
-                        IsExpanded = !SectionExpandDict.TryGetValue(section.name, out bool isExpanded) || isExpanded
+                        IsExpanded = !SectionExpandDict.TryGetValue(section.name ?? string.Empty, out bool isExpanded) || isExpanded
                     };
                     sectionView.ExpandedChanged += OnIsExpandedChanged;
-                    sectionView.AddTitle(section.name);
+                    sectionView.AddTitle(section.name ?? string.Empty);
                     MainContent.Add(sectionView);
                 }
 

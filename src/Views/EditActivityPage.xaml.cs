@@ -7,6 +7,7 @@ using Selvaro.Controls;
 using Selvaro.Controls.ActivityFields;
 using Selvaro.Model.API;
 using Selvaro.Model.API.NLP;
+using Selvaro.Model.API.FetchActivityDetailApiModel;
 using Selvaro.Resx;
 using Selvaro.Utilities;
 using Selvaro.ViewModel;
@@ -17,6 +18,7 @@ public partial class EditActivityPage
 {
     EditActivityViewModel vm;
     bool hasIsExpandedChanged;
+    readonly TaskCompletionSource<bool> fillPageDone = new();
     public EditActivityPage(EditActivityViewModel _vm, ExtractionType extractionType = ExtractionType.None, List<string> errorFieldIds = null)
     {
         InitializeComponent();
@@ -43,24 +45,22 @@ public partial class EditActivityPage
         });
     }
 
-    void RegisterPageForExtraction(object sender, EventArgs e)
+    async void RegisterPageForExtraction(object? sender, EventArgs e)
     {
         WeakReferenceMessenger.Default.UnregisterAll(this);
         WeakReferenceMessenger.Default.Register<SendExtractionMessage>(this, (a, newExtraction) =>
         {
             MapFields(vm.responseActivity, newExtraction.Value);
-            WeakReferenceMessenger.Default.Unregister<EditActivityPage, string>(this, "SendExtractionMessage");
+            WeakReferenceMessenger.Default.Unregister<SendExtractionMessage>(this);
         });
+        if (vm.IsExtraction)
+            await FixAfterKeyboardAsync();
     }
 
     async Task SetupUI()
     {
-        var tcs = new TaskCompletionSource<bool>();
-        Dispatcher.Dispatch(async () =>
-        {
-            tcs.SetResult(true);
-        });
-        await tcs.Task;
+        Dispatcher.Dispatch(() => FillPagePopulated(this, EventArgs.Empty));
+        await fillPageDone.Task;
     }
 
     void MapFields(ResponseActivity responseActivity, ExtractFieldsResponse extraction)
@@ -83,7 +83,7 @@ public partial class EditActivityPage
                     {
                         case fieldDataType.date: MapDates(field, fieldToMap); break;
                         case fieldDataType.integer: MapInts(field, fieldToMap); break;
-                        case fieldDataType.list: await MapLists(field, fieldToMap); break;
+                        case fieldDataType.list: await PopulateListFields(fieldToMap, field); break;
                         case fieldDataType.text: MapText(field, fieldToMap); break;
                         case fieldDataType.@bool: MapBools(field); break;
                         default: continue;
@@ -105,52 +105,6 @@ public partial class EditActivityPage
             if (result is ActivityDateField mappedField)
             {
                 mappedField.Date = DateTime.Parse(field.FieldValue.ToString());
-                fieldToMap.HighlightFFA = true;
-                mappedField.CanResetColour = true;
-            }
-        }
-    }
-
-    async Task MapLists(FieldValueModel field, ResponseActivitySectionField fieldToMap)
-    {
-        string resultValue = Convert.ToString(field.FieldValue);
-
-        if (Helper.IsIntegerOrDouble(resultValue))
-        {
-        }
-        else if (Helper.IsValidUri(resultValue))
-        {
-        }
-        else
-        {
-            ListFieldValueModel newListValue = new();
-            string mapToList = resultValue;
-            foreach (var item in fieldToMap.listFieldValues)
-                if (item.value.Contains(resultValue, StringComparison.OrdinalIgnoreCase))
-                    newListValue = item;
-            await SetListValue(newListValue, fieldToMap, mapToList);
-        }
-    }
-
-    async Task SetListValue(ListFieldValueModel listFieldItem, ResponseActivitySectionField fieldToMap, string oldListItemId = null)
-    {
-        if (vm.GetFormField(fieldToMap.id, out var result))
-        {
-            if (result is ActivityListField mappedField)
-            {
-                await Task.Delay(100);
-                mappedField.ChangeItem(new ListItemCustom()
-                {
-                    id = listFieldItem.id,
-                    refId = listFieldItem.id,
-                    EditFieldId = fieldToMap.id,
-                    name = listFieldItem.value,
-                    Description = listFieldItem.description,
-                    Color = listFieldItem.value_colour,
-                    Colour = listFieldItem.value_colour,
-                    OldListItemId = oldListItemId ?? "",
-                    Decision = ExtractionType.Note.ToString(),
-                });
                 fieldToMap.HighlightFFA = true;
                 mappedField.CanResetColour = true;
             }

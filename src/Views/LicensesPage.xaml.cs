@@ -21,18 +21,21 @@ public partial class LicensesPage : ContentPage
 
     private async Task LoadLicenses()
     {
-        using var stream = await FileSystem.OpenAppPackageFileAsync("packages.json");
-        using var reader = new StreamReader(stream);
+        try
+        {
+            using var stream = await FileSystem.OpenAppPackageFileAsync("packages.json");
+            using var reader = new StreamReader(stream);
 
-        var contents = reader.ReadToEnd();
+            var contents = await reader.ReadToEndAsync();
 
-        if (string.IsNullOrEmpty(contents))
-            return;
-
-        // A JSON "null" deserializes to null, so fall back to an empty list.
-        var packages = JsonConvert.DeserializeObject<List<Package>>(contents) ?? [];
-
-        LicenseListView.ItemsSource = packages;
+            // A JSON "null" deserializes to null, so fall back to an empty list.
+            LicenseListView.ItemsSource = string.IsNullOrEmpty(contents) ? [] : JsonConvert.DeserializeObject<List<Package>>(contents) ?? [];
+        }
+        catch (Exception ex)
+        {
+            // A missing or unreadable file must not leave the spinner running.
+            App.Log(" -> LICENSES: Error reading packages.json: " + ex);
+        }
     }
 
     /// <summary>

@@ -27,17 +27,21 @@ public partial class SettingsTabView : ContentView
 	private Grid GrdSupportButtons;
 	private Image ImgBtnFacebook;
 
-	public SettingsTabView()
-	{
-		InitializeComponent();
-	}
-
+	/// <summary>
+	/// Sets the panel's hint. On iOS (only) the microphone needs to be refreshed when the panel opens, else it
+	/// shows as "transparent".
+	/// </summary>
 	private void HelpExpander_ExpandedChanged(object? sender, CommunityToolkit.Maui.Core.ExpandedChangedEventArgs e)
 	{
 		if (sender is Expander expander)
 		{
 			string tooltip = expander.IsExpanded ? AppResources.CollapseHelp : AppResources.ExpandHelp;
 			SemanticProperties.SetHint(expander, tooltip);
+		}
+		if (DeviceInfo.Platform == DevicePlatform.iOS)
+		{
+			loadingMicButton.Margin = 1;
+			loadingMicButton.Margin = 0;
 		}
 	}
 
@@ -83,7 +87,7 @@ public partial class SettingsTabView : ContentView
 		PckDefaultFont.SetBinding(InputField.TitleProperty, Translate("DefaultFont"));
 		PckDefaultFont.SetValue(PickerField.AllowClearProperty, false);
 		PckDefaultFont.SetBinding(InputField.FontFamilyProperty, "DefaultFont");
-		PckDefaultFont.SetBinding(PickerField.SelectedItemProperty, "DefaultFont");
+		PckDefaultFont.SetBinding(PickerField.SelectedItemProperty, "DefaultFont", BindingMode.TwoWay);
 		PckDefaultFont.SetBinding(PickerField.SelectedValueChangedCommandProperty, "ChangeDefaultFontCommand");
 		PckDefaultFont.SetBinding(SemanticProperties.DescriptionProperty, Translate("DefaultFont"));
 		PckDefaultFont.SetAppThemeColor(InputField.TitleColorProperty, ThemeColor("Black"), ThemeColor("White"));
@@ -139,6 +143,18 @@ public partial class SettingsTabView : ContentView
 		trainingDataGrid.Children.Add(resetTrainingDataButton);
 
 		FfaSettings.Children.Add(trainingDataGrid);
+
+		// The speech prompt the NLP server uses for this user's dictation.
+		var speechPromptEditor = new Editor { AutoSize = EditorAutoSizeOption.TextChanges, MaxLength = Constant.Constants.EditorMaxLength };
+		speechPromptEditor.SetBinding(VisualElement.IsVisibleProperty, "IsNLPServiceVisible");
+		speechPromptEditor.SetBinding(Editor.PlaceholderProperty, Translate("SpeechToTextPrompt"));
+		speechPromptEditor.SetBinding(SemanticProperties.DescriptionProperty, Translate("SpeechToTextPrompt"));
+		speechPromptEditor.SetBinding(Editor.TextProperty, "SpeechToTextPrompt", BindingMode.TwoWay);
+		speechPromptEditor.SetAppThemeColor(Editor.TextColorProperty, ThemeColor("Black"), ThemeColor("White"));
+		FfaSettings.Children.Add(speechPromptEditor);
+		var speechPromptButton = CreateSettingsButton(settingsButtonStyle, "UpdateSpeechToTextPromptCommand", "Save");
+		speechPromptButton.SetBinding(VisualElement.IsVisibleProperty, "IsNLPServiceVisible");
+		FfaSettings.Children.Add(speechPromptButton);
 		settingsStack.Children.Add(FfaSettings);
 
 		settingsStack.Children.Add(CreateSeparator());
@@ -215,7 +231,7 @@ public partial class SettingsTabView : ContentView
 		Grid.SetColumn(messageEditor, 1);
 		messageEditor.SetBinding(Editor.PlaceholderProperty, Translate("EnterMessageHere"));
 		messageEditor.SetAppThemeColor(Editor.PlaceholderColorProperty, ThemeColor("Gray700"), ThemeColor("Gray300"));
-		messageEditor.SetBinding(Editor.TextProperty, "EmailBody");
+		messageEditor.SetBinding(Editor.TextProperty, "EmailBody", BindingMode.TwoWay);
 		messageEditor.SetAppThemeColor(Editor.TextColorProperty, ThemeColor("Black"), ThemeColor("White"));
 		messageGrid.Children.Add(messageEditor);
 
@@ -340,7 +356,7 @@ public partial class SettingsTabView : ContentView
 	{
 		var checkBox = new MaterialCheckBox();
 		checkBox.SetBinding(InputKitCheckBox.CheckChangedCommandProperty, commandPath);
-		checkBox.SetBinding(InputKitCheckBox.IsCheckedProperty, isCheckedPath);
+		checkBox.SetBinding(InputKitCheckBox.IsCheckedProperty, isCheckedPath, BindingMode.TwoWay);
 		checkBox.SetBinding(InputKitCheckBox.TextProperty, Translate(textName));
 		return checkBox;
 	}

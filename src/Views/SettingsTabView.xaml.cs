@@ -4,6 +4,10 @@ using Selvaro.Utilities;
 
 namespace Selvaro.Views;
 
+/// <summary>
+/// The Settings tab. Its page is built in code (SettingsTabView.2.xaml.cs); MainPage sets its BindingContext to the
+/// SettingsTabViewModel.
+/// </summary>
 public partial class SettingsTabView : ContentView {
     public SettingsTabView() {
         InitializeComponent();
@@ -44,16 +48,5 @@ public partial class SettingsTabView : ContentView {
         IconTintColorBehavior newBehavior = new();
         newBehavior.SetAppThemeColor(IconTintColorBehavior.TintColorProperty, Colors.Black, Colors.White);
         ImgBtnFacebook.Behaviors.Add(newBehavior);
-    }
-
-    /// <summary>
-    /// When expanding the help section, the help microphone needs to be refreshed on iOS (only). Otherwise, issues
-    /// occur with the microphone displaying as "transparent".
-    /// </summary>
-    private void HelpExpander_ExpandedChanged(object sender, EventArgs e) {
-        if (DeviceInfo.Platform == DevicePlatform.iOS) {
-            loadingMicButton.Margin = 1;
-            loadingMicButton.Margin = 0;
-        }
     }
 }

@@ -14,7 +14,7 @@ namespace Selvaro.Device;
 
 static class Essentials
 {
-    public static readonly DeviceConnectivity Connectivity = new();
+    public static DeviceConnectivity Connectivity;
 
     // Every SetDefault/SetCurrent of Microsoft.Maui.Essentials 10.0.100 is internal: reach them by reflection.
     static void Set(Type api, object impl) => api.GetMethods(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
@@ -26,16 +26,13 @@ static class Essentials
         var appInfo = new DeviceAppInfo();
         Set(typeof(Preferences), prefs);
         Set(typeof(SecureStorage), new FileSecureStorage(Path.Combine(dir, "securestorage.json")));
-        Set(typeof(Microsoft.Maui.Networking.Connectivity), Connectivity);
+        Set(typeof(Microsoft.Maui.Networking.Connectivity), Connectivity = new());
         Set(typeof(AppInfo), appInfo);
         Set(typeof(DeviceInfo), new DeviceFacts());
         Set(typeof(DeviceDisplay), new Display());
         Set(typeof(FileSystem), new DeviceFileSystem(dir));
         Set(typeof(WebAuthenticator), new BrowserAuthenticator());
-        Set(typeof(Browser), new Opener());
-        Set(typeof(Launcher), new Opener());
-        Set(typeof(Email), new Opener());
-        Set(typeof(PhoneDialer), new Opener());
+        foreach (var api in new[] { typeof(Browser), typeof(Launcher), typeof(Email), typeof(PhoneDialer) }) Set(api, new Opener());
         Set(typeof(MediaPicker), new Camera());
         // VersionTracking's own internal implementation works once Preferences and AppInfo are set.
         var vt = typeof(VersionTracking).Assembly.GetType("Microsoft.Maui.ApplicationModel.VersionTrackingImplementation");
@@ -43,24 +40,32 @@ static class Essentials
         typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic)
             .Invoke(null, [(Func<bool>)(() => !loop.IsDispatchRequired), (Action<Action>)(a => loop.Dispatch(a))]);
         Microsoft.Maui.Dispatching.DispatcherProvider.SetCurrent(loop);
-        GrantCameraAndMicrophone();
+        PatchPlatform();
     }
 
-    // Permissions has no hook on net10.0: Permissions.CheckStatusAsync<T>()/RequestAsync<T>() do `new T()` and call
-    // BasePlatformPermission.CheckStatusAsync()/RequestAsync(), whose net10.0 bodies only throw. Harmony replaces those
-    // two bodies, so the phone answers as one whose user granted the microphone and the camera (anything else: Denied).
+    // Two platform bodies that only throw on net10.0 are replaced with Harmony (Lib.Harmony), once per process:
+    // - Permissions has no hook: Permissions.CheckStatusAsync<T>()/RequestAsync<T>() do `new T()` and call
+    //   BasePlatformPermission.CheckStatusAsync()/RequestAsync(); here they answer as a phone whose user granted the
+    //   microphone and the camera (any other permission: Denied).
+    // - FileBase.PlatformOpenReadAsync: FileResult.OpenReadAsync() (the camera's photo) opens the file.
     static bool patched;
-    static void GrantCameraAndMicrophone()
+    static void PatchPlatform()
     {
         if (patched) return;
         patched = true;
         var h = new Harmony("selvaro.device");
         foreach (var name in new[] { "CheckStatusAsync", "RequestAsync" })
-            h.Patch(AccessTools.Method(typeof(Permissions.BasePlatformPermission), name), new HarmonyMethod(typeof(Essentials), nameof(Answer)));
+            h.Patch(AccessTools.Method(typeof(Permissions.BasePlatformPermission), name), new HarmonyMethod(typeof(Essentials), nameof(Permission)));
+        h.Patch(AccessTools.Method(typeof(FileBase), "PlatformOpenReadAsync"), new HarmonyMethod(typeof(Essentials), nameof(OpenRead)));
     }
-    static bool Answer(Permissions.BasePermission __instance, ref Task<PermissionStatus> __result)
+    static bool Permission(Permissions.BasePermission __instance, ref Task<PermissionStatus> __result)
     {
         __result = Task.FromResult(__instance is Permissions.Microphone or Permissions.Camera ? PermissionStatus.Granted : PermissionStatus.Denied);
+        return false;
+    }
+    static bool OpenRead(FileBase __instance, ref Task<Stream> __result)
+    {
+        __result = Task.FromResult<Stream>(File.OpenRead(__instance.FullPath));
         return false;
     }
 }
@@ -98,7 +103,7 @@ class FileSecureStorage(string file) : ISecureStorage
     public void RemoveAll() { lock (d) { d.Clear(); Save(); } }
 }
 
-public class DeviceConnectivity : IConnectivity
+class DeviceConnectivity : IConnectivity
 {
     public NetworkAccess NetworkAccess { get; private set; } = NetworkAccess.Internet;
     public IEnumerable<ConnectionProfile> ConnectionProfiles => NetworkAccess == NetworkAccess.Internet ? [ConnectionProfile.WiFi] : [];
@@ -205,7 +210,7 @@ class Camera : IMediaPicker
         if (string.IsNullOrEmpty(src)) return Task.FromResult<FileResult>(null);
         var dst = Path.Combine(FileSystem.CacheDirectory, Path.GetFileName(src));
         File.Copy(src, dst, true);
-        return Task.FromResult(new FileResult(dst));
+        return Task.FromResult(new FileResult(dst, Path.GetExtension(dst).ToLowerInvariant() == ".png" ? "image/png" : "image/jpeg"));
     }
     public Task<FileResult> PickPhotoAsync(MediaPickerOptions options = null) => Task.FromResult<FileResult>(null);
     public Task<List<FileResult>> PickPhotosAsync(MediaPickerOptions options = null) => Task.FromResult(new List<FileResult>());

@@ -1,6 +1,5 @@
 // Stands in for the phone's UI: one UI thread with its message loop, and handlers whose platform view is a plain object.
 using System.Collections.Concurrent;
-using System.Runtime.ExceptionServices;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Dispatching;
@@ -40,7 +39,7 @@ public sealed class Loop : SynchronizationContext, IDispatcher, IDispatcherProvi
         if (!IsDispatchRequired) return f();
         var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
         queue.Add(() => { try { done.SetResult(f()); } catch (Exception e) { done.SetException(e); } });
-        try { return done.Task.GetAwaiter().GetResult(); } catch (Exception e) { ExceptionDispatchInfo.Capture(e).Throw(); throw; }
+        return done.Task.GetAwaiter().GetResult();
     }
     public void Invoke(Action a) => Invoke(() => { a(); return 0; });
 
@@ -125,6 +124,7 @@ sealed class HandlersFactory : IMauiHandlersFactory
         typeof(IWindow).IsAssignableFrom(t) ? typeof(WindowHandler) : typeof(ViewHandler);
     public IElementHandler GetHandler(Type t) => (IElementHandler)Activator.CreateInstance(GetHandlerType(t));
     public IElementHandler GetHandler<T>() where T : IElement => GetHandler(typeof(T));
+    public object GetService(Type t) => GetHandler(t);
     public IMauiHandlersCollection GetCollection() => throw new NotSupportedException();
 
     sealed class ViewHandler() : ViewHandler<IView, object>(ViewMapper)

@@ -12,5 +12,7 @@ public partial class ActivityCheckBoxField : CheckBoxField
         InitializeComponent();
 
         Field = field;
+
+        BindingContext = Field;
     }
 }

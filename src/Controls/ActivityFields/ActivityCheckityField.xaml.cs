@@ -12,5 +12,7 @@ public partial class ActivityCheckityField : CheckityField
         InitializeComponent();
         
         Field = field;
+        
+        BindingContext = Field;
     }
 }

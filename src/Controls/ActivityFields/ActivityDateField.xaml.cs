@@ -1,18 +1,23 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Selvaro.Model.API;
-using static Selvaro.Model.API.FetchActivityDetailApiModel;
+using Selvaro.Model.API.FetchActivityDetailApiModel;
 using Selvaro.Resx;
 using Selvaro.Utilities;
 using InputKit.Shared.Validations;
 using Microsoft.Extensions.Localization;
 using Selvaro.Controls.UraniumUI;
+using Selvaro.ViewModel;
 
 namespace Selvaro.Controls.ActivityFields
 {
     public partial class ActivityDateField : CustomDatePickerField, IFieldWithTitle, ICanResetColour
     {
         private ResponseActivitySectionField Field;
+
+        public ActivityDateField(ResponseActivitySectionField field, EditActivityViewModel _) : this(field)
+        {
+        }
 
         public ActivityDateField(ResponseActivitySectionField field)
         {

@@ -15,6 +15,8 @@ public partial class ActivityDropDownField : DropDownField
 
         Field = field;
         BindingContext = Field;
+        OpenCommand = vm.OpenListCommand;
+        OpenCommandParameter = [Field, null];
         if (Field.required)
             SemanticProperties.SetHint(this, AppResources.Required);
 

@@ -1,6 +1,7 @@
 using CommunityToolkit.Maui.Views;
 using Selvaro.Controls.UraniumUI;
 using Selvaro.Model.API;
+using FetchActivityDetailApiModel = Selvaro.Model.API.FetchActivityDetailApiModel;
 using Selvaro.Resx;
 using Selvaro.Utilities;
 using UraniumUI.Material.Controls;

@@ -1,12 +1,13 @@
 using InputKit.Shared.Validations;
 using System;
 using Selvaro.Model.API;
+using FetchActivityDetailApiModel = Selvaro.Model.API.FetchActivityDetailApiModel;
 using Selvaro.Resx;
 using Selvaro.Utilities;
 
 namespace Selvaro.Controls.ActivityFields;
 
-public partial class ActivityIntField : ICanResetColour, IDisposable
+public partial class ActivityIntField : IFieldWithTitle, ICanResetColour, IDisposable
 {
     private FetchActivityDetailApiModel.ResponseActivitySectionField Field;
 

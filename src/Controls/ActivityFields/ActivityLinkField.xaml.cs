@@ -5,6 +5,7 @@ using Selvaro.Model.API.FetchActivityDetailApiModel;
 using Selvaro.Resx;
 using Selvaro.Utilities;
 using Selvaro.ViewModel;
+using UraniumUI.Material.Controls;
 using Label = Microsoft.Maui.Controls.Label;
 
 namespace Selvaro.Controls.ActivityFields;

@@ -10,5 +10,6 @@ public partial class ActivityNoteField : NoteField
     {
         InitializeComponent();
         Field = field;
+        BindingContext = Field;
     }
 }

@@ -2,6 +2,7 @@ using Microsoft.Maui.Controls;
 using Selvaro.Model.API.FetchActivityDetailApiModel;
 using Selvaro.Resx;
 using Selvaro.ViewModel;
+using UraniumUI.Material.Controls;
 using Label = Microsoft.Maui.Controls.Label;
 
 namespace Selvaro.Controls.ActivityFields;

@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Windows.Input;
 using Selvaro.Model.API;
+using FetchActivityDetailApiModel = Selvaro.Model.API.FetchActivityDetailApiModel;
 using Selvaro.Resx;
 using UraniumUI.Material.Controls;
 
@@ -57,7 +58,8 @@ public class ListField : InputField, ICanResetColour, IDisposable
         get => (Content as VerticalStackLayout)!;
     }
 
-    public override View Content { get; set; }
+    /// <summary>The field's content is the list of its items.</summary>
+    public ListField() => Content = new VerticalStackLayout();
 
     public IList ItemsSource
     {
@@ -100,10 +102,12 @@ public class ListField : InputField, ICanResetColour, IDisposable
                     imageIcon.Value.WidthRequest = 25;
                     imageIcon.Value.IsVisible = true;
                     SemanticProperties.SetDescription(imageIcon.Value, AppResources.OpenItemList);
+                    // Rebinding (a new activity) replaces the tap, for the field now bound.
+                    imageIcon.Value.GestureRecognizers.Clear();
                     imageIcon.Value.GestureRecognizers.Add(new TapGestureRecognizer
                     {
                         Command = OpenListCommand,
-                        CommandParameter = OpenListCommandParameter
+                        CommandParameter = new object?[] { sectionField, null }
                     });
                 }
 
@@ -114,6 +118,7 @@ public class ListField : InputField, ICanResetColour, IDisposable
 
                 if (ListContent != null)
                 {
+                    ListContent.ChildAdded -= ListContent_ChildAdded;
                     ListContent.ChildAdded += ListContent_ChildAdded;
                 }
             }

@@ -9,7 +9,7 @@ using System.Xml.Serialization;
 [System.SerializableAttribute()]
 [System.Diagnostics.DebuggerStepThroughAttribute()]
 [System.ComponentModel.DesignerCategoryAttribute("code")]
-[System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://briletia.com/selvaro/ws/1.0", TypeName = "form")]
+[System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://vendor.example/selvaro/ws/1.0", TypeName = "form")]
 [System.Xml.Serialization.XmlRootAttribute(ElementName = "form")]
 public partial class Form
 {

@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using SQLite;
 using Selvaro.Model.API;
+using FetchActivitySummaries = Selvaro.Model.API.FetchActivitySummaries;
 using Selvaro.Utilities;
 
 namespace Selvaro.Model.SQL

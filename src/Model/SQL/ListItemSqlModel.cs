@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using SQLite;
 using Selvaro.Model.API;
+using FetchListsApiModel = Selvaro.Model.API.FetchListsApiModel;
 
 namespace Selvaro.Model.SQL
 {
