@@ -165,7 +165,7 @@ public partial class LoadingMicButton : Grid, IDisposable
     {
         // StartAnimation replaced the theme binding with a fixed red, so the light and dark
         // colours are rebound here.
-        BtnMic.SetAppThemeColor(Button.TextColorProperty, App.Colours["Primary"], App.Colours["PrimaryDark"]);
+        BtnMic.SetAppThemeColor(Button.TextColorProperty, (Color)App.Colours["Primary"], (Color)App.Colours["PrimaryDark"]);
         BtnMic.AbortAnimation("pulse");
     }
     #endregion

@@ -497,6 +497,7 @@ public partial class EditActivityViewModel : BaseViewModel
                 if (FormFields.TryGetValue(item.id ?? string.Empty, out ViewInForm? view))
                 {
                     view.View.BindingContext = item;
+                    view.Field = item;
 
                     if (item.layout == fieldDataType.list.ToString())
                     {
@@ -1314,7 +1315,7 @@ public partial class EditActivityViewModel : BaseViewModel
                 type = ImageFormat.Png;
             }
 
-            IImage? image = PlatformImage.FromStream(readStream, type);
+            Microsoft.Maui.Graphics.IImage? image = PlatformImage.FromStream(readStream, type);
 
             if (image is null)
             {

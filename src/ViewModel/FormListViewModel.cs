@@ -48,7 +48,7 @@ namespace Selvaro.ViewModel
                     activityInfo.guid = Guid.NewGuid().ToString();
                     activityInfo = HelperFormDateSetToday.SetTodayDate(activityInfo);
 
-                    Shell.Current.Navigation.PushAsync(new EditActivityPage(new EditActivityViewModel(activityInfo, isNew: true)));
+                    Shell.Current.Navigation.PushAsync(new EditActivityPage(new EditActivityViewModel(activityInfo)));
                 }
                 catch (Exception ex)
                 {

@@ -374,7 +374,7 @@ public partial class EditActivityPage : ContentPage
             Setters =
             {
                 new Setter { Property = StackBase.SpacingProperty, Value = 10d },
-                new Setter { Property = Layout.PaddingProperty, Value = new Thickness(10, 0) }
+                new Setter { Property = Microsoft.Maui.Controls.Layout.PaddingProperty, Value = new Thickness(10, 0) }
             }
         });
 

@@ -54,7 +54,6 @@ public sealed class Phone
         // Controls subscribes the window's alert manager only from platform code: the phone's window does it here.
         var alerts = typeof(Window).GetProperty("AlertManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Window);
         alerts.GetType().GetMethod("Subscribe").Invoke(alerts, null);
-        foreach (var e in Window.GetVisualTreeDescendants()) Attach(e);
         ((IWindow)Window).Created();
         ((IWindow)Window).Activated();
         Loop.AfterEach = Show;

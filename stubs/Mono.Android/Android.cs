@@ -185,6 +185,13 @@ namespace AndroidX.AppCompat.App
         public bool IsShowing { get; private set; } = true;
         public void Hide() => IsShowing = false;
     }
+
+    /// <summary>The night mode the app's views follow.</summary>
+    public static class AppCompatDelegate
+    {
+        public const int ModeNightFollowSystem = -1, ModeNightNo = 1, ModeNightYes = 2;
+        public static int DefaultNightMode { get; set; } = ModeNightFollowSystem;
+    }
 }
 
 namespace AndroidX.Core.App

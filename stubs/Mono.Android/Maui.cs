@@ -36,8 +36,12 @@ namespace Microsoft.Maui.Authentication
 
 namespace Microsoft.Maui.ApplicationModel
 {
-    public static class Platform
+    // Essentials' own Platform class has no AppContext on net10.0: this extension adds Android's.
+    public static class PlatformAndroidExtensions
     {
-        public static Android.Content.Context AppContext => Android.App.Application.Context;
+        extension(Platform)
+        {
+            public static Android.Content.Context AppContext => Android.App.Application.Context;
+        }
     }
 }

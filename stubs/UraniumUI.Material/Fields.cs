@@ -156,9 +156,8 @@ namespace UraniumUI.Material.Controls
             Bind(PickerView, Picker.FontFamilyProperty, nameof(FontFamily));
             PickerView.SelectedIndexChanged += (s, e) =>
             {
-                var list = (IList)ItemsSource ?? (IList)Items;
-                if (PickerView.SelectedIndex >= 0 && PickerView.SelectedIndex < list.Count)
-                    SelectedItem = list[PickerView.SelectedIndex];
+                if (PickerView.SelectedIndex >= 0)
+                    SelectedItem = ItemsSource != null ? ItemsSource[PickerView.SelectedIndex] : Items[PickerView.SelectedIndex];
             };
             ((System.Collections.Specialized.INotifyCollectionChanged)PickerView.Items).CollectionChanged += (s, e) => SyncIndex();
             Content = PickerView;
@@ -173,8 +172,7 @@ namespace UraniumUI.Material.Controls
 
         void SyncIndex()
         {
-            var list = (IList)ItemsSource ?? (IList)Items;
-            var index = SelectedItem == null ? -1 : list.IndexOf(SelectedItem);
+            var index = SelectedItem == null ? -1 : ItemsSource != null ? ItemsSource.IndexOf(SelectedItem) : Items.IndexOf(SelectedItem as string);
             if (index >= 0 || SelectedItem == null)
                 PickerView.SelectedIndex = index;
         }

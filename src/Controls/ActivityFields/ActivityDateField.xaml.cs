@@ -32,8 +32,8 @@ namespace Selvaro.Controls.ActivityFields
                 Validations.Add(new RequiredFieldValidation(Field));
             }
 
-            inputField.Validations.Add(new MinValueValidation { MinValue = Field.fieldValue?.dateValue?.minValue });
-            inputField.Validations.Add(new MaxValueValidation { MaxValue = Field.fieldValue?.dateValue?.maxValue });
+            inputField.Validations.Add(new MinValueValidation { MinValue = Field.fieldValue?.dateValue?.minValue ?? 0 });
+            inputField.Validations.Add(new MaxValueValidation { MaxValue = Field.fieldValue?.dateValue?.maxValue ?? double.MaxValue });
 
             SemanticProperties.SetDescription(iconClear, AppResources.Clear);
         }

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Windows.Input;
 using Selvaro.Model.API.FetchActivityDetailApiModel;
 using UraniumUI.Material.Controls;
+using CheckBox = Microsoft.Maui.Controls.CheckBox;
 
 namespace Selvaro.Controls.ActivityFields;
 
@@ -71,8 +72,8 @@ public class TextAreaField : EditorField
 {
     public TextAreaField()
     {
-        SetBinding(TitleProperty, nameof(ResponseActivitySectionField.name));
-        SetBinding(TextProperty, "fieldValue.textValue.Value");
+        this.SetBinding(TitleProperty, nameof(ResponseActivitySectionField.name));
+        this.SetBinding(TextProperty, "fieldValue.textValue.Value");
     }
 }
 
