@@ -93,12 +93,13 @@ class FilePreferences(string file) : IPreferences
     }
 }
 
+// As on Android (where the key store takes its time), a caller awaiting GetAsync/SetAsync resumes in a later turn of the loop.
 class FileSecureStorage(string file) : ISecureStorage
 {
     readonly Dictionary<string, string> d = File.Exists(file) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(file)) : new();
     void Save() => File.WriteAllText(file, JsonSerializer.Serialize(d));
-    public Task<string> GetAsync(string key) { lock (d) return Task.FromResult(d.GetValueOrDefault(key)); }
-    public Task SetAsync(string key, string value) { lock (d) { d[key] = value; Save(); } return Task.CompletedTask; }
+    public async Task<string> GetAsync(string key) { await Task.Yield(); lock (d) return d.GetValueOrDefault(key); }
+    public async Task SetAsync(string key, string value) { await Task.Yield(); lock (d) { d[key] = value; Save(); } }
     public bool Remove(string key) { lock (d) { var r = d.Remove(key); Save(); return r; } }
     public void RemoveAll() { lock (d) { d.Clear(); Save(); } }
 }

@@ -32,7 +32,6 @@ public sealed class Phone
     });
 
     readonly MauiContext context;
-    Page shown;
 
     /// <summary>Starts the app as Android does, in the data folder given, else $SELVARO_DEVICE_DIR, else one under the temp folder.</summary>
     public static Phone Start(string dataDir = null) => Loop.Invoke(() => new Phone(dataDir
@@ -47,6 +46,7 @@ public sealed class Phone
         App = (Application)Android.Application;
         App.ToHandler(context);
         App.DescendantAdded += (_, e) => Attach(e.Element);
+        App.PageAppearing += (_, p) => { if (p is not (Shell or NavigationPage)) Console.WriteLine($"[page] {p.GetType().Name}"); };
         Activity = new MainActivity();
         Activity.PerformCreate(null);
         Window = (Window)((IApplication)App).CreateWindow(new ActivationState(context));
@@ -64,14 +64,10 @@ public sealed class Phone
         if (e is VisualElement { Handler: null } v) v.ToHandler(context);
     }
 
-    // After each piece of UI work: the shell makes the page of its current content as the screen would, and a new page is printed.
+    // After each piece of UI work the shell makes the page of its current content, as the screen would.
     void Show()
     {
         if (Window.Page is Shell { CurrentItem.CurrentItem.CurrentItem: IShellContentController c }) c.GetOrCreateContent();
-        var page = Page;
-        if (page == shown) return;
-        shown = page;
-        Console.WriteLine($"[page] {page?.GetType().Name}");
     }
 
     public void Sleep() => Loop.Invoke(() => { ((IWindow)Window).Deactivated(); ((IWindow)Window).Stopped(); });

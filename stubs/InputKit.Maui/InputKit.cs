@@ -43,7 +43,7 @@ namespace InputKit.Shared.Controls
         public CheckBox()
         {
             var box = new Microsoft.Maui.Controls.CheckBox();
-            box.SetBinding(Microsoft.Maui.Controls.CheckBox.IsCheckedProperty, new Binding(nameof(IsChecked), source: this));
+            box.SetBinding(Microsoft.Maui.Controls.CheckBox.IsCheckedProperty, new Binding(nameof(IsChecked), BindingMode.OneWay, source: this));
             box.SetBinding(Microsoft.Maui.Controls.CheckBox.ColorProperty, new Binding(nameof(Color), source: this));
             box.CheckedChanged += (s, e) => { if (e.Value != IsChecked) Toggle(); };
             var label = new Label { VerticalOptions = LayoutOptions.Center };
@@ -66,14 +66,11 @@ namespace InputKit.Shared.Controls
         public Color BorderColor { get => (Color)GetValue(BorderColorProperty); set => SetValue(BorderColorProperty, value); }
         public ICommand CheckChangedCommand { get => (ICommand)GetValue(CheckChangedCommandProperty); set => SetValue(CheckChangedCommandProperty, value); }
 
-        public event EventHandler<EventArgs> CheckChanged;
-
         void Toggle()
         {
             if (!IsEnabled)
                 return;
             IsChecked = !IsChecked;
-            CheckChanged?.Invoke(this, EventArgs.Empty);
             if (CheckChangedCommand?.CanExecute(IsChecked) == true)
                 CheckChangedCommand.Execute(IsChecked);
         }

@@ -1,5 +1,4 @@
 // Stand-in for UraniumUI.Material (not served by NuGet here): only the members Selvaro calls.
-using System.Collections;
 using System.Windows.Input;
 
 namespace UraniumUI.Material.Controls
@@ -143,8 +142,6 @@ namespace UraniumUI.Material.Controls
     {
         public static readonly BindableProperty SelectedItemProperty = BindableProperty.Create(nameof(SelectedItem), typeof(object), typeof(PickerField), null, BindingMode.TwoWay,
             propertyChanged: (b, o, n) => ((PickerField)b).OnSelectedItemChanged());
-        public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Create(nameof(ItemsSource), typeof(IList), typeof(PickerField),
-            propertyChanged: (b, o, n) => { var p = (PickerField)b; p.PickerView.ItemsSource = (IList)n; p.SyncIndex(); });
         public static readonly BindableProperty SelectedValueChangedCommandProperty = BindableProperty.Create(nameof(SelectedValueChangedCommand), typeof(ICommand), typeof(PickerField));
 
         public Picker PickerView { get; } = new();
@@ -157,14 +154,13 @@ namespace UraniumUI.Material.Controls
             PickerView.SelectedIndexChanged += (s, e) =>
             {
                 if (PickerView.SelectedIndex >= 0)
-                    SelectedItem = ItemsSource != null ? ItemsSource[PickerView.SelectedIndex] : Items[PickerView.SelectedIndex];
+                    SelectedItem = Items[PickerView.SelectedIndex];
             };
             ((System.Collections.Specialized.INotifyCollectionChanged)PickerView.Items).CollectionChanged += (s, e) => SyncIndex();
             Content = PickerView;
         }
 
         public object SelectedItem { get => GetValue(SelectedItemProperty); set => SetValue(SelectedItemProperty, value); }
-        public IList ItemsSource { get => (IList)GetValue(ItemsSourceProperty); set => SetValue(ItemsSourceProperty, value); }
         public ICommand SelectedValueChangedCommand { get => (ICommand)GetValue(SelectedValueChangedCommandProperty); set => SetValue(SelectedValueChangedCommandProperty, value); }
         public IList<string> Items => PickerView.Items;
 
@@ -172,7 +168,7 @@ namespace UraniumUI.Material.Controls
 
         void SyncIndex()
         {
-            var index = SelectedItem == null ? -1 : ItemsSource != null ? ItemsSource.IndexOf(SelectedItem) : Items.IndexOf(SelectedItem as string);
+            var index = SelectedItem == null ? -1 : Items.IndexOf(SelectedItem.ToString());
             if (index >= 0 || SelectedItem == null)
                 PickerView.SelectedIndex = index;
         }

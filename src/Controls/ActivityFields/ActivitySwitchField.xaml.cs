@@ -11,7 +11,7 @@ public partial class ActivitySwitchField : Grid {
     public bool IsToggled
     {
         get => (bool)GetValue(IsToggledProperty);
-        set => SetValue(IsToggledProperty, value);
+        set { SetValue(IsToggledProperty, value); ValueSwitch.IsToggled = value; } // also when unchanged here: the switch follows the field
     }
 
     public ActivitySwitchField(Model.API.FetchActivityDetailApiModel.ResponseActivitySectionField field) {
