@@ -20,13 +20,15 @@ public sealed class Loop : SynchronizationContext, IDispatcher, IDispatcherProvi
         thread = new Thread(() =>
         {
             SetSynchronizationContext(this);
-            foreach (var work in queue.GetConsumingEnumerable())
-            {
-                try { work(); AfterEach?.Invoke(); }
-                catch (Exception e) { Console.Error.WriteLine($"[crash] {e}"); }
-            }
+            foreach (var work in queue.GetConsumingEnumerable()) { Run(work); Run(AfterEach); }
         }) { IsBackground = true, Name = "UI" };
         thread.Start();
+    }
+
+    static void Run(Action a)
+    {
+        try { a?.Invoke(); }
+        catch (Exception e) { Console.Error.WriteLine($"[crash] {e}"); }
     }
 
     public override void Post(SendOrPostCallback d, object state) => queue.Add(() => d(state));
