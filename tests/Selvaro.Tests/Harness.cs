@@ -1,0 +1,95 @@
+using BackendServer;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Selvaro.Device;
+using Selvaro.ViewModel;
+using Selvaro.Views;
+using Stubs.IdentityServer;
+using Stubs.NlpServer;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Selvaro.Tests;
+
+[CollectionDefinition("app")]
+public class AppCollection : ICollectionFixture<Servers>;
+
+/// <summary>The three stand-in servers, started once for all tests on free loopback ports.</summary>
+public sealed class Servers : IDisposable
+{
+    public WebApplication Identity { get; } = Started(IdentityServerStub.Build(["--urls", "http://127.0.0.1:0"]));
+    public WebApplication Backend { get; }
+    public WebApplication Nlp { get; } = Started(NlpServerStub.Build(["--urls", "http://127.0.0.1:0"]));
+
+    public Servers()
+    {
+        // Saves change the back-end's data: each test run keeps it in a folder of its own.
+        Backend = Started(BackendServer.Backend.Build(["--urls", "http://127.0.0.1:0", "--state", Temp("backend")]));
+    }
+
+    public BackendStore Store => Backend.Services.GetRequiredService<BackendStore>();
+    public NlpState NlpState => Nlp.Services.GetRequiredService<NlpState>();
+    public string DiscoveryUrl => Identity.Urls.First();
+    public string ServerUrl => Backend.Urls.First() + "/SelvaroWs";
+    public string NlpUrl => Nlp.Urls.First() + "/api";
+
+    static WebApplication Started(WebApplication app)
+    {
+        app.StartAsync().GetAwaiter().GetResult();
+        return app;
+    }
+
+    public static string Temp(string name) => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "selvaro-tests", name + "-" + Guid.NewGuid().ToString("N")[..8])).FullName;
+
+    /// <summary>A new phone with an empty data folder, the privacy policy accepted through its page.</summary>
+    public Phone NewPhone(string dataDir = null)
+    {
+        Phone.Answers.Clear();
+        var phone = Phone.Start(dataDir ?? Temp("device"));
+        if (phone.WaitUntil(() => phone.Page is PrivacyPage, 5))
+        {
+            phone.Run(() => ((MainViewModel)phone.Page.BindingContext).AcceptCommand.ExecuteAsync(null));
+        }
+        Assert.True(phone.WaitUntil(() => phone.Page is LoginPage || phone.Page is MainPage));
+        return phone;
+    }
+
+    /// <summary>Signs in from the login page on screen, its advanced fields set to the stand-ins.</summary>
+    public void SignIn(Phone phone, string user)
+    {
+        Assert.True(phone.WaitUntil(() => phone.Page is LoginPage));
+        var login = phone.Run(() => (LoginViewModel)phone.Page.BindingContext);
+        phone.Run(() =>
+        {
+            login.DiscoveryUrl = DiscoveryUrl;
+            login.ServerUrl = ServerUrl;
+            login.NlpUrl = NlpUrl;
+            login.UserName = user;
+            return login.LoginCommand.ExecuteAsync(null);
+        });
+        Assert.True(phone.WaitUntil(() => phone.Page is not LoginPage, 20));
+    }
+
+    /// <summary>A phone with the user signed in and the first sync of forms, lists and activities done.</summary>
+    public Phone SignedIn(string user)
+    {
+        var phone = NewPhone();
+        SignIn(phone, user);
+        Assert.True(phone.WaitUntil(() => !SyncRunning(phone), 60));
+        return phone;
+    }
+
+    public static bool SyncRunning(Phone phone) => phone.Run(() =>
+    {
+        var sync = ((App)phone.App).BackGroundServicesCaller;
+        return sync.IsSync || sync.IsSyncFormsAndLists || sync.IsSyncActivitySummaries || sync.IsSyncActivityDetails;
+    });
+
+    public void Dispose()
+    {
+        foreach (var app in new[] { Identity, Backend, Nlp })
+        {
+            app.StopAsync().GetAwaiter().GetResult();
+        }
+    }
+}
