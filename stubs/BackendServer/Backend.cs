@@ -57,9 +57,9 @@ public static class Backend
             }
 
             string token = context.Request.Headers.Authorization.ToString() is var auth && auth.StartsWith("Bearer ") ? auth[7..].Trim() : "";
-            string password = envelope.Descendants(Wsse + "Password").FirstOrDefault()?.Value;
+            // The bearer token is the one checked: after a refresh the app resends the envelope it built with the old one.
             string user = envelope.Descendants(Wsse + "Username").FirstOrDefault()?.Value ?? "";
-            if (token.Length == 0 || (password != null && password != token))
+            if (token.Length == 0 || Expired(token))
                 throw new SoapFault("s:Sender", "a:InvalidSecurity", "An error occurred when verifying security for the message.");
 
             var request = envelope.Element(Soap + "Body")?.Elements().FirstOrDefault()
@@ -94,6 +94,18 @@ public static class Backend
 
         context.Response.ContentType = "application/soap+xml; charset=utf-8";
         await context.Response.WriteAsync(reply);
+    }
+
+    // The identity stand-in's access tokens are unsigned JWTs: one past its exp is refused, as the real back-end does.
+    static bool Expired(string token)
+    {
+        try
+        {
+            var part = token.Split('.')[1].Replace('-', '+').Replace('_', '/');
+            var claims = System.Text.Json.JsonDocument.Parse(Convert.FromBase64String(part.PadRight((part.Length + 3) / 4 * 4, '='))).RootElement;
+            return claims.GetProperty("exp").GetInt64() < DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        }
+        catch (Exception) { return false; }
     }
 }
 
