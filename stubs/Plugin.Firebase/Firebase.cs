@@ -20,7 +20,12 @@ namespace Plugin.Firebase.Core.Platforms.Android
 {
     public static class CrossFirebase
     {
-        public static void Initialize(Activity activity) => global::Firebase.FirebaseApp.IsInitialized = true;
+        // Each app start on the device stand-in is a new process: messaging starts with no handlers of an earlier start.
+        public static void Initialize(Activity activity)
+        {
+            global::Firebase.FirebaseApp.IsInitialized = true;
+            global::Plugin.Firebase.CloudMessaging.CrossFirebaseCloudMessaging.Current = new();
+        }
     }
 }
 
@@ -80,7 +85,7 @@ namespace Plugin.Firebase.CloudMessaging
 
     public static class CrossFirebaseCloudMessaging
     {
-        public static FirebaseCloudMessagingImplementation Current { get; } = new();
+        public static FirebaseCloudMessagingImplementation Current { get; internal set; } = new();
     }
 
     public class FirebaseCloudMessagingImplementation
