@@ -7,7 +7,7 @@ namespace Selvaro.Utilities;
 
 public class ActivityFieldValidation(ResponseActivitySectionField field) : IValidation
 {
-    public ResponseActivitySectionField Field { get; private set; } = field;
+    public ResponseActivitySectionField Field { get; set; } = field;
 
     public virtual string Message => Field?.RequiredMessage ?? AppResources.FieldRequired;
 

@@ -498,6 +498,9 @@ public partial class EditActivityViewModel : BaseViewModel
                 {
                     view.View.BindingContext = item;
                     view.Field = item;
+                    // The field's rules check the template's field from now on.
+                    foreach (ActivityFieldValidation validation in (view.View as UraniumUI.Material.Controls.InputField)?.Validations.OfType<ActivityFieldValidation>() ?? [])
+                        validation.Field = item;
 
                     if (item.layout == fieldDataType.list.ToString())
                     {
@@ -516,6 +519,8 @@ public partial class EditActivityViewModel : BaseViewModel
 
             responseActivity = HelperFormDateSetToday.SetTodayDate(responseActivity);
 
+            ShowTodayInDateFields();
+
             ShowEvaluationStatus = false;
 
             // The snapshot is taken after the guid and date are set, so an untouched new form
@@ -532,6 +537,13 @@ public partial class EditActivityViewModel : BaseViewModel
         {
             App.Log(e);
         }
+    }
+
+    /// <summary>The date values set today are not seen by the date controls bound to them: each is told.</summary>
+    void ShowTodayInDateFields()
+    {
+        foreach (ActivityDateField dateField in FormFields.Values.Select(x => x.View).OfType<ActivityDateField>())
+            dateField.Date = DateTime.Today;
     }
 
     [RelayCommand]
@@ -587,6 +599,8 @@ public partial class EditActivityViewModel : BaseViewModel
                 responseActivity.guid = Guid.NewGuid().ToString();
 
                 responseActivity = HelperFormDateSetToday.SetTodayDate(responseActivity);
+
+                ShowTodayInDateFields();
 
                 ShowEvaluationStatus = false;
 
@@ -1202,7 +1216,7 @@ public partial class EditActivityViewModel : BaseViewModel
         {
             try
             {
-                FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_FILL_FORM_PLAINTEXT, FirebaseAnalytics.GetFireBasePreData(ex is not null, ex), ex);
+                FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_FILL_FORM_PLAINTEXT, FirebaseAnalytics.GetFireBasePreData(ex is null, ex), ex);
 
                 if (ex is not null)
                 {
@@ -1425,7 +1439,7 @@ public partial class EditActivityViewModel : BaseViewModel
                         File.Delete(imageFilePath);
                     }
 
-                    FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_FILL_FORM_IMAGE, FirebaseAnalytics.GetFireBasePreData(ex != null, ex), ex);
+                    FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_FILL_FORM_IMAGE, FirebaseAnalytics.GetFireBasePreData(ex == null, ex), ex);
 
                     if (ex is not null)
                     {
