@@ -348,13 +348,19 @@ namespace Selvaro.Services
                 {
                     query = query.Where(x => x.ActivityDate <= endDate);
                 }
+                // The same activities as the tab searched lists (GetEvaluationList, GetActivitiesList).
+                string noEvalRole = formEvalRole.noEvalRole.ToString();
                 if (searchEvaluations)
                 {
-                    query = query.Where(x => x.EvalRole == evaluation);
+                    query = query.Where(x => x.EvalRole != noEvalRole);
+                }
+                else if (App.UserManager.GetCurrentUser()?.UserType == CommonClass.UserType.Teacher)
+                {
+                    query = query.Where(x => x.EvalRole == noEvalRole);
                 }
                 else
                 {
-                    query = query.Where(x => x.EvalRole != evaluation);
+                    query = query.Where(x => x.EvalRole != evaluation && x.OwnedByEvaluator == false);
                 }
                 if (!string.IsNullOrWhiteSpace(evaluationStatus))
                 {

@@ -271,7 +271,7 @@ public class ServiceCaller : IServiceCaller
                 callback.Invoke(jsonResponse, e);
             }
         }
-        catch (HttpRequestException exception)
+        catch (HttpRequestException exception) when (exception.InnerException is AuthenticationException)
         {
             if (exception.InnerException is AuthenticationException authException)
             {
