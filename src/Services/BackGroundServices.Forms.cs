@@ -848,7 +848,7 @@ namespace Selvaro.Services
         {
             ApiServices.SendCorrectedExtraction(activityGuid, formId, dictatedText, correctedExtraction, (response, ex) =>
             {
-                FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_SEND_CORRECTED_EXTRACTION, FirebaseAnalytics.GetFireBasePreData(ex != null, ex), ex);
+                FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_SEND_CORRECTED_EXTRACTION, FirebaseAnalytics.GetFireBasePreData(ex == null, ex), ex);
 
                 if (ex != null)
                 {

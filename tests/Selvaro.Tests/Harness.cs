@@ -75,7 +75,16 @@ public sealed class Servers : IDisposable
     {
         var phone = NewPhone();
         SignIn(phone, user);
-        Assert.True(phone.WaitUntil(() => !SyncRunning(phone), 60));
+        Assert.True(phone.WaitUntil(() => phone.Page is MainPage, 60));
+        return Settled(phone);
+    }
+
+    /// <summary>Waits until no sync has run and the shell has not been busy for a second: the first sync's reloads are done.</summary>
+    public static Phone Settled(Phone phone)
+    {
+        var end = DateTime.UtcNow.AddSeconds(60);
+        for (int quiet = 0; quiet < 10 && DateTime.UtcNow < end; Thread.Sleep(100))
+            quiet = SyncRunning(phone) || phone.Run(() => Shell.Current.IsBusy) ? 0 : quiet + 1;
         return phone;
     }
 

@@ -19,7 +19,7 @@ public class ListTests(Servers servers)
     [Fact]
     public void DashboardShowsRecentActivitiesCountsSwitchesTabAndAddsFromTheOnlyForm()
     {
-        var phone = Settled(servers.SignedIn("alice"));
+        var phone = servers.SignedIn("alice");
         var dash = Tabs(phone).DashboardTabViewModel;
         var observations = servers.Store.Activities.Where(a => (string)a.Attribute("evalRole") == "noEvalRole").Select(a => (string)a.Attribute("guid")).ToList();
 
@@ -84,7 +84,7 @@ public class ListTests(Servers servers)
 
         phone.SetOnline(true);
         Assert.True(phone.WaitUntil(() => backend.Store.FindActivity(gone.Guid) == null, 30));
-        Settled(phone);
+        Servers.Settled(phone);
 
         // The sync button: its toasts, the progress bar shown then hidden, the spinning ends with the sync, the server's change is listed.
         var changed = phone.Run(() => tab.ActivitySummaryList[0].Guid);
@@ -103,7 +103,7 @@ public class ListTests(Servers servers)
     [Fact]
     public void SearchFindsBySummaryWordRefusesReversedDatesFiltersStatusAndCloseRestores()
     {
-        var phone = Settled(servers.SignedIn("alice"));
+        var phone = servers.SignedIn("alice");
         var tab = Tabs(phone).ActivityTabViewModel;
         int all = phone.Run(() => tab.ActivitySummaryList.Count);
         using var toasts = new Seen();
@@ -157,14 +157,6 @@ public class ListTests(Servers servers)
     static string R(string key) => LocalizationResourceManager.Instance[key];
 
     /// <summary>Waits for the sync and the lists' reload after it: neither running for a whole second.</summary>
-    static Phone Settled(Phone phone)
-    {
-        var end = DateTime.UtcNow.AddSeconds(60);
-        for (int quiet = 0; quiet < 10 && DateTime.UtcNow < end; Thread.Sleep(100))
-            quiet = Servers.SyncRunning(phone) || phone.Run(() => Shell.Current.IsBusy) ? 0 : quiet + 1;
-        return phone;
-    }
-
     static AppShellViewModel Tabs(Phone phone) => phone.Run(() => (AppShellViewModel)Shell.Current.BindingContext);
 
     /// <summary>A back-end of its own: the data file plus a second observation form and 55 more observations.</summary>
@@ -208,7 +200,7 @@ public class ListTests(Servers servers)
                 return login.LoginCommand.ExecuteAsync(null);
             });
             Assert.True(phone.WaitUntil(() => phone.Page is MainPage, 20));
-            return Settled(phone);
+            return Servers.Settled(phone);
         }
 
         public void Dispose() => app.StopAsync().GetAwaiter().GetResult();
