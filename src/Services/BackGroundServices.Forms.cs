@@ -861,7 +861,7 @@ namespace Selvaro.Services
         {
             ApiServices.ResetTrainingData((response, ex) =>
             {
-                FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_RESET_TRAINING_DATA, FirebaseAnalytics.GetFireBasePreData(ex != null, ex), ex);
+                FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_RESET_TRAINING_DATA, FirebaseAnalytics.GetFireBasePreData(ex == null, ex), ex);
 
                 if (ex != null)
                 {
@@ -883,7 +883,7 @@ namespace Selvaro.Services
         {
             ApiServices.UpdateSpeechToTextPrompt(prompt, async (response, ex) =>
             {
-                FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_SPEECH_TO_TEXT_PROMPT_UPDATED, FirebaseAnalytics.GetFireBasePreData(ex != null, ex), ex);
+                FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_SPEECH_TO_TEXT_PROMPT_UPDATED, FirebaseAnalytics.GetFireBasePreData(ex == null, ex), ex);
 
                 if (ex != null)
                 {
@@ -912,7 +912,7 @@ namespace Selvaro.Services
         {
             ApiServices.OptOutFFA((response, ex) =>
             {
-                FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_OPT_OUT_FFA, FirebaseAnalytics.GetFireBasePreData(ex != null, ex), ex);
+                FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_OPT_OUT_FFA, FirebaseAnalytics.GetFireBasePreData(ex == null, ex), ex);
 
                 if (ex != null)
                 {

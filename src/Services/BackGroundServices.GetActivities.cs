@@ -419,7 +419,7 @@ namespace Selvaro.Services
                         // Handled within recursive method
                         if (ActivityCount < pendingFetchActivityGuidsDistinct.Count)
                         {
-                            await SyncActivityBatch(user); // Recursive call to fetch remaining activities
+                            await SyncActivityBatch(user, onlineActivityWrappers); // Recursive call to fetch remaining activities
                         }
                         else
                         {
@@ -567,7 +567,7 @@ namespace Selvaro.Services
                             return;
                         }
 
-                        ResponseActivity activity = await GetActivityByGuid(exceptions.Keys.First(), true);
+                        ResponseActivity activity = await GetActivityByGuid(exceptions.Keys.First(), false);
 
                         if (activity == null)
                         {

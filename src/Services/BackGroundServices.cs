@@ -616,8 +616,6 @@ namespace Selvaro.Services
 
                                 hasMorePages = false;
 
-                                IsSyncActivitySummaries = false;
-
                             }
 
 
@@ -670,6 +668,9 @@ namespace Selvaro.Services
 
             ShowProgressBar(false);
 
+            // Details start before summaries end, so that the sync is never seen as over in between
+            IsSyncActivityDetails = !terminated && !HasUserChanged(user);
+
             IsSyncActivitySummaries = false;
 
 
@@ -684,7 +685,8 @@ namespace Selvaro.Services
 
 
 
-            // Begin sync process with fetched summaries
+            // Begin sync process with fetched summaries; a student's associated activity may be one of the summaries too
+            onlineActivityWrappers = [.. onlineActivityWrappers.OrderBy(x => x.OwnedByEvaluator).DistinctBy(x => x.Guid)];
 
             await StartActivitiesSync(user, onlineActivityWrappers, includeLastSyncTime);
 
@@ -1084,6 +1086,11 @@ namespace Selvaro.Services
 
 
 
+                // Saving is marked before the details end, so that the sync is never seen as over in between
+                IsSavingActivities = pendingSaveActivityGuids.Count > 0;
+
+
+
                 // Fetch remote activities
 
                 if (pendingFetchActivityGuids.Count > 0)
@@ -1165,6 +1172,8 @@ namespace Selvaro.Services
             {
 
                 App.Log(" -> SYNC: Activity sync process complete");
+
+                IsSavingActivities = false;
 
                 ShowProgressBar(false);
 
