@@ -166,10 +166,9 @@ public class AccountTests(Servers servers)
     /// <summary>What the phone prints (alerts, pages) while the action runs.</summary>
     static string Printed(Action action)
     {
-        var (was, now) = (Console.Out, new StringWriter());
-        Console.SetOut(TextWriter.Synchronized(now));
-        try { action(); } finally { Console.SetOut(was); }
-        return now.ToString();
+        var printed = new Selvaro.Tests.Printed();
+        action();
+        return printed.ToString();
     }
 
     /// <summary>"Sign in with another account" in the profile popup, then the login page it opens.</summary>

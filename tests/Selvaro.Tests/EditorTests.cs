@@ -322,23 +322,8 @@ public class EditorTests(Servers servers)
 
     static string[] Messages(Phone phone, View field) => phone.Run(() => field.GetVisualTreeDescendants().OfType<Label>().Select(l => l.Text ?? "").ToArray());
 
-    static readonly TextWriter console = Console.Out;
-
     /// <summary>What the app prints from now on (alerts, toasts), still printed as before.</summary>
-    static StringWriter Capture()
-    {
-        var log = new StringWriter();
-        Console.SetOut(new Tee(console, log));
-        return log;
-    }
-
-    sealed class Tee(TextWriter a, StringWriter b) : TextWriter
-    {
-        public override System.Text.Encoding Encoding => a.Encoding;
-        public override void Write(char c) { lock (b) b.Write(c); a.Write(c); }
-        public override void Write(string s) { lock (b) b.Write(s); a.Write(s); }
-        public override void WriteLine(string s) { lock (b) b.WriteLine(s); a.WriteLine(s); }
-    }
+    static Printed Capture() => new();
 
     static Dictionary<string, View> Fields(Phone phone) => phone.Run(() =>
     {

@@ -1,3 +1,4 @@
+using System.Text;
 using BackendServer;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -11,21 +12,53 @@ using Stubs.NlpServer;
 
 namespace Selvaro.Tests;
 
+/// <summary>
+/// What the phone prints (pages, alerts, toasts, popups) from the moment this is made. One recorder takes the console's
+/// place for the whole run and keeps the text in memory without passing it on: a writer that also wrote to the console
+/// would take the console's lock inside its own, against the console's own order, and hang.
+/// </summary>
+public sealed class Printed : IDisposable
+{
+    static readonly StringBuilder all = new();
+    static Printed() => Console.SetOut(new Recorder());
+    readonly int mark;
+
+    public Printed() { lock (all) mark = all.Length; }
+
+    public override string ToString() { lock (all) return all.ToString(mark, all.Length - mark); }
+    public bool Has(string text) => ToString().Contains(text);
+    public int At(string text) => ToString().Split('\n').ToList().FindIndex(l => l.Contains(text));
+    /// <summary>The toasts and alerts, one a line.</summary>
+    public List<string> Lines => ToString().Split('\n').Where(l => l.StartsWith("[toast] ") || l.StartsWith("[alert] ")).ToList();
+    public void Dispose() { }
+
+    sealed class Recorder : TextWriter
+    {
+        public override Encoding Encoding => Encoding.UTF8;
+        public override void Write(char c) { lock (all) all.Append(c); }
+        public override void Write(string s) { lock (all) all.Append(s); }
+        public override void WriteLine(string s) { lock (all) all.Append(s).Append('\n'); }
+    }
+}
+
 [CollectionDefinition("app")]
 public class AppCollection : ICollectionFixture<Servers>;
 
 /// <summary>The three stand-in servers, started once for all tests on free loopback ports.</summary>
 public sealed class Servers : IDisposable
 {
-    public WebApplication Identity { get; } = Started(IdentityServerStub.Build(["--urls", "http://127.0.0.1:0"]));
+    public WebApplication Identity { get; } = Started(IdentityServerStub.Build(["--urls", "http://127.0.0.1:0", Quiet]));
     public WebApplication Backend { get; }
-    public WebApplication Nlp { get; } = Started(NlpServerStub.Build(["--urls", "http://127.0.0.1:0"]));
+    public WebApplication Nlp { get; } = Started(NlpServerStub.Build(["--urls", "http://127.0.0.1:0", Quiet]));
 
     public Servers()
     {
         // Saves change the back-end's data: each test run keeps it in a folder of its own.
-        Backend = Started(BackendServer.Backend.Build(["--urls", "http://127.0.0.1:0", "--state", Temp("backend")]));
+        Backend = Started(BackendServer.Backend.Build(["--urls", "http://127.0.0.1:0", "--state", Temp("backend"), Quiet]));
     }
+
+    /// <summary>The servers log warnings only.</summary>
+    public const string Quiet = "--Logging:LogLevel:Default=Warning";
 
     public BackendStore Store => Backend.Services.GetRequiredService<BackendStore>();
     public NlpState NlpState => Nlp.Services.GetRequiredService<NlpState>();

@@ -62,7 +62,7 @@ public class ListTests(Servers servers)
         var second = phone.Run(() => tab.ActivitySummaryList[0]);
         backend.Dispose();
         Phone.Answers.Enqueue(R("Yes"));
-        using var seen = new Seen();
+        using var seen = new Printed();
         phone.Run(() => tab.DeleteActivityCommand.ExecuteAsync(second));
         Assert.True(phone.WaitUntil(() => seen.Lines.Any(l => l.Contains(R("DeleteActivityError")))));
         Assert.True(phone.WaitUntil(() => tab.ActivitySummaryList.Any(a => a.Guid == second.Guid) && tab.PageTitle.EndsWith("(57)")));
@@ -89,7 +89,7 @@ public class ListTests(Servers servers)
         // The sync button: its toasts, the progress bar shown then hidden, the spinning ends with the sync, the server's change is listed.
         var changed = phone.Run(() => tab.ActivitySummaryList[0].Guid);
         backend.Store.SetFieldValue(changed, "obs-title", "Renamed on the server");
-        using var toasts = new Seen();
+        using var toasts = new Printed();
         var icon = phone.Run(() => phone.Page.FindByName<ActivityTabView>("ActivitiesTabContent").FindByName<Label>("syncIcon"));
         var bar = new List<string>();
         tab.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(tab.ShowProgressBar) && tab.ShowProgressBar) bar.Add(tab.ProgressBarLabel); };
@@ -106,7 +106,7 @@ public class ListTests(Servers servers)
         var phone = servers.SignedIn("alice");
         var tab = Tabs(phone).ActivityTabViewModel;
         int all = phone.Run(() => tab.ActivitySummaryList.Count);
-        using var toasts = new Seen();
+        using var toasts = new Printed();
 
         phone.Run(() => { tab.SearchIconCommand.Execute(null); tab.StartDate = new DateTime(2025, 3, 20); tab.EndDate = new DateTime(2025, 3, 1); });
         phone.Run(() => tab.ApplySearchCommand.ExecuteAsync(true));
@@ -206,19 +206,4 @@ public class ListTests(Servers servers)
         public void Dispose() => app.StopAsync().GetAwaiter().GetResult();
     }
 
-    /// <summary>The toasts and alerts shown while it lives ("[toast] text", "[alert] …" lines on the phone's output).</summary>
-    sealed class Seen : TextWriter
-    {
-        readonly TextWriter inner = Console.Out;
-        public List<string> Lines { get; } = [];
-        public Seen() => Console.SetOut(this);
-        public override Encoding Encoding => inner.Encoding;
-        public override void Write(char c) => inner.Write(c);
-        public override void WriteLine(string s)
-        {
-            if (s?.StartsWith("[toast] ") == true || s?.StartsWith("[alert] ") == true) lock (Lines) Lines.Add(s);
-            inner.WriteLine(s);
-        }
-        protected override void Dispose(bool disposing) => Console.SetOut(inner);
-    }
 }

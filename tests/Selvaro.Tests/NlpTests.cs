@@ -192,17 +192,6 @@ public class NlpTests(Servers servers)
 
     // --- helpers ---
 
-    /// <summary>What the app prints (toasts, alerts) meanwhile.</summary>
-    sealed class Printed : StringWriter
-    {
-        readonly TextWriter old = Console.Out;
-        public Printed() => Console.SetOut(Synchronized(this));
-        public override void Write(char c) { base.Write(c); old.Write(c); }
-        public override void Write(string s) { base.Write(s); old.Write(s); }
-        public override void Write(char[] b, int i, int n) { base.Write(b, i, n); old.Write(b, i, n); }
-        public bool Has(string text) => ToString().Contains(text);
-        protected override void Dispose(bool disposing) => Console.SetOut(old);
-    }
 
     Phone Nlp(string user, bool accepted)
     {

@@ -28,25 +28,10 @@ public class SettingsTests(Servers servers)
     /// <summary>Runs the action with the console kept, and returns what was printed.</summary>
     static string Printed(Action a, Func<string, bool> until)
     {
-        var old = Console.Out;
-        var sb = new StringBuilder();
-        Console.SetOut(new Tee(old, sb));
-        try
-        {
-            a();
-            for (var end = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < end && !until(Text()); Thread.Sleep(50)) { }
-            return Text();
-        }
-        finally { Console.SetOut(old); }
-        string Text() { lock (sb) return sb.ToString(); }
-    }
-
-    sealed class Tee(TextWriter inner, StringBuilder sb) : TextWriter
-    {
-        public override Encoding Encoding => inner.Encoding;
-        public override void Write(char c) { inner.Write(c); lock (sb) sb.Append(c); }
-        public override void Write(string s) { inner.Write(s); lock (sb) sb.Append(s); }
-        public override void WriteLine(string s) { inner.WriteLine(s); lock (sb) sb.AppendLine(s); }
+        var printed = new Selvaro.Tests.Printed();
+        a();
+        for (var end = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < end && !until(printed.ToString()); Thread.Sleep(50)) { }
+        return printed.ToString();
     }
 
     Phone SignedIn(string user, string dir)

@@ -69,7 +69,7 @@ public class SyncTests(Servers servers)
         store.Forms["observation"].SetAttributeValue("versionToken", "obs-2");
         store.Lists["skills"].SetAttributeValue("versionToken", "skills-2");
         store.Lists["skills"].Add(new XElement("item", new XAttribute("id", "skill-music"), new XAttribute("name", "Music")));
-        using var seen = new Seen();
+        using var seen = new Printed();
         phone.Sleep();
         phone.Resume();
         Assert.True(phone.WaitUntil(() => seen.Has("[toast] " + AppResources.FormsListUpdated)));
@@ -85,7 +85,7 @@ public class SyncTests(Servers servers)
         var phone = SignedIn("sync-button", url);
         store.SetFieldValue(A2, "obs-title", "Story time, changed");
         EditLocally(phone, A1, "obs-notes", "Changed on the phone");
-        using var seen = new Seen();
+        using var seen = new Printed();
         var tab = Tab(phone);
         var labels = new ConcurrentQueue<string>();
         tab.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(tab.ProgressBarLabel)) labels.Enqueue(tab.ProgressBarLabel); };
@@ -128,7 +128,7 @@ public class SyncTests(Servers servers)
         store.SetFieldValue(A2, "obs-notes", "Server two");
         EditLocally(phone, A1, "obs-notes", "Phone one");
         EditLocally(phone, A2, "obs-notes", "Phone two");
-        using var seen = new Seen();
+        using var seen = new Printed();
         Phone.Answers.Enqueue(AppResources.Yes);
         Phone.Answers.Enqueue(AppResources.No);
         phone.Run(() => Tab(phone).SyncCommand.ExecuteAsync(new Label()));
@@ -146,7 +146,7 @@ public class SyncTests(Servers servers)
         var (app, store, url) = Backend();
         var phone = SignedIn("sync-invalid", url);
         EditLocally(phone, A1, "obs-title", "");
-        using var seen = new Seen();
+        using var seen = new Printed();
         Phone.Answers.Enqueue(AppResources.OpenActivity);
         phone.Run(() => Tab(phone).SyncCommand.ExecuteAsync(new Label()));
         Assert.True(phone.WaitUntil(() => phone.Page is EditActivityPage, 30));
@@ -258,17 +258,4 @@ public class SyncTests(Servers servers)
 
     static ActivityTabViewModel Tab(Phone phone) => phone.Run(() => ((AppShellViewModel)Shell.Current.BindingContext).ActivityTabViewModel);
 
-    /// <summary>What the phone prints (alerts, toasts) while it is in use.</summary>
-    sealed class Seen : TextWriter
-    {
-        readonly TextWriter old = Console.Out;
-        readonly ConcurrentQueue<string> lines = new();
-        public Seen() => Console.SetOut(this);
-        public override Encoding Encoding => Encoding.UTF8;
-        public override void Write(char c) => old.Write(c);
-        public override void WriteLine(string s) { lines.Enqueue(s); old.WriteLine(s); }
-        public bool Has(string text) => At(text) >= 0;
-        public int At(string text) => lines.ToList().FindIndex(l => l?.Contains(text) == true);
-        protected override void Dispose(bool disposing) => Console.SetOut(old);
-    }
 }
