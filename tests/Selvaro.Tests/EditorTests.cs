@@ -148,6 +148,7 @@ public class EditorTests(Servers servers)
         Assert.StartsWith(DateTime.Today.ToString("yyyy-MM-dd"), servers.Store.FieldText(dup, "obs-date"));
 
         Assert.True(phone.WaitUntil(() => phone.Page is MainPage));
+        Servers.Settled(phone);
         vm = Open(phone, dup);
         phone.Run(() => Tap(More(phone), vm.DeleteCommand));
         Assert.True(phone.WaitUntil(() => servers.Store.FindActivity(dup) == null, 20));
