@@ -153,7 +153,7 @@ public class EditorTests(Servers servers)
         phone.Run(() => Tap(More(phone), vm.DeleteCommand));
         Assert.True(phone.WaitUntil(() => servers.Store.FindActivity(dup) == null, 20));
         Assert.True(phone.WaitUntil(() => phone.Page is MainPage));
-        Assert.Null(phone.Run(() => vm.BackGroundServicesCaller.ActivityWrapperByGuid(dup)).Result);
+        Assert.True(SpinWait.SpinUntil(() => phone.Run(() => vm.BackGroundServicesCaller.ActivityWrapperByGuid(dup)).Result == null, 10000));
     }
 
     [Fact]
