@@ -178,6 +178,7 @@ public class AccountTests(Servers servers)
         phone.Run(() => popup.AddAccountFromLoginPageCommand.ExecuteAsync(null));
         servers.SignIn(phone, user);
         Assert.True(phone.WaitUntil(() => Title(phone).StartsWith(user + " - "), 20));
+        Servers.Settled(phone);
     }
 
     static string Database(Phone phone, UserDetail user) => phone.Run(() => Path.Combine(FileSystem.AppDataDirectory, user.SqlLiteDatabaseName + ".sqlite"));
