@@ -78,6 +78,10 @@ public sealed class Servers : IDisposable
     public Phone NewPhone(string dataDir = null)
     {
         Phone.Answers.Clear();
+        // The app started last runs on beside the new one, with the new folder's storage and the static user manager:
+        // a signed-in app's start and sync end first (without a user, its shell stays busy behind the login page).
+        if (Phone.Loop.Invoke(() => App.UserManager?.GetCurrentUser() != null))
+            Settle(() => Application.Current as App);
         var phone = Phone.Start(dataDir ?? Temp("device"));
         if (phone.WaitUntil(() => phone.Page is PrivacyPage, 5))
         {
@@ -115,17 +119,24 @@ public sealed class Servers : IDisposable
     /// <summary>Waits until no sync has run and the shell has not been busy for a second: the first sync's reloads are done.</summary>
     public static Phone Settled(Phone phone)
     {
-        var end = DateTime.UtcNow.AddSeconds(60);
-        for (int quiet = 0; quiet < 10 && DateTime.UtcNow < end; Thread.Sleep(100))
-            quiet = SyncRunning(phone) || phone.Run(() => Shell.Current.IsBusy) ? 0 : quiet + 1;
+        Settle(() => (App)phone.App);
         return phone;
     }
 
-    public static bool SyncRunning(Phone phone) => phone.Run(() =>
+    static void Settle(Func<App> app)
     {
-        var sync = ((App)phone.App).BackGroundServicesCaller;
+        var end = DateTime.UtcNow.AddSeconds(60);
+        for (int quiet = 0; quiet < 10 && DateTime.UtcNow < end; Thread.Sleep(100))
+            quiet = Phone.Loop.Invoke(() => app() is { } a && SyncRunning(a) || Shell.Current?.IsBusy == true) ? 0 : quiet + 1;
+    }
+
+    public static bool SyncRunning(Phone phone) => phone.Run(() => SyncRunning((App)phone.App));
+
+    static bool SyncRunning(App app)
+    {
+        var sync = app.BackGroundServicesCaller;
         return sync.IsSync || sync.IsSyncFormsAndLists || sync.IsSyncActivitySummaries || sync.IsSyncActivityDetails;
-    });
+    }
 
     public void Dispose()
     {
