@@ -136,18 +136,7 @@ public partial class App : Application
 
         BackGroundServicesCaller.InternetAvailable = IsConnected;
 
-        DefaultFont = Preferences.Default.Get<string>("DefaultFont", "Roboto");
-        Current.Resources["DefaultFont"] = DefaultFont;
-
-        ShowProgressBar = Preferences.Default.Get<bool>("ShowProgressBar", true);
-
-        HighlightRequiredFields = Preferences.Default.Get<bool>("HighlightRequiredFields", false);
-        HideOptionalFields = Preferences.Default.Get<bool>("HideOptionalFields", false);
-        HighContrastSectionTitles = Preferences.Default.Get<bool>("HighContrastSectionTitles", true);
-        Current.Resources["SectionTitleBackground"] = HighContrastSectionTitles ? Colours["TitleHighlight"] : Colors.Transparent;
-
-        ShowEvaluationsOnDashboard = Preferences.Default.Get<bool>("ShowEvaluationsOnDashboard", false);
-        IsFFADisabled = Preferences.Default.Get<bool>("OptOutFFA", false);
+        ReadSettings();
         IsNLPServiceVisible = !string.IsNullOrEmpty(Brand.NLPUrl);
 
         // Set application theme settings
@@ -282,6 +271,25 @@ public partial class App : Application
             await BackGroundServicesCaller.LoadFormsFromAPI(currentUser, false);
             BackGroundServicesCaller.ShowProgressBar(false);
         }
+    }
+
+    /// <summary>
+    /// Reads the settings kept in Preferences (their defaults where none is kept) and applies them.
+    /// </summary>
+    public static void ReadSettings()
+    {
+        DefaultFont = Preferences.Default.Get<string>("DefaultFont", "Roboto");
+        Current.Resources["DefaultFont"] = DefaultFont;
+
+        ShowProgressBar = Preferences.Default.Get<bool>("ShowProgressBar", true);
+
+        HighlightRequiredFields = Preferences.Default.Get<bool>("HighlightRequiredFields", false);
+        HideOptionalFields = Preferences.Default.Get<bool>("HideOptionalFields", false);
+        HighContrastSectionTitles = Preferences.Default.Get<bool>("HighContrastSectionTitles", true);
+        Current.Resources["SectionTitleBackground"] = HighContrastSectionTitles ? Colours["TitleHighlight"] : Colors.Transparent;
+
+        ShowEvaluationsOnDashboard = Preferences.Default.Get<bool>("ShowEvaluationsOnDashboard", false);
+        IsFFADisabled = Preferences.Default.Get<bool>("OptOutFFA", false);
     }
 
     /// <summary>

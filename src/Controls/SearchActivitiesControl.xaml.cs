@@ -9,7 +9,7 @@ public partial class SearchActivitiesControl : ContentView
     {
         InitializeComponent();
         // "Show" keeps only drafts, "Hide" only the others (BaseListViewModel.Drafts).
-        draftsPicker.ItemsSource = new[] { LocalizationResourceManager.Instance["Show"], LocalizationResourceManager.Instance["Hide"] };
+        draftsPicker.ItemsSource = new[] { AppResources.Show, AppResources.Hide };
         DeviceDisplay.MainDisplayInfoChanged += (_, _) => OnOrientationChanged();
         OnOrientationChanged();
     }

@@ -32,11 +32,7 @@ public partial class SettingsTabViewModel : BaseViewModel
     [ObservableProperty] private string speechToTextPrompt = string.Empty;
     [ObservableProperty] private string emailBody = string.Empty;
 
-    // Keys added with this tab (FeatureRequest, ContactSupport, ResetAppConfirm, ResetTrainingDataInfo, SpeechToTextPrompt)
-    // are read by name until the English resx carries them.
-    private static string Tr(string key) => LocalizationResourceManager.Instance[key];
-
-    public string ContactSupportText => Tr("ContactSupport");
+    public string ContactSupportText => AppResources.ContactSupport;
 
     public string Version => $"{App.Brand.BrandName} {AppInfo.Current.VersionString} ({AppInfo.Current.BuildString})";
 
@@ -177,7 +173,7 @@ public partial class SettingsTabViewModel : BaseViewModel
 
     [RelayCommand]
     async Task ResetTrainingDataInfo() =>
-        await Shell.Current.DisplayAlert(AppResources.Information, Tr("ResetTrainingDataInfo"), AppResources.Ok);
+        await Shell.Current.DisplayAlert(AppResources.Information, AppResources.ResetTrainingDataInfo, AppResources.Ok);
 
     [RelayCommand]
     async Task ResetTrainingData()
@@ -232,20 +228,12 @@ public partial class SettingsTabViewModel : BaseViewModel
     [RelayCommand]
     async Task ResetApp()
     {
-        if (!await Shell.Current.DisplayAlert(AppResources.ResetAppData, Tr("ResetAppConfirm"), AppResources.Yes, AppResources.No)) return;
+        if (!await Shell.Current.DisplayAlert(AppResources.ResetAppData, AppResources.ResetAppConfirm, AppResources.Yes, AppResources.No)) return;
         try
         {
             await App.ResetApp();
-            // Preferences are now empty: the statics take the defaults App would read from them.
-            App.DefaultFont = "Roboto";
-            Application.Current!.Resources[Constants.DefaultFontKey] = App.DefaultFont;
-            App.ShowProgressBar = true;
-            App.HighlightRequiredFields = false;
-            App.HideOptionalFields = false;
-            App.HighContrastSectionTitles = true;
-            Application.Current.Resources["SectionTitleBackground"] = App.Colours["TitleHighlight"];
-            App.ShowEvaluationsOnDashboard = false;
-            App.IsFFADisabled = false;
+            // Preferences are now empty: the settings go back to their defaults.
+            App.ReadSettings();
             EmailBody = string.Empty;
             SetCulture("en");
             UpdateSettings();
