@@ -6,6 +6,7 @@ using Selvaro.Model.SQL;
 using Selvaro.Model.API.FetchActivityDetailApiModel;
 using Selvaro.ViewModel;
 using Selvaro.Views;
+using static Selvaro.Tests.Servers;
 
 namespace Selvaro.Tests;
 
@@ -273,21 +274,6 @@ public class EditorTests(Servers servers)
     }
 
     // --- helpers ---
-
-    static EditActivityViewModel Open(Phone phone, string guid)
-    {
-        phone.Run(async () =>
-        {
-            var tab = ((AppShellViewModel)Shell.Current.BindingContext).ActivityTabViewModel;
-            var wrapper = await tab.BackGroundServicesCaller.ActivityWrapperByGuid(guid);
-            await tab.OpenActivityCommand.ExecuteAsync(wrapper);
-        });
-        Assert.True(phone.WaitUntil(() => phone.Page is EditActivityPage p && ((EditActivityViewModel)p.BindingContext).responseActivity?.guid == guid));
-        var vm = phone.Run(() => (EditActivityViewModel)phone.Page.BindingContext);
-        Assert.True(phone.WaitUntil(() => vm.GetFormField("obs-notes", out _) || vm.GetFormField("visit-notes", out _)));
-        Thread.Sleep(300); // the page then notes the values as opened, to tell changes later
-        return vm;
-    }
 
     /// <summary>Taps the list field's first entry, then the named items of the picker in turn.</summary>
     static void Pick(Phone phone, View list, params string[] names)

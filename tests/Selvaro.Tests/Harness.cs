@@ -138,6 +138,22 @@ public sealed class Servers : IDisposable
         return sync.IsSync || sync.IsSyncFormsAndLists || sync.IsSyncActivitySummaries || sync.IsSyncActivityDetails;
     }
 
+    /// <summary>Opens the activity from the Activities tab and waits until its editor shows its fields.</summary>
+    public static EditActivityViewModel Open(Phone phone, string guid)
+    {
+        phone.Run(async () =>
+        {
+            var tab = ((AppShellViewModel)Shell.Current.BindingContext).ActivityTabViewModel;
+            var wrapper = await tab.BackGroundServicesCaller.ActivityWrapperByGuid(guid);
+            await tab.OpenActivityCommand.ExecuteAsync(wrapper);
+        });
+        Assert.True(phone.WaitUntil(() => phone.Page is EditActivityPage p && ((EditActivityViewModel)p.BindingContext).responseActivity?.guid == guid));
+        var vm = phone.Run(() => (EditActivityViewModel)phone.Page.BindingContext);
+        Assert.True(phone.WaitUntil(() => vm.GetFormField("obs-notes", out _) || vm.GetFormField("visit-notes", out _)));
+        Thread.Sleep(300); // the page then notes the values as opened, to tell changes later
+        return vm;
+    }
+
     public void Dispose()
     {
         foreach (var app in new[] { Identity, Backend, Nlp })

@@ -8,6 +8,7 @@ using Selvaro.Model.SQL;
 using Selvaro.Device;
 using Selvaro.ViewModel;
 using Selvaro.Views;
+using static Selvaro.Tests.Servers;
 using Stubs.NlpServer;
 
 namespace Selvaro.Tests;
@@ -200,19 +201,6 @@ public class NlpTests(Servers servers)
         // The first-run page leaves a moment after the sync ends.
         Assert.True(phone.WaitUntil(() => App.UserManager.GetCurrentUser()?.NLPMetaData != null && phone.Page is MainPage));
         return phone;
-    }
-
-    static EditActivityViewModel Open(Phone phone, string guid)
-    {
-        phone.Run(async () =>
-        {
-            var tab = ((AppShellViewModel)Shell.Current.BindingContext).ActivityTabViewModel;
-            await tab.OpenActivityCommand.ExecuteAsync(await tab.BackGroundServicesCaller.ActivityWrapperByGuid(guid));
-        });
-        Assert.True(phone.WaitUntil(() => phone.Page is EditActivityPage p && ((EditActivityViewModel)p.BindingContext).responseActivity?.guid == guid));
-        var vm = phone.Run(() => (EditActivityViewModel)phone.Page.BindingContext);
-        Assert.True(phone.WaitUntil(() => vm.GetFormField("obs-notes", out _)));
-        return vm;
     }
 
     static FormFillEditor Editor(Phone phone) => phone.Run(() => phone.Page.GetVisualTreeDescendants().OfType<FormFillEditor>().First());
