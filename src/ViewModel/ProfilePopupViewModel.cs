@@ -33,8 +33,14 @@ public partial class ProfilePopupViewModel : BaseViewModel
     {
         await Close();
 
-        if (IsAccountLimitReached())
+        if (App.UserManager.GetUserCount() >= 5)
+        {
+            string warning = string.Format(AppResources.MultipleAccountWarning, 5);
+
+            Shell.Current.DisplayAlert(string.Empty, warning, AppResources.Ok);
+            FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_MOBILE_ACCOUNT_ADDED, FirebaseAnalytics.GetFireBasePreData(false));
             return;
+        }
 
         App.UserManager.IdTokenToLogout = App.UserManager.GetCurrentUser()?.IdToken;
         LoginViewModel loginViewModel = new LoginViewModel() { UserName = string.Empty };
@@ -48,24 +54,8 @@ public partial class ProfilePopupViewModel : BaseViewModel
     {
         await Close();
 
-        if (IsAccountLimitReached())
-            return;
-
         LoginViewModel loginViewModel = new LoginViewModel() { UserName = string.Empty };
         await Shell.Current.Navigation.PushModalAsync(new Views.LoginPage(loginViewModel, _allowBackButton: true));
-    }
-
-    /// <summary>
-    /// At most five accounts: a sixth is refused with a warning.
-    /// </summary>
-    private bool IsAccountLimitReached()
-    {
-        if (App.UserManager.GetUserCount() < 5)
-            return false;
-
-        Shell.Current.DisplayAlert(string.Empty, string.Format(AppResources.MultipleAccountWarning, 5), AppResources.Ok);
-        FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_MOBILE_ACCOUNT_ADDED, FirebaseAnalytics.GetFireBasePreData(false));
-        return true;
     }
 
     [RelayCommand]

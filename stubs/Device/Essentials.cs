@@ -1,5 +1,7 @@
 // Stands in for the phone: the Essentials services (storage, network, app and device facts, browser, camera...) a real Android device gives.
+using System.Net;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Text.Json;
 using HarmonyLib;
 using Microsoft.Maui.ApplicationModel;
@@ -162,7 +164,9 @@ class DeviceFileSystem(string dir) : IFileSystem
 }
 
 // The system browser at sign-in: follows the authorize address's redirects until one goes to the app's callback.
-// A page that doesn't redirect (an error, a form) is a user who closes the browser: cancelled, as on the phone.
+// On a sign-in form the person types the next answer queued for the phone (Phone.Answers) into its field and submits it.
+// Any other page that doesn't redirect (an error), or a form with no answer queued, is a user who closes the browser:
+// cancelled, as on the phone.
 class BrowserAuthenticator : IWebAuthenticator
 {
     public Task<WebAuthenticatorResult> AuthenticateAsync(WebAuthenticatorOptions o) => AuthenticateAsync(o, default);
@@ -171,22 +175,33 @@ class BrowserAuthenticator : IWebAuthenticator
         Console.WriteLine($"[browser] {o.Url}");
         using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
         var url = o.Url;
+        HttpContent form = null;
         while (true)
         {
-            using var r = await http.GetAsync(url, ct);
-            if (r.Headers.Location is not { } next) throw new TaskCanceledException($"[browser] {url} answered {(int)r.StatusCode}, no redirect");
+            using var r = form == null ? await http.GetAsync(url, ct) : await http.PostAsync(url, form, ct);
+            if (r.Headers.Location is not { } next)
+            {
+                var page = Regex.Match(await r.Content.ReadAsStringAsync(ct), "<form[^>]*action=\"([^\"]*)\".*?<input[^>]*name=\"([^\"]*)\"", RegexOptions.Singleline);
+                if (!page.Success || !Phone.Answers.TryDequeue(out var typed) || typed == null)
+                    throw new TaskCanceledException($"[browser] {url} answered {(int)r.StatusCode}, no redirect");
+                Console.WriteLine($"[browser] {page.Groups[2].Value}: {typed}");
+                url = new Uri(url, WebUtility.HtmlDecode(page.Groups[1].Value));
+                form = new FormUrlEncodedContent([new(page.Groups[2].Value, typed)]);
+                continue;
+            }
+            form = null;
             url = new Uri(url, next);
             if (url.AbsoluteUri.StartsWith(o.CallbackUrl.AbsoluteUri.TrimEnd('/'))) return new WebAuthenticatorResult(url);
         }
     }
 }
 
-// Browser, Launcher, Email and the phone dialer: each prints what it was asked to open and keeps it in Phone.Last*.
+// Browser, Launcher, Email and the phone dialer: each prints what it was asked to open; the browser, email and dialer keep it in Phone.Last*.
 class Opener : IBrowser, ILauncher, IEmail, IPhoneDialer
 {
     public Task<bool> OpenAsync(Uri uri, BrowserLaunchOptions options) { Console.WriteLine($"[browser] {uri}"); Phone.LastBrowser = uri; return Task.FromResult(true); }
     public Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(true);
-    public Task<bool> OpenAsync(Uri uri) { Console.WriteLine($"[launcher] {uri}"); Phone.LastLaunch = uri; return Task.FromResult(true); }
+    public Task<bool> OpenAsync(Uri uri) { Console.WriteLine($"[launcher] {uri}"); return Task.FromResult(true); }
     public Task<bool> OpenAsync(OpenFileRequest request) => OpenAsync(new Uri(request.File.FullPath));
     public Task<bool> TryOpenAsync(Uri uri) => OpenAsync(uri);
     public bool IsComposeSupported => true;

@@ -9,10 +9,11 @@ namespace Selvaro.Device;
 
 public sealed class Phone
 {
-    /// <summary>Answers to the next alerts, action sheets and prompts, in order (see Dialogs in Headless.cs).</summary>
+    /// <summary>Answers to the next alerts, action sheets and prompts, in order (see Dialogs in Headless.cs), and the user
+    /// name typed on the identity stand-in's sign-in page (BrowserAuthenticator).</summary>
     public static readonly ConcurrentQueue<string> Answers = new();
     /// <summary>What the app last asked the phone to open.</summary>
-    public static Uri LastBrowser, LastLaunch;
+    public static Uri LastBrowser;
     public static EmailMessage LastEmail;
     public static string LastDial;
     /// <summary>The UI thread, shared by every start in this process.</summary>
@@ -22,7 +23,6 @@ public sealed class Phone
     public MainActivity Activity { get; }
     public Application App { get; }
     public Window Window { get; }
-    public IServiceProvider Services => Android.Services;
     /// <summary>The page on screen: the top modal page, else the shell's or navigation page's current page.</summary>
     public Page Page => Loop.Invoke(() => (Window.Navigation.ModalStack.LastOrDefault() ?? Window.Page) switch
     {

@@ -43,27 +43,27 @@ public class AccountTests(Servers servers)
     public void AccountsAreAddedSwitchedRemovedAndAddedBackFromTheProfilePopup()
     {
         var phone = servers.SignedIn("alice");
-        AddAccount(phone, "bob");
+        AddAccount(phone, "zoe");
         Assert.True(phone.WaitUntil(() => !Servers.SyncRunning(phone), 60));
 
         var popup = Profile(phone);
-        Assert.True(phone.WaitUntil(() => popup.UserDetailsList.Count == 2));
+        Assert.True(phone.WaitUntil(() => popup.UserDetailsList.Select(u => u.UserName).Order().SequenceEqual(["alice", "zoe"])));
         phone.Run(() => popup.SwitchAccountCommand.ExecuteAsync(popup.UserDetailsList.Single(u => u.UserName == "alice")));
         Assert.True(phone.WaitUntil(() => Title(phone).StartsWith("alice - "), 20));
         Assert.Equal("alice", Current(phone).UserName);
         Assert.True(phone.WaitUntil(() => !Servers.SyncRunning(phone), 60));
 
-        // Bob is removed keeping his data, then added back while the back-end can't be reached: his activities are there.
+        // Zoe is removed keeping her data, then added back while the back-end can't be reached: her activities are there.
         popup = Profile(phone);
         Assert.True(phone.WaitUntil(() => popup.UserDetailsList.Count == 2));
         Phone.Answers.Enqueue(null);
         Phone.Answers.Enqueue("keep");
-        phone.Run(() => popup.RemoveAccountCommand.ExecuteAsync(popup.UserDetailsList.Single(u => u.UserName == "bob")));
+        phone.Run(() => popup.RemoveAccountCommand.ExecuteAsync(popup.UserDetailsList.Single(u => u.UserName == "zoe")));
         Assert.Equal(["alice"], phone.Run(() => App.UserManager.GetAllUsers().Select(u => u.UserName).ToArray()));
         phone.SetOnline(false);
         try
         {
-            AddAccount(phone, "bob");
+            AddAccount(phone, "zoe");
             Assert.True(phone.WaitUntil(() => Dashboard(phone)?.ActivitySummaryList.Count > 0, 20));
         }
         finally { phone.SetOnline(true); }
@@ -114,7 +114,7 @@ public class AccountTests(Servers servers)
     }
 
     [Fact]
-    public void EmptyOrRefusedSignInStaysOnTheLoginPageStoringNothing()
+    public void AnEmptyUserNameIsTypedOnTheSignInPageAndAClosedOrRefusedSignInStoresNothing()
     {
         var config = servers.Identity.Configuration;
         string old = config["RefuseUsers"];
@@ -123,18 +123,28 @@ public class AccountTests(Servers servers)
             config["RefuseUsers"] = "mallory";
             var phone = servers.NewPhone();
             var login = phone.Run(() => (LoginViewModel)phone.Page.BindingContext);
-            foreach (var name in new[] { " ", "mallory" })
+            string SignIn(string typed)
             {
-                string printed = Printed(() => phone.Run(() =>
+                Phone.Answers.Clear();
+                if (typed != null) Phone.Answers.Enqueue(typed);
+                return Printed(() => phone.Run(() =>
                 {
-                    (login.DiscoveryUrl, login.ServerUrl, login.NlpUrl, login.UserName) = (servers.DiscoveryUrl, servers.ServerUrl, servers.NlpUrl, name);
+                    (login.DiscoveryUrl, login.ServerUrl, login.NlpUrl, login.UserName) = (servers.DiscoveryUrl, servers.ServerUrl, servers.NlpUrl, " ");
                     return login.LoginCommand.ExecuteAsync(null);
                 }));
-                Assert.Contains("Could not sign in", printed);
+            }
+            // Nothing typed: the browser is closed. A refused user is told.
+            foreach (var typed in new[] { null, "mallory" })
+            {
+                string printed = SignIn(typed);
+                if (typed != null) Assert.Contains("Could not sign in", printed);
                 Assert.IsType<LoginPage>(phone.Page);
                 Assert.Null(Current(phone));
                 Assert.True(string.IsNullOrEmpty(phone.Run(() => SecureStorage.Default.GetAsync("UserList")).Result));
             }
+            SignIn("erin");
+            Assert.True(phone.WaitUntil(() => phone.Page is MainPage, 60));
+            Assert.Equal("erin", Current(phone).UserName);
         }
         finally { config["RefuseUsers"] = old; }
     }
@@ -145,7 +155,8 @@ public class AccountTests(Servers servers)
         var phone = servers.SignedIn("u1");
         foreach (var name in new[] { "u2", "u3", "u4", "u5" }) AddAccount(phone, name);
         var popup = Profile(phone);
-        string printed = Printed(() => phone.Run(() => popup.AddAccountFromLoginPageCommand.ExecuteAsync(null)));
+        Phone.Answers.Enqueue("u6");
+        string printed = Printed(() => phone.Run(() => popup.AddAccountCommand.ExecuteAsync(null)));
         Assert.Contains("At most 5 accounts", printed);
         Assert.IsType<MainPage>(phone.Page);
         Assert.Equal(5, phone.Run(() => App.UserManager.GetUserCount()));
@@ -171,12 +182,12 @@ public class AccountTests(Servers servers)
         return printed.ToString();
     }
 
-    /// <summary>"Sign in with another account" in the profile popup, then the login page it opens.</summary>
-    void AddAccount(Phone phone, string user)
+    /// <summary>"Add account" in the profile popup: the user name is typed on the identity stand-in's sign-in page.</summary>
+    static void AddAccount(Phone phone, string user)
     {
         var popup = Profile(phone);
-        phone.Run(() => popup.AddAccountFromLoginPageCommand.ExecuteAsync(null));
-        servers.SignIn(phone, user);
+        Phone.Answers.Enqueue(user);
+        phone.Run(() => popup.AddAccountCommand.ExecuteAsync(null));
         Assert.True(phone.WaitUntil(() => Title(phone).StartsWith(user + " - "), 20));
         Servers.Settled(phone);
     }
