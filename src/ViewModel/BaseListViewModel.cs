@@ -223,8 +223,6 @@ namespace Selvaro.ViewModel
                     PageTitleRefresh();
                     NoRecordsFound = true;
                     IsListVisible = false;
-                    if (displayToast)
-                        App.DisplayToastAsync(Resx.AppResources.RecordNotFound);
                 }
 
                 IsSearchOpen = false;
@@ -336,6 +334,9 @@ namespace Selvaro.ViewModel
             try
             {
                 var formList = await BackGroundServicesCaller.GetOfflineFormList(false);
+                // With no offline forms at all, it returns without a toast.
+                if (formList.Count == 0)
+                    return;
 
                 // Teachers only see forms for the chosen role: their evaluation forms (the role that
                 // makes a teacher in SQLServices.GetUserType) for evaluations, forms without an

@@ -17,8 +17,6 @@ public partial class EditActivityPage : ContentPage
 {
     string? _lastNLPNoteState;
 
-    // The model has no section order nor extraction flags: the first four sections count, and every
-    // field there can take an extracted value. The extracted values are the page's extraction's.
     async Task ShowNLPExtractionBindingPartial1(
         ResponseActivity activity,
         Dictionary<string, List<FieldValueModel>> fieldUsage)

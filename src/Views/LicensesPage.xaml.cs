@@ -21,21 +21,18 @@ public partial class LicensesPage : ContentPage
 
     private async Task LoadLicenses()
     {
-        try
-        {
-            using var stream = await FileSystem.OpenAppPackageFileAsync("packages.json");
-            using var reader = new StreamReader(stream);
+        using var stream = await FileSystem.OpenAppPackageFileAsync("packages.json");
+        using var reader = new StreamReader(stream);
 
-            var contents = await reader.ReadToEndAsync();
+        var contents = reader.ReadToEnd();
 
-            // A JSON "null" deserializes to null, so fall back to an empty list.
-            LicenseListView.ItemsSource = string.IsNullOrEmpty(contents) ? [] : JsonConvert.DeserializeObject<List<Package>>(contents) ?? [];
-        }
-        catch (Exception ex)
-        {
-            // A missing or unreadable file must not leave the spinner running.
-            App.Log(" -> LICENSES: Error reading packages.json: " + ex);
-        }
+        if (string.IsNullOrEmpty(contents))
+            return;
+
+        // A JSON "null" deserializes to null, so fall back to an empty list.
+        var packages = JsonConvert.DeserializeObject<List<Package>>(contents) ?? [];
+
+        LicenseListView.ItemsSource = packages;
     }
 
     /// <summary>

@@ -231,7 +231,7 @@ public partial class SettingsTabView : ContentView
 		Grid.SetColumn(messageEditor, 1);
 		messageEditor.SetBinding(Editor.PlaceholderProperty, Translate("EnterMessageHere"));
 		messageEditor.SetAppThemeColor(Editor.PlaceholderColorProperty, ThemeColor("Gray700"), ThemeColor("Gray300"));
-		messageEditor.SetBinding(Editor.TextProperty, "EmailBody", BindingMode.TwoWay);
+		messageEditor.SetBinding(Editor.TextProperty, "EmailBody");
 		messageEditor.SetAppThemeColor(Editor.TextColorProperty, ThemeColor("Black"), ThemeColor("White"));
 		messageGrid.Children.Add(messageEditor);
 

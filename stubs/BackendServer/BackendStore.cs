@@ -1,3 +1,4 @@
+// Stand-in for the SOAP back-end's store: forms, lists, activities and registered devices, read from data.xml and changed by saves and deletes.
 using System.Xml.Linq;
 
 namespace BackendServer;

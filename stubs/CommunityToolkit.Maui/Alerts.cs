@@ -20,10 +20,9 @@ namespace CommunityToolkit.Maui.Alerts
     {
         public string Text { get; init; }
         public ToastDuration Duration { get; init; }
-        public double TextSize { get; init; }
 
         public static IToast Make(string message, ToastDuration duration = ToastDuration.Short, double textSize = 14)
-            => new Toast { Text = message, Duration = duration, TextSize = textSize };
+            => new Toast { Text = message, Duration = duration };
 
         public Task Show(CancellationToken token = default)
         {

@@ -1,7 +1,7 @@
 // Stand-in for CommunityToolkit.Maui (not served by NuGet here): only the members Selvaro calls.
 namespace CommunityToolkit.Maui.Core
 {
-    public enum ExpandDirection { Down, Up }
+    public enum ExpandDirection { Down }
 
     public class ExpandedChangedEventArgs(bool isExpanded) : EventArgs
     {
@@ -19,7 +19,7 @@ namespace CommunityToolkit.Maui.Views
     {
         public static readonly BindableProperty HeaderProperty = BindableProperty.Create(nameof(Header), typeof(View), typeof(Expander), propertyChanged: Rebuild);
         public static readonly BindableProperty ContentProperty = BindableProperty.Create(nameof(Content), typeof(View), typeof(Expander), propertyChanged: Rebuild);
-        public static readonly BindableProperty DirectionProperty = BindableProperty.Create(nameof(Direction), typeof(ExpandDirection), typeof(Expander), ExpandDirection.Down, propertyChanged: Rebuild);
+        public static readonly BindableProperty DirectionProperty = BindableProperty.Create(nameof(Direction), typeof(ExpandDirection), typeof(Expander), ExpandDirection.Down);
         public static readonly BindableProperty IsExpandedProperty = BindableProperty.Create(nameof(IsExpanded), typeof(bool), typeof(Expander), false, BindingMode.TwoWay,
             propertyChanged: (b, o, n) => ((Expander)b).OnExpandedChanged());
 
@@ -48,7 +48,7 @@ namespace CommunityToolkit.Maui.Views
             if (e.Content != null)
             {
                 e.Content.IsVisible = e.IsExpanded;
-                e.Children.Insert(e.Direction == ExpandDirection.Up ? 0 : e.Children.Count, e.Content);
+                e.Children.Add(e.Content);
             }
         }
 

@@ -21,9 +21,8 @@ namespace CommunityToolkit.Maui.Views
         public Color Color { get => (Color)GetValue(ColorProperty); set => SetValue(ColorProperty, value); }
         public View Anchor { get; set; }
 
-        // Host hooks: the popup on top (null if none) and an event raised when one opens.
+        // Host hook: the popup on top (null if none).
         public static Popup Current { get { lock (open) return open.LastOrDefault(); } }
-        public static event EventHandler<Popup> Opened;
 
         internal Task<object> Show(Page page)
         {
@@ -32,7 +31,6 @@ namespace CommunityToolkit.Maui.Views
             host.AddLogicalChild(this);
             lock (open) open.Add(this);
             Console.WriteLine($"[popup] {GetType().Name}");
-            Opened?.Invoke(this, this);
             return result.Task;
         }
 

@@ -9,7 +9,7 @@ namespace Android
 
 namespace Android.Runtime
 {
-    public enum JniHandleOwnership { DoNotTransfer = 0, TransferLocalRef = 1, TransferGlobalRef = 2 }
+    public enum JniHandleOwnership { DoNotTransfer = 0 }
 }
 
 namespace Android.Content
@@ -37,9 +37,9 @@ namespace Android.Content
 
 namespace Android.Content.PM
 {
-    public enum LaunchMode { Multiple = 0, SingleTop = 1, SingleTask = 2, SingleInstance = 3 }
+    public enum LaunchMode { SingleTop = 1 }
     [Flags] public enum ConfigChanges { Orientation = 0x80, ScreenLayout = 0x100, UiMode = 0x200, ScreenSize = 0x400, SmallestScreenSize = 0x800 }
-    public enum Permission { Denied = -1, Granted = 0 }
+    public enum Permission { Granted = 0 }
 }
 
 namespace Android.OS
@@ -62,12 +62,11 @@ namespace Android.OS
 
 namespace Android.Views
 {
-    [Flags] public enum SoftInput { AdjustResize = 0x10, AdjustPan = 0x20 }
+    [Flags] public enum SoftInput { AdjustResize = 0x10 }
 
     public class Window
     {
-        public SoftInput SoftInputMode { get; private set; }
-        public void SetSoftInputMode(SoftInput mode) => SoftInputMode = mode;
+        public void SetSoftInputMode(SoftInput mode) { }
     }
 }
 
@@ -121,22 +120,18 @@ namespace Android.App
         public void RequestPermissions(string[] permissions, int requestCode) { }
     }
 
-    public enum NotificationImportance { None = 0, Min = 1, Low = 2, Default = 3, High = 4 }
-    public enum NotificationPriority { Min = -2, Low = -1, Default = 0, High = 1, Max = 2 }
+    public enum NotificationImportance { Default = 3 }
+    public enum NotificationPriority { Default = 0 }
 
-    public class NotificationChannel(string id, string name, NotificationImportance importance)
+    public class NotificationChannel
     {
-        public string Id { get; } = id;
-        public string Name { get; } = name;
-        public NotificationImportance Importance { get; } = importance;
+        public NotificationChannel(string id, string name, NotificationImportance importance) { }
         public string Description { get; set; }
     }
 
     public class NotificationManager
     {
-        public Dictionary<string, NotificationChannel> Channels { get; } = new();
-        // As on Android, creating a channel that already exists keeps the existing one.
-        public void CreateNotificationChannel(NotificationChannel channel) => Channels.TryAdd(channel.Id, channel);
+        public void CreateNotificationChannel(NotificationChannel channel) { }
     }
 }
 
@@ -182,8 +177,7 @@ namespace AndroidX.AppCompat.App
 {
     public class ActionBar
     {
-        public bool IsShowing { get; private set; } = true;
-        public void Hide() => IsShowing = false;
+        public void Hide() { }
     }
 
     /// <summary>The night mode the app's views follow.</summary>
@@ -198,24 +192,20 @@ namespace AndroidX.Core.App
 {
     public static class NotificationCompat
     {
-        /// <summary>Records what it was set to, so the notification it describes can be read.</summary>
-        public class Builder(Android.Content.Context context, string channelId)
+        /// <summary>Records the title, text and silence it was set to, so the notification it describes can be read.</summary>
+        public class Builder
         {
-            public Android.Content.Context Context { get; } = context;
-            public string ChannelId { get; } = channelId;
+            public Builder(Android.Content.Context context, string channelId) { }
             public string ContentTitle { get; private set; }
             public string ContentText { get; private set; }
-            public int SmallIcon { get; private set; }
             public bool Silent { get; private set; }
-            public int Priority { get; private set; }
-            public bool AutoCancel { get; private set; }
 
             public Builder SetContentTitle(string title) { ContentTitle = title; return this; }
             public Builder SetContentText(string text) { ContentText = text; return this; }
-            public Builder SetSmallIcon(int icon) { SmallIcon = icon; return this; }
+            public Builder SetSmallIcon(int icon) => this;
             public Builder SetSilent(bool silent) { Silent = silent; return this; }
-            public Builder SetPriority(int priority) { Priority = priority; return this; }
-            public Builder SetAutoCancel(bool autoCancel) { AutoCancel = autoCancel; return this; }
+            public Builder SetPriority(int priority) => this;
+            public Builder SetAutoCancel(bool autoCancel) => this;
         }
     }
 }

@@ -1,4 +1,4 @@
-// Reads the forms (their fields and the items of their lists) from the back-end stand-in's data file.
+// Stand-in for the NLP server's knowledge of the forms: reads the forms (their fields and the items of their lists) from the back-end stand-in's data file.
 using System.Xml.Linq;
 
 namespace Stubs.NlpServer;

@@ -8,7 +8,7 @@ namespace Firebase
 {
     public static class FirebaseApp
     {
-        public static bool IsInitialized { get; internal set; }
+        internal static bool IsInitialized { get; set; }
         internal static void EnsureInitialized()
         {
             if (!IsInitialized) throw new InvalidOperationException("Default FirebaseApp is not initialized in this process.");
@@ -36,28 +36,22 @@ namespace Plugin.Firebase.Analytics
         public static void Initialize(Activity activity) { }
     }
 
-    /// <summary>Analytics events are printed and kept in Events.</summary>
+    /// <summary>Analytics events are printed.</summary>
     public class CrossFirebaseAnalytics
     {
         public static CrossFirebaseAnalytics Current { get; } = new();
-        public static List<string> Events { get; } = new();
 
-        public void LogEvent(string eventName, IDictionary<string, object> parameters)
-        {
-            var line = $"[analytics] {eventName} {{{string.Join(", ", (parameters ?? new Dictionary<string, object>()).Select(p => $"{p.Key}={p.Value}"))}}}";
-            lock (Events) Events.Add(line);
-            Console.WriteLine(line);
-        }
+        public void LogEvent(string eventName, IDictionary<string, object> parameters) =>
+            Console.WriteLine($"[analytics] {eventName} {{{string.Join(", ", (parameters ?? new Dictionary<string, object>()).Select(p => $"{p.Key}={p.Value}"))}}}");
     }
 }
 
 namespace Plugin.Firebase.Crashlytics
 {
-    /// <summary>Crash logs are printed and kept in Entries while collection is enabled.</summary>
+    /// <summary>Crash logs are printed while collection is enabled.</summary>
     public class CrossFirebaseCrashlytics
     {
         public static CrossFirebaseCrashlytics Current { get; } = new();
-        public static List<string> Entries { get; } = new();
         bool enabled = true;
 
         public void SetCrashlyticsCollectionEnabled(bool enabled) => this.enabled = enabled;
@@ -68,7 +62,6 @@ namespace Plugin.Firebase.Crashlytics
         void Keep(string entry)
         {
             if (!enabled) return;
-            lock (Entries) Entries.Add("[crashlytics] " + entry);
             Console.WriteLine("[crashlytics] " + entry);
         }
     }

@@ -11,12 +11,11 @@ namespace Syncfusion.Maui.Toolkit.Hosting
 
 namespace Syncfusion.Maui.Toolkit.TabView
 {
-    public enum TabBarPlacement { Top, Bottom }
+    public enum TabBarPlacement { Top }
 
     public class TabSelectionChangedEventArgs : EventArgs
     {
         public int NewIndex { get; init; }
-        public int OldIndex { get; init; }
     }
 
     // A tab header: a button showing Header and ImageSource; tapping it selects the tab.
@@ -35,7 +34,7 @@ namespace Syncfusion.Maui.Toolkit.TabView
         public string Header { get => (string)GetValue(HeaderProperty); set => SetValue(HeaderProperty, value); }
         public View Content { get => (View)GetValue(ContentProperty); set => SetValue(ContentProperty, value); }
         public double ImageTextSpacing { get => (double)GetValue(ImageTextSpacingProperty); set => SetValue(ImageTextSpacingProperty, value); }
-        public bool IsSelected { get; internal set; }
+        internal bool IsSelected { get; set; }
         internal SfTabView Owner { get; set; }
 
         // Keeps the "Selected" visual state over the button's own Normal/Focused states.
@@ -47,14 +46,13 @@ namespace Syncfusion.Maui.Toolkit.TabView
         }
     }
 
-    // Tab bar on top (or bottom) and every tab's Content below it, only the selected one visible.
+    // Tab bar on top and every tab's Content below it, only the selected one visible.
     [ContentProperty(nameof(Items))]
     public class SfTabView : ContentView
     {
         public static readonly BindableProperty SelectedIndexProperty = BindableProperty.Create(nameof(SelectedIndex), typeof(int), typeof(SfTabView), 0, BindingMode.TwoWay,
-            propertyChanged: (b, o, n) => ((SfTabView)b).OnSelectedIndexChanged((int)o, (int)n));
-        public static readonly BindableProperty TabBarPlacementProperty = BindableProperty.Create(nameof(TabBarPlacement), typeof(TabBarPlacement), typeof(SfTabView), TabBarPlacement.Top,
-            propertyChanged: (b, o, n) => ((SfTabView)b).PlaceBar());
+            propertyChanged: (b, o, n) => ((SfTabView)b).OnSelectedIndexChanged((int)n));
+        public static readonly BindableProperty TabBarPlacementProperty = BindableProperty.Create(nameof(TabBarPlacement), typeof(TabBarPlacement), typeof(SfTabView), TabBarPlacement.Top);
         public static readonly BindableProperty TabBarHeightProperty = BindableProperty.Create(nameof(TabBarHeight), typeof(double), typeof(SfTabView), 48d);
         public static readonly BindableProperty IndicatorBackgroundProperty = BindableProperty.Create(nameof(IndicatorBackground), typeof(Brush), typeof(SfTabView));
         public static readonly BindableProperty ContentTransitionDurationProperty = BindableProperty.Create(nameof(ContentTransitionDuration), typeof(double), typeof(SfTabView), 100d);
@@ -67,7 +65,7 @@ namespace Syncfusion.Maui.Toolkit.TabView
         {
             bar.SetBinding(HeightRequestProperty, new Binding(nameof(TabBarHeight), source: this));
             Content = new Grid { RowDefinitions = new RowDefinitionCollection(new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Star)), Children = { bar, body } };
-            PlaceBar();
+            Grid.SetRow(body, 1);
             Items.CollectionChanged += (s, e) => Rebuild();
         }
 
@@ -80,15 +78,6 @@ namespace Syncfusion.Maui.Toolkit.TabView
         public bool FontAutoScalingEnabled { get => (bool)GetValue(FontAutoScalingEnabledProperty); set => SetValue(FontAutoScalingEnabledProperty, value); }
 
         public event EventHandler<TabSelectionChangedEventArgs> SelectionChanged;
-
-        void PlaceBar()
-        {
-            var top = TabBarPlacement == TabBarPlacement.Top;
-            ((Grid)Content).RowDefinitions[0].Height = top ? GridLength.Auto : GridLength.Star;
-            ((Grid)Content).RowDefinitions[1].Height = top ? GridLength.Star : GridLength.Auto;
-            Grid.SetRow(bar, top ? 0 : 1);
-            Grid.SetRow(body, top ? 1 : 0);
-        }
 
         internal void Rebuild()
         {
@@ -116,10 +105,10 @@ namespace Syncfusion.Maui.Toolkit.TabView
             }
         }
 
-        void OnSelectedIndexChanged(int oldIndex, int newIndex)
+        void OnSelectedIndexChanged(int newIndex)
         {
             ShowSelected();
-            SelectionChanged?.Invoke(this, new TabSelectionChangedEventArgs { OldIndex = oldIndex, NewIndex = newIndex });
+            SelectionChanged?.Invoke(this, new TabSelectionChangedEventArgs { NewIndex = newIndex });
         }
     }
 }

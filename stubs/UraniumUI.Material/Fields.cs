@@ -12,18 +12,18 @@ namespace UraniumUI.Material.Controls
         public static readonly BindableProperty MaxLengthProperty = BindableProperty.Create(nameof(MaxLength), typeof(int), typeof(TextField), int.MaxValue);
         public static readonly BindableProperty ReturnTypeProperty = BindableProperty.Create(nameof(ReturnType), typeof(ReturnType), typeof(TextField), ReturnType.Default);
 
-        public Entry EntryView { get; } = new();
+        readonly Entry entryView = new();
 
         public TextField()
         {
-            Bind(EntryView, Entry.TextProperty, nameof(Text), BindingMode.TwoWay);
-            Bind(EntryView, Entry.KeyboardProperty, nameof(Keyboard));
-            Bind(EntryView, Entry.MaxLengthProperty, nameof(MaxLength));
-            Bind(EntryView, Entry.ReturnTypeProperty, nameof(ReturnType));
-            Bind(EntryView, Entry.TextColorProperty, nameof(TextColor));
-            Bind(EntryView, Entry.FontSizeProperty, nameof(FontSize));
-            Bind(EntryView, Entry.FontFamilyProperty, nameof(FontFamily));
-            Content = EntryView;
+            Bind(entryView, Entry.TextProperty, nameof(Text), BindingMode.TwoWay);
+            Bind(entryView, Entry.KeyboardProperty, nameof(Keyboard));
+            Bind(entryView, Entry.MaxLengthProperty, nameof(MaxLength));
+            Bind(entryView, Entry.ReturnTypeProperty, nameof(ReturnType));
+            Bind(entryView, Entry.TextColorProperty, nameof(TextColor));
+            Bind(entryView, Entry.FontSizeProperty, nameof(FontSize));
+            Bind(entryView, Entry.FontFamilyProperty, nameof(FontFamily));
+            Content = entryView;
         }
 
         public string Text { get => (string)GetValue(TextProperty); set => SetValue(TextProperty, value); }
@@ -86,16 +86,16 @@ namespace UraniumUI.Material.Controls
             propertyChanged: (b, o, n) => ((DatePickerField)b).OnDateChanged());
         public static readonly BindableProperty FormatProperty = BindableProperty.Create(nameof(Format), typeof(string), typeof(DatePickerField), "d");
 
-        public DatePicker DatePickerView { get; } = new();
+        readonly DatePicker datePickerView = new();
 
         public DatePickerField()
         {
-            Bind(DatePickerView, DatePicker.DateProperty, nameof(Date), BindingMode.TwoWay);
-            Bind(DatePickerView, DatePicker.FormatProperty, nameof(Format));
-            Bind(DatePickerView, DatePicker.TextColorProperty, nameof(TextColor));
-            Bind(DatePickerView, DatePicker.FontSizeProperty, nameof(FontSize));
-            Bind(DatePickerView, DatePicker.FontFamilyProperty, nameof(FontFamily));
-            Content = DatePickerView;
+            Bind(datePickerView, DatePicker.DateProperty, nameof(Date), BindingMode.TwoWay);
+            Bind(datePickerView, DatePicker.FormatProperty, nameof(Format));
+            Bind(datePickerView, DatePicker.TextColorProperty, nameof(TextColor));
+            Bind(datePickerView, DatePicker.FontSizeProperty, nameof(FontSize));
+            Bind(datePickerView, DatePicker.FontFamilyProperty, nameof(FontFamily));
+            Content = datePickerView;
         }
 
         public DateTime? Date { get => (DateTime?)GetValue(DateProperty); set => SetValue(DateProperty, value); }
@@ -114,16 +114,16 @@ namespace UraniumUI.Material.Controls
             propertyChanged: (b, o, n) => ((TimePickerField)b).OnTimeChanged());
         public static readonly BindableProperty FormatProperty = BindableProperty.Create(nameof(Format), typeof(string), typeof(TimePickerField), "t");
 
-        public TimePicker TimePickerView { get; } = new();
+        readonly TimePicker timePickerView = new();
 
         public TimePickerField()
         {
-            Bind(TimePickerView, TimePicker.TimeProperty, nameof(Time), BindingMode.TwoWay);
-            Bind(TimePickerView, TimePicker.FormatProperty, nameof(Format));
-            Bind(TimePickerView, TimePicker.TextColorProperty, nameof(TextColor));
-            Bind(TimePickerView, TimePicker.FontSizeProperty, nameof(FontSize));
-            Bind(TimePickerView, TimePicker.FontFamilyProperty, nameof(FontFamily));
-            Content = TimePickerView;
+            Bind(timePickerView, TimePicker.TimeProperty, nameof(Time), BindingMode.TwoWay);
+            Bind(timePickerView, TimePicker.FormatProperty, nameof(Format));
+            Bind(timePickerView, TimePicker.TextColorProperty, nameof(TextColor));
+            Bind(timePickerView, TimePicker.FontSizeProperty, nameof(FontSize));
+            Bind(timePickerView, TimePicker.FontFamilyProperty, nameof(FontFamily));
+            Content = timePickerView;
         }
 
         public TimeSpan? Time { get => (TimeSpan?)GetValue(TimeProperty); set => SetValue(TimeProperty, value); }
@@ -142,7 +142,7 @@ namespace UraniumUI.Material.Controls
     {
         public static readonly BindableProperty SelectedItemProperty = BindableProperty.Create(nameof(SelectedItem), typeof(object), typeof(PickerField), null, BindingMode.TwoWay,
             propertyChanged: (b, o, n) => ((PickerField)b).OnSelectedItemChanged());
-        public static readonly BindableProperty SelectedValueChangedCommandProperty = BindableProperty.Create(nameof(SelectedValueChangedCommand), typeof(ICommand), typeof(PickerField));
+        public static readonly BindableProperty SelectedValueChangedCommandProperty = BindableProperty.Create("SelectedValueChangedCommand", typeof(ICommand), typeof(PickerField));
 
         public Picker PickerView { get; } = new();
 
@@ -161,7 +161,6 @@ namespace UraniumUI.Material.Controls
         }
 
         public object SelectedItem { get => GetValue(SelectedItemProperty); set => SetValue(SelectedItemProperty, value); }
-        public ICommand SelectedValueChangedCommand { get => (ICommand)GetValue(SelectedValueChangedCommandProperty); set => SetValue(SelectedValueChangedCommandProperty, value); }
         public IList<string> Items => PickerView.Items;
 
         public override bool HasValue { get => SelectedItem != null; set { } }
@@ -177,8 +176,8 @@ namespace UraniumUI.Material.Controls
         {
             SyncIndex();
             ValueChanged();
-            if (SelectedValueChangedCommand?.CanExecute(SelectedItem) == true)
-                SelectedValueChangedCommand.Execute(SelectedItem);
+            if (GetValue(SelectedValueChangedCommandProperty) is ICommand command && command.CanExecute(SelectedItem))
+                command.Execute(SelectedItem);
         }
 
         protected override object GetValueForValidator() => SelectedItem;

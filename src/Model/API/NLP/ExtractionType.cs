@@ -5,6 +5,5 @@ namespace Selvaro.Model.API.NLP
         None,
         Text,
         Image,
-        Note,
     }
 }
