@@ -26,8 +26,7 @@ internal class WebAuthenticatorBrowser : Duende.IdentityModel.OidcClient.Browser
         {
             App.Log(e);
             var result = new BrowserResult();
-            // WebAuthenticator ends a closed browser with a cancellation.
-            result.ResultType = e is OperationCanceledException ? BrowserResultType.UserCancel : BrowserResultType.UnknownError;
+            result.ResultType = BrowserResultType.UnknownError;
             result.Error = e.ToString();
             return result;
         }

@@ -50,7 +50,7 @@ public class CommonClass
             if (credentials.IsError || string.IsNullOrEmpty(credentials.AccessToken) || string.IsNullOrEmpty(credentials.UserName))
             {
                 App.Log(" -> LOGIN: sign-in failed: " + credentials.Error);
-                if (!credentials.Error.Contains(nameof(Duende.IdentityModel.OidcClient.Browser.BrowserResultType.UserCancel)))
+                if (!credentials.Error.Contains(nameof(TaskCanceledException)))
                 {
                     _ = Shell.Current.DisplayAlert(AppResources.Error, string.Format(AppResources.AuthenticationError, App.Brand.BrandName), AppResources.Ok);
                 }

@@ -133,11 +133,11 @@ public class AccountTests(Servers servers)
                     return login.LoginCommand.ExecuteAsync(null);
                 }));
             }
-            // Nothing typed: the browser is closed. A refused user is told.
+            // Nothing typed: the browser is closed, with no alert. A refused user is told.
             foreach (var typed in new[] { null, "mallory" })
             {
                 string printed = SignIn(typed);
-                if (typed != null) Assert.Contains("Could not sign in", printed);
+                Assert.Equal(typed != null, printed.Contains("Could not sign in"));
                 Assert.IsType<LoginPage>(phone.Page);
                 Assert.Null(Current(phone));
                 Assert.True(string.IsNullOrEmpty(phone.Run(() => SecureStorage.Default.GetAsync("UserList")).Result));
