@@ -70,7 +70,7 @@ namespace Selvaro.Services
                             {
                                 FetchActivitySummariesResponse fetchResponse = response.Body.fetchActivitySummariesResponse;
 
-                                if (fetchResponse?.activitySummary?.Length != 0)
+                                if (fetchResponse != null && fetchResponse.activitySummary?.Length != 0)
                                 {
                                     App.Log("Fetched {0} summaries", fetchResponse?.activitySummary?.Length ?? 0);
                                     callback(fetchResponse, ex);
@@ -164,7 +164,7 @@ namespace Selvaro.Services
                     App.Log(" -> API Error: GetFormsList: " + ex);
                     callback(null, ex);
                 }
-                else if (response?.Body?.fetchFormsResponse?.Length != 0)
+                else if ((response?.Body?.fetchFormsResponse?.Length ?? 0) != 0)
                 {
                     callback(response?.Body, null);
                 }
@@ -667,7 +667,7 @@ namespace Selvaro.Services
                 if (ex != null)
                 {
                     App.Log($" -> Error checking task result: {ex}");
-                    tcs.TrySetResult(new BackgroundTaskResult { Ready = false, Successful = false, Value = ex.Message });
+                    tcs.TrySetResult(new BackgroundTaskResult { Ready = true, Successful = false, Value = ex.Message });
                 }
                 else
                 {

@@ -263,6 +263,10 @@ public class ServiceCaller : IServiceCaller
                         }
 
                         break;
+
+                    default:
+                        callback.Invoke(jsonResponse, new Exception("Unknown response from: " + methodName));
+                        break;
                 }
             }
             catch (Exception e)
@@ -472,7 +476,7 @@ public class ServiceCaller : IServiceCaller
                         {
                             Console.Write("Waiting a second before retrying...");
 
-                            await TryRefreshToken(currentUser); // 401 Response while using NLP Service indicated token refresh is needed
+                            await CommonClass.GetTokenAsync(); // 401 Response while using NLP Service indicated token refresh is needed
 
                             await Task.Delay(RETRY_DELAY);
                             App.Log("Resend request (retry " + (retryCount + 1) + "): " + requestData.MethodName);

@@ -122,7 +122,7 @@ public class UserManager
                 // we need to check if the user account has a URL hint in it, if so append it to the display name and the database
                 if (App.Brand.DiscoveryURL != App.Brand.ProductionDiscoveryURL)
                 {
-                    string[] discoveryURLParts = App.Brand.DiscoveryURL.Split('/');
+                    string[] discoveryURLParts = App.Brand.DiscoveryURL.TrimEnd('/').Split('/');
 
                     if (!string.IsNullOrEmpty(discoveryURLParts[discoveryURLParts.Length - 1]))
                     {
@@ -492,7 +492,7 @@ public class UserManager
                 }
             }
 
-            bool isCurrentUserBeingRemoved = CurrentUser is not null && CurrentUser.UserName == userDetail.UserName;
+            bool isCurrentUserBeingRemoved = CurrentUser is not null && CurrentUser.DisplayUserName == userDetail.DisplayUserName;
             IdTokenToLogout = userDetail.IdToken;
 
             UserDetail? getUser = FindUser(userDetail.DisplayUserName!);

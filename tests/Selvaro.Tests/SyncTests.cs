@@ -79,6 +79,14 @@ public class SyncTests(Servers servers)
     }
 
     [Fact]
+    public void ABackEndAddressAnsweringNotFoundEndsTheFirstSync()
+    {
+        using var seen = new Printed();
+        var phone = SignIn("sync-not-found", servers.DiscoveryUrl + "/SelvaroWs");
+        Assert.True(phone.WaitUntil(() => seen.Has($"[alert] {AppResources.Error} | {AppResources.AccountError}") && !Servers.SyncRunning(phone), 30));
+    }
+
+    [Fact]
     public void SyncButtonFetchesServerChangesAndPushesLocalOnes()
     {
         var (app, store, url) = Backend();
