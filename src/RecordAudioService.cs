@@ -66,8 +66,18 @@ public class RecordAudioService : IRecordAudioService
             mediaRecorder.SetAudioEncodingBitRate(24000);
             mediaRecorder.SetAudioSamplingRate(16000);
             mediaRecorder.SetOutputFile(audioFilePath);
-            mediaRecorder.Prepare();
-            mediaRecorder.Start();
+            try
+            {
+                mediaRecorder.Prepare();
+                mediaRecorder.Start();
+            }
+            catch
+            {
+                // A recorder that could not start is dropped, so the next StartRecord makes a new one.
+                mediaRecorder.Release();
+                mediaRecorder = null;
+                throw;
+            }
         }
         else
         {
@@ -88,6 +98,7 @@ public class RecordAudioService : IRecordAudioService
 
         mediaRecorder.Resume();
         mediaRecorder.Stop();
+        mediaRecorder.Release();
         mediaRecorder = null;
         IsRecording = false;
 

@@ -253,6 +253,7 @@ public partial class LoadingMicButton : Grid, IDisposable
                 catch (Exception callbackEx)
                 {
                     App.Log(callbackEx);
+                    tcs.TrySetResult(string.Empty);
                 }
                 finally
                 {
@@ -304,7 +305,7 @@ public partial class LoadingMicButton : Grid, IDisposable
 
                     // Timeout
                     App.Log(" -> DICTATE: max recording length reached");
-                    StopRecording();
+                    MainThread.BeginInvokeOnMainThread(() => StopRecording());
                 });
                 App.Log(" -> DICTATE: start recording");
                 Recorder.StartRecord();
@@ -321,6 +322,7 @@ public partial class LoadingMicButton : Grid, IDisposable
         catch (Exception ex)
         {
             App.Log(" -> DICTATE: Error recording audio: " + ex.Message);
+            IsAnyInstanceRecording = false;
         }
         return string.Empty;
     }

@@ -159,8 +159,15 @@ namespace Android.Media
         public void SetAudioSamplingRate(int samplingRate) { }
         public void SetOutputFile(string path) => outputFile = path;
         public void Prepare() { if (outputFile == null) throw new InvalidOperationException("No output file set"); }
-        public void Start() => started = true;
+        // The microphone is taken by another app while SELVARO_MIC_FILE names a file that isn't there.
+        public void Start()
+        {
+            var source = Environment.GetEnvironmentVariable("SELVARO_MIC_FILE");
+            if (!string.IsNullOrEmpty(source) && !File.Exists(source)) throw new InvalidOperationException("start failed: the microphone is in use");
+            started = true;
+        }
         public void Resume() { }
+        public void Release() => Reset();
 
         public void Stop()
         {
@@ -192,17 +199,19 @@ namespace AndroidX.Core.App
 {
     public static class NotificationCompat
     {
-        /// <summary>Records the title, text and silence it was set to, so the notification it describes can be read.</summary>
+        /// <summary>Records the title, text, icon and silence it was set to, so the notification it describes can be read.</summary>
         public class Builder
         {
             public Builder(Android.Content.Context context, string channelId) { }
             public string ContentTitle { get; private set; }
             public string ContentText { get; private set; }
             public bool Silent { get; private set; }
+            /// <summary>0 until set: Android refuses to post a notification without a small icon.</summary>
+            public int SmallIcon { get; private set; }
 
             public Builder SetContentTitle(string title) { ContentTitle = title; return this; }
             public Builder SetContentText(string text) { ContentText = text; return this; }
-            public Builder SetSmallIcon(int icon) => this;
+            public Builder SetSmallIcon(int icon) { SmallIcon = icon; return this; }
             public Builder SetSilent(bool silent) { Silent = silent; return this; }
             public Builder SetPriority(int priority) => this;
             public Builder SetAutoCancel(bool autoCancel) => this;

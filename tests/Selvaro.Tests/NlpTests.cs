@@ -53,6 +53,11 @@ public class NlpTests(Servers servers)
         var shell = phone.Run(() => (AppShellViewModel)Shell.Current.BindingContext);
         LoadingMicButton Mic(object context) => phone.Run(() => phone.Page.GetVisualTreeDescendants().OfType<LoadingMicButton>().First(m => m.BindingContext == context));
 
+        // While another app holds the microphone the recording fails; the next one records.
+        using var printed = new Printed();
+        Environment.SetEnvironmentVariable("SELVARO_MIC_FILE", Path.Combine(Servers.Temp("mic"), "busy.txt"));
+        Tap(phone, phone.Run(() => Mic(shell.ActivityTabViewModel).Children.OfType<Button>().First()));
+        Assert.True(phone.WaitUntil(() => printed.Has("Error recording audio")));
         Dictate(phone, Mic(shell.ActivityTabViewModel), "tower");
         Assert.True(phone.WaitUntil(() => shell.ActivityTabViewModel.SearchEntry == "tower"));
 
@@ -66,8 +71,12 @@ public class NlpTests(Servers servers)
         Dictate(phone, Editor(phone).LoadingMicButton, "Title is Sand castle");
         Assert.True(phone.WaitUntil(() => vm.NoteDictationText == "Seen today\nTitle is Sand castle"));
 
-        Dictate(phone, phone.Run(() => Field<View>(vm, "obs-notes").GetVisualTreeDescendants().OfType<LoadingMicButton>().First()), "Shared the blocks");
-        Assert.True(phone.WaitUntil(() => Field<ActivityTextField>(vm, "obs-notes").Text == "Took turns placing blocks.\nShared the blocks"));
+        var notes = phone.Run(() => Field<ActivityTextField>(vm, "obs-notes"));
+        bool offUiThread = false;
+        notes.PropertyChanged += (_, e) => offUiThread |= e.PropertyName == nameof(notes.Text) && Phone.Loop.IsDispatchRequired;
+        Dictate(phone, phone.Run(() => notes.GetVisualTreeDescendants().OfType<LoadingMicButton>().First()), "Shared the blocks");
+        Assert.True(phone.WaitUntil(() => notes.Text == "Took turns placing blocks.\nShared the blocks"));
+        Assert.False(offUiThread, "the dictated text was set off the UI thread");
 
         // The "Other" item's text is typed in EditorPopup, whose mic dictates it.
         phone.Run(() => vm.OpenListCommand.ExecuteAsync(new object[] { Field<View>(vm, "obs-area").BindingContext, null }));

@@ -42,6 +42,7 @@ public class PushTests(Servers servers)
         shown = FirebaseCloudMessagingImplementation.LastNotification;
         Assert.True(shown.Silent);
         Assert.Null(shown.ContentTitle);
+        Assert.NotEqual(0, shown.SmallIcon); // else Android refuses to post it
         Assert.Equal(phone.Run(() => phone.Page.GetType()), typeof(MainPage));
     }
 

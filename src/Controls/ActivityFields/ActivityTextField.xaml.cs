@@ -87,7 +87,7 @@ public partial class ActivityTextField : IFieldWithTitle, ICanResetColour, IDisp
                         this.Text = result;
                     }
                 }
-            });
+            }, TaskScheduler.FromCurrentSynchronizationContext());
         });
         BtnClear.Clicked += BtnClear_Clicked;
         TextChanged += ActivityTextField_TextChanged;

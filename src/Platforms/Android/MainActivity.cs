@@ -62,7 +62,7 @@ public class MainActivity : MauiAppCompatActivity
             // message.
             if (!notification.Data.TryGetValue("message", out var message))
             {
-                return new AndroidX.Core.App.NotificationCompat.Builder(ApplicationContext, channelId)?.SetSilent(true);
+                return new AndroidX.Core.App.NotificationCompat.Builder(ApplicationContext, channelId)?.SetSmallIcon(Resource.Mipmap.appicon)?.SetSilent(true);
             }
 
             return new AndroidX.Core.App.NotificationCompat.Builder(ApplicationContext, channelId)
