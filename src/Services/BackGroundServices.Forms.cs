@@ -204,7 +204,7 @@ namespace Selvaro.Services
                         EvalRole = onlineActivityObject.form.EvalRole.ToString(),
                         FormId = onlineActivityObject.form.Id,
                         FormName = onlineActivityObject.form.Name,
-                        LastModifiedDate = onlineActivityObject.modifyTimestamp.Year == 9999 ? DateTime.Today : onlineActivityObject.modifyTimestamp,
+                        LastModifiedDate = DateTime.Today,
                         WrappedTemplateXml = ExtensionSerialize.SerializeXml(onlineActivityObject),
                         LastRemoteVersionToken = onlineActivityObject.form.VersionToken
                     };
@@ -237,7 +237,7 @@ namespace Selvaro.Services
                             if (onlineListRef != null)
                             {
                                 var offlineList = availableLists.FirstOrDefault(x => x.ListID == onlineListRef.id);
-                                if (offlineList != null && offlineList.VersionToken != onlineListRef.versionToken)
+                                if (offlineList == null || offlineList.VersionToken != onlineListRef.versionToken)
                                 {
                                     listModified = true;
                                     break;
@@ -248,7 +248,11 @@ namespace Selvaro.Services
 
                     if (listModified || forceUpdate)
                     {
-                        await LoadListsForForm(onlineActivityObject.form.Id, availableLists, forceUpdate);
+                        // A form whose lists could not be fetched keeps its old version token, so the next sync fetches it again.
+                        if (!await LoadListsForForm(onlineActivityObject.form.Id, availableLists, forceUpdate))
+                        {
+                            formWrapperSqlModel.LastRemoteVersionToken = offlineForm?.LastRemoteVersionToken;
+                        }
                     }
 
                     await SQLServices.InsertIntoFormList(formWrapperSqlModel);
@@ -321,7 +325,7 @@ namespace Selvaro.Services
         }
         #endregion
 
-        private async Task LoadListsForForm(string formId, List<ListWrapperSqlModel> offlineLists, bool forceUpdate)
+        private async Task<bool> LoadListsForForm(string formId, List<ListWrapperSqlModel> offlineLists, bool forceUpdate)
         {
             var tcs = new TaskCompletionSource<bool>();
 
@@ -330,6 +334,7 @@ namespace Selvaro.Services
                 if (ex != null)
                 {
                     App.Log($" -> Error fetching lists for form '{formId}': {ex}");
+                    tcs.TrySetResult(false);
                 }
 
                 if (CheckBackgroundTerminate())
@@ -369,7 +374,7 @@ namespace Selvaro.Services
                             }
 
                             ImmutableDictionary<string, ListItemSqlModel> existingListItemsDict;
-                            if (list.Item != null && list.Item.Count > 0)
+                            if (list.Item != null)
                             {
                                 existingListItemsDict = await SQLServices.GetListItemsAsDict(formId, list.Id);
                             }
@@ -431,7 +436,7 @@ namespace Selvaro.Services
                 }
             });
 
-            await tcs.Task;
+            return await tcs.Task;
         }
 
         private static void AddIds(Item item, HashSet<string> itemIds)

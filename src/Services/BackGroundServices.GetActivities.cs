@@ -543,7 +543,7 @@ namespace Selvaro.Services
                         {
                             (_, var saveException) = await SaveOnlineActivity(user, activityContentsSqlModel);
 
-                            ProgressBarEvent?.Invoke(this, new ProgressBarEventArgs(i++, pendingSaveActivityGuids.Count, AppResources.Activities, false));
+                            ProgressBarEvent?.Invoke(this, new ProgressBarEventArgs(i++, distinctGuidList.Count(), AppResources.Activities, false));
                             if (saveException != null)
                             {
                                 exceptions.Add(guid, saveException);
@@ -619,6 +619,10 @@ namespace Selvaro.Services
 
             if (responseActivity.form?.Id == null)
             {
+                if (Shell.Current != null)
+                {
+                    Shell.Current.IsBusy = false;
+                }
                 return responseActivity;
             }
 
@@ -773,9 +777,8 @@ namespace Selvaro.Services
                                 XMLContents = ExtensionSerialize.SerializeXml(responseActivity)
                             };
 
-                            var activityWrapper = await SaveOfflineActivity(activityContentsModel, responseActivity);
-                            await SaveOnlineActivity(user, activityContentsModel);
-                            tcs.TrySetResult((activityWrapper, null));
+                            await SaveOfflineActivity(activityContentsModel, responseActivity);
+                            tcs.TrySetResult(await SaveOnlineActivity(user, activityContentsModel));
                         }
                         else
                         {

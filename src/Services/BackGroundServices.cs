@@ -468,6 +468,8 @@ namespace Selvaro.Services
 
                     IsSyncActivitySummaries = false;
 
+                    ShowProgressBar(false);
+
                     return;
 
                 }

@@ -78,13 +78,13 @@ public class BackendStore
     public XElement FetchForms(bool includeEvaluationForms) => new("fetchFormsResponse",
         Forms.Values.Where(f => includeEvaluationForms || (string)f.Attribute("evalRole") != "evaluation").Select(FormHeader));
 
-    /// <summary>A form's template: an activity without guid, its fields with their defaults.</summary>
+    /// <summary>A form's template: an activity without guid, its fields with their defaults, modified when the form says (else never).</summary>
     public XElement FetchFormTemplate(string formId)
     {
         var form = Form(formId);
         return new("fetchActivityResponse", new XElement("activity",
             new XAttribute("evalRole", (string)form.Attribute("evalRole") ?? "noEvalRole"), new XAttribute("evaluationStatus", "notEvaluated"),
-            new XAttribute("activityDate", DateTime.MinValue), new XAttribute("modifyTimestamp", DateTime.MaxValue.Date),
+            new XAttribute("activityDate", DateTime.MinValue), new XAttribute("modifyTimestamp", (DateTime?)form.Attribute("modifyTimestamp") ?? DateTime.MaxValue.Date),
             FormHeader(form), Sections(form)));
     }
 

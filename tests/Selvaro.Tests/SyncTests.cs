@@ -65,6 +65,7 @@ public class SyncTests(Servers servers)
     public void ResumeRefreshesAChangedFormAndItsLists()
     {
         var (app, store, url) = Backend();
+        store.Forms["home-visit"].SetAttributeValue("modifyTimestamp", DateTime.Today.AddDays(-60));
         var phone = SignedIn("sync-resume", url);
         store.Forms["observation"].SetAttributeValue("versionToken", "obs-2");
         store.Lists["skills"].SetAttributeValue("versionToken", "skills-2");
@@ -75,6 +76,24 @@ public class SyncTests(Servers servers)
         Assert.True(phone.WaitUntil(() => seen.Has("[toast] " + AppResources.FormsListUpdated)));
         Assert.Equal("obs-2", Get(phone, () => Sync(phone).GetActivityFormWrapper("observation")).LastRemoteVersionToken);
         Assert.Equal("Music", Get(phone, () => Sync(phone).GetListItem("observation", "skills", "skill-music"))?.Name);
+
+        // A form that starts to use a list the phone doesn't have brings the list along.
+        store.Lists["moods"] = new XElement("list", new XAttribute("id", "moods"), new XAttribute("versionToken", "moods-1"),
+            new XElement("item", new XAttribute("id", "mood-calm"), new XAttribute("name", "Calm")));
+        store.Forms["home-visit"].Element("section").Add(new XElement("field", new XAttribute("id", "visit-mood"), new XAttribute("name", "Mood"),
+            new XAttribute("dataType", "list"), new XAttribute("layout", "list"), new XElement("fieldValue", new XElement("listValue", new XElement("listRef", new XAttribute("id", "moods"))))));
+        store.Forms["home-visit"].SetAttributeValue("versionToken", "visit-2");
+        phone.Sleep();
+        phone.Resume();
+        Assert.True(Eventually(() => Get(phone, () => Sync(phone).GetListItem("home-visit", "moods", "mood-calm")) != null));
+
+        // Nothing changed: no form is fetched again, though the server last changed that one 60 days ago.
+        Assert.True(phone.WaitUntil(() => !Servers.SyncRunning(phone), 20));
+        using var quiet = new Printed();
+        phone.Sleep();
+        phone.Resume();
+        Assert.True(phone.WaitUntil(() => quiet.Has("backend: fetchFormsRequest") && !Servers.SyncRunning(phone), 20));
+        Assert.False(quiet.Has("[toast] " + AppResources.FormsListUpdated));
         app.StopAsync().GetAwaiter().GetResult();
     }
 

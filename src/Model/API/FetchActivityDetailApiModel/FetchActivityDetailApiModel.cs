@@ -192,7 +192,7 @@ public class fetchActivityResponseActivitySectionFieldFieldValueAttachmentValue
 
         while (attachmentCount < 0 && value.Any())
         {
-            value.RemoveAt(0);
+            value.Remove(value.First(x => x.StartsWith("data:image/")));
             attachmentCount++;
         }
     }
