@@ -56,7 +56,7 @@ public class IntValidation(ResponseActivitySectionField field) : ActivityFieldVa
         }
 
         return intValue >= Field.fieldValue.intValue.minValue &&
-               intValue <= int.Parse(Field.fieldValue.intValue.maxValue ?? "0");
+               intValue <= int.Parse(Field.fieldValue.intValue.maxValue ?? int.MaxValue.ToString());
     }
 }
 

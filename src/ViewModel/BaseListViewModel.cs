@@ -325,7 +325,7 @@ namespace Selvaro.ViewModel
                 {
                     SearchEntry = x.Result;
                 }
-            });
+            }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         [RelayCommand]

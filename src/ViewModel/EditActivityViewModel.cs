@@ -425,10 +425,9 @@ public partial class EditActivityViewModel : BaseViewModel
             {
                 if (await CheckValidation())
                 {
-                    // The save is not awaited. SaveActivityAsync serialises the activity before
-                    // its first await, so the stored content is the state before the new activity
-                    // replaces it.
-                    _ = SaveActivityAsync(false);
+                    // The save ends before the new activity replaces this one, so each of its
+                    // steps (content, note, server) is for this activity.
+                    await SaveActivityAsync(false);
 
                     await CreateNewActivity();
                 }
@@ -564,9 +563,8 @@ public partial class EditActivityViewModel : BaseViewModel
             {
                 if (await CheckValidation())
                 {
-                    // As in New, the save is not awaited. The content is captured before
-                    // DuplicateActivity changes the guid.
-                    _ = SaveActivityAsync(false);
+                    // As in New, the save ends before DuplicateActivity changes the guid.
+                    await SaveActivityAsync(false);
 
                     await DuplicateActivity();
                 }
@@ -1072,7 +1070,7 @@ public partial class EditActivityViewModel : BaseViewModel
     [RelayCommand]
     void Record(FormFillEditor formFillEditor)
     {
-        // ContinueWith can run off the main thread. Only a non-empty result replaces the note.
+        // The note is replaced on the main thread, and only by a non-empty result.
         formFillEditor.LoadingMicButton.Record(NoteDictationText,
                                                      responseActivity?.form?.Id ?? string.Empty,
                                                      responseActivity?.guid ?? string.Empty).ContinueWith(x =>
@@ -1081,7 +1079,7 @@ public partial class EditActivityViewModel : BaseViewModel
                                                          {
                                                              NoteDictationText = x.Result;
                                                          }
-                                                     });
+                                                     }, TaskScheduler.FromCurrentSynchronizationContext());
     }
 
     private void InitializeNLPService()

@@ -408,7 +408,7 @@ public partial class EditActivityPage : ContentPage
     {
         if (OperatingSystem.IsIOS() == false) return;
         MainContent.Padding = new Thickness(0, 0, 0, 300);
-        await MainScrollView.ScrollToAsync(BtnFillForm, ScrollToPosition.End, false);
+        await MainScrollView.ScrollToAsync(MainContent, ScrollToPosition.End, false);
         await FixAfterKeyboard(MainScrollView, delay: 25);
         MainContent.Padding = new Thickness(0);
     }

@@ -191,6 +191,8 @@ public partial class EditActivityPage
         {
             try
             {
+                // The deferral is taken before the first await, while the navigation still waits for it.
+                var wait = vm.skipClosingProcess ? null : e.GetDeferral();
                 if (!vm.IsExtraction && hasIsExpandedChanged)
                 {
                     Dictionary<string, bool> updatedSectionCollapseState = [];
@@ -210,9 +212,8 @@ public partial class EditActivityPage
                 }
                     
 
-                if (!vm.skipClosingProcess)
+                if (wait != null)
                 {
-                    var wait = e.GetDeferral();
                     await vm.GoBack();
                     wait.Complete();
                 }

@@ -16,6 +16,6 @@ public partial class LoginPage
 
     protected override bool OnBackButtonPressed()
     {
-        return allowBackButton && base.OnBackButtonPressed();
+        return !allowBackButton || base.OnBackButtonPressed();
     }
 }

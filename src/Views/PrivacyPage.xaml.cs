@@ -15,7 +15,7 @@ public partial class PrivacyPage : ContentPage
     /// </remarks>
 	protected override bool OnBackButtonPressed()
 	{
-		return false;
+		return true;
 	}
 
     private async void WebView_Navigating(object sender, WebNavigatingEventArgs e)
@@ -33,7 +33,7 @@ public partial class PrivacyPage : ContentPage
             // check if the user clicked on a phone number, and then open a dialog, so the user can call the number manually
             if (e.Url.StartsWith("tel:", StringComparison.OrdinalIgnoreCase))
             {
-                PhoneDialer.Open(e.Url);
+                PhoneDialer.Open(e.Url.Substring("tel:".Length));
                 return;
             }
             // check if the user clicked on a email, and then open a dialog, so the user can email the email address manually
@@ -41,7 +41,7 @@ public partial class PrivacyPage : ContentPage
             {
                 await Email.ComposeAsync(new EmailMessage
                 {
-                    To = new List<string> { e.Url.Substring(e.Url.IndexOf("mailto:") + "mailto:".Length) }
+                    To = new List<string> { e.Url.Substring(e.Url.IndexOf("mailto:") + "mailto:".Length).Split('?')[0] }
                 });
                 return;
             }

@@ -46,7 +46,7 @@ public partial class SettingsTabView : ContentView {
 
         ImgBtnFacebook.Behaviors.Clear();
         IconTintColorBehavior newBehavior = new();
-        newBehavior.SetAppThemeColor(IconTintColorBehavior.TintColorProperty, Colors.Black, Colors.White);
+        newBehavior.SetAppThemeColor(IconTintColorBehavior.TintColorProperty, Colors.White, Colors.Black);
         ImgBtnFacebook.Behaviors.Add(newBehavior);
     }
 }

@@ -43,12 +43,12 @@ public partial class WebViewPage : ContentPage
                 return;
             e.Cancel = true;
             if (e.Url.Contains("tel:"))
-                PhoneDialer.Open(e.Url);
+                PhoneDialer.Open(e.Url.Substring(e.Url.IndexOf("tel:") + "tel:".Length));
             else if (e.Url.Contains("mailto:"))
             {
                 var message = new EmailMessage
                 {
-                    To = new List<string> { e.Url.Substring(e.Url.IndexOf("mailto:") + "mailto:".Length) }
+                    To = new List<string> { e.Url.Substring(e.Url.IndexOf("mailto:") + "mailto:".Length).Split('?')[0] }
                 };
                 await Email.Default.ComposeAsync(message);
             }

@@ -4,6 +4,7 @@ using Selvaro.Controls.Popups;
 using Selvaro.Device;
 using Selvaro.Model.SQL;
 using Selvaro.Model.API.FetchActivityDetailApiModel;
+using Selvaro.Resx;
 using Selvaro.ViewModel;
 using Selvaro.Views;
 using static Selvaro.Tests.Servers;
@@ -82,9 +83,14 @@ public class EditorTests(Servers servers)
     {
         var phone = servers.SignedIn("ed-sections");
         Open(phone, A1);
+        var log = Capture();
         phone.Run(() => Tap(Section(phone, "Details").Header));
+        phone.Run(() => ((ActivityTextField)Fields(phone)["obs-notes"]).Text = "Not kept");
+        Phone.Answers.Enqueue(AppResources.Discard);
         phone.Run(() => Shell.Current.GoToAsync(".."));
         Assert.True(phone.WaitUntil(() => phone.Page is MainPage));
+        // The page stays until the question about its changes is answered.
+        Assert.InRange(log.At("[alert] " + AppResources.SaveChanges), 0, log.At("[page] MainPage") - 1);
         Open(phone, A1);
         Assert.False(phone.Run(() => Section(phone, "Details").IsExpanded));
         Assert.True(phone.Run(() => Section(phone, "General").IsExpanded));
@@ -107,6 +113,44 @@ public class EditorTests(Servers servers)
         Assert.Contains("Enter a whole number from 1 to 30.", Messages(phone, f["obs-children"]));
         Assert.IsType<EditActivityPage>(phone.Page);
         Assert.Equal("4", servers.Store.FieldText(A1, "obs-children"));
+    }
+
+    [Fact]
+    public void AnIntegerFieldWithoutAMaximumTakesAnyNumberFromItsMinimum()
+    {
+        var children = servers.Store.Forms["observation"].Descendants("intValue").First();
+        Phone phone;
+        try
+        {
+            children.SetAttributeValue("maxValue", null);
+            phone = servers.SignedIn("ed-no-max");
+        }
+        finally
+        {
+            children.SetAttributeValue("maxValue", "30");
+        }
+        var vm = Open(phone, A1);
+        var f = Fields(phone);
+        phone.Run(() => vm.NewCommand.ExecuteAsync(null));
+        var log = Capture();
+        phone.Run(() => { ((ActivityTextField)f["obs-title"]).Text = "Water play"; ((ActivityIntField)f["obs-children"]).Text = "99"; });
+        Phone.Answers.Enqueue("Cancel");
+        phone.Run(() => vm.SaveCommand.ExecuteAsync(null));
+        Assert.Matches(@"\[alert\] Please fill in the required fields, or save the activity as a draft\. \| Area\s+\|", log.ToString());
+    }
+
+    [Fact]
+    public void NewAfterChangesSavesThemAndTheirNoteToTheActivityThatWasOpen()
+    {
+        const string a2 = "0b7f5c1e-0002-4c2a-9d51-3f1a2b000002";
+        var phone = servers.SignedIn("ed-new-save");
+        var vm = Open(phone, a2);
+        phone.Run(() => { ((ActivityTextField)Fields(phone)["obs-notes"]).Text = "Read two books."; vm.NoteDictationText = "Told by the children"; });
+        Phone.Answers.Enqueue(AppResources.Save);
+        phone.Run(() => vm.NewCommand.ExecuteAsync(null));
+        Assert.True(phone.WaitUntil(() => servers.Store.FieldText(a2, "obs-notes") == "Read two books.", 20));
+        Assert.NotEqual(a2, phone.Run(() => vm.responseActivity.guid));
+        Assert.Equal("Told by the children", phone.Run(() => vm.BackGroundServicesCaller.LoadDictation(a2)).Result?.Note);
     }
 
     [Fact]

@@ -13,9 +13,14 @@ public class StartTests(Servers servers)
         string dir = Servers.Temp("device");
         var phone = Phone.Start(dir);
         Assert.True(phone.WaitUntil(() => phone.Page is PrivacyPage));
+        // Android closes the app when the page leaves the back button unhandled: neither page does.
+        Assert.True(phone.Run(() => ((IWindow)phone.Window).BackButtonClicked()));
+        Assert.IsType<PrivacyPage>(phone.Page);
 
         phone.Run(() => ((MainViewModel)phone.Page.BindingContext).AcceptCommand.ExecuteAsync(null));
         Assert.True(phone.WaitUntil(() => phone.Page is LoginPage));
+        Assert.True(phone.Run(() => ((IWindow)phone.Window).BackButtonClicked()));
+        Assert.IsType<LoginPage>(phone.Page);
 
         var again = Phone.Start(dir);
         Assert.True(again.WaitUntil(() => again.Page is LoginPage));
