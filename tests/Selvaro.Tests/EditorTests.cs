@@ -116,30 +116,6 @@ public class EditorTests(Servers servers)
     }
 
     [Fact]
-    public void AnIntegerFieldWithoutAMaximumTakesAnyNumberFromItsMinimum()
-    {
-        var children = servers.Store.Forms["observation"].Descendants("intValue").First();
-        Phone phone;
-        try
-        {
-            children.SetAttributeValue("maxValue", null);
-            phone = servers.SignedIn("ed-no-max");
-        }
-        finally
-        {
-            children.SetAttributeValue("maxValue", "30");
-        }
-        var vm = Open(phone, A1);
-        var f = Fields(phone);
-        phone.Run(() => vm.NewCommand.ExecuteAsync(null));
-        var log = Capture();
-        phone.Run(() => { ((ActivityTextField)f["obs-title"]).Text = "Water play"; ((ActivityIntField)f["obs-children"]).Text = "99"; });
-        Phone.Answers.Enqueue("Cancel");
-        phone.Run(() => vm.SaveCommand.ExecuteAsync(null));
-        Assert.Matches(@"\[alert\] Please fill in the required fields, or save the activity as a draft\. \| Area\s+\|", log.ToString());
-    }
-
-    [Fact]
     public void NewAfterChangesSavesThemAndTheirNoteToTheActivityThatWasOpen()
     {
         const string a2 = "0b7f5c1e-0002-4c2a-9d51-3f1a2b000002";
@@ -202,14 +178,28 @@ public class EditorTests(Servers servers)
     }
 
     [Fact]
-    public void AfterNewTheRulesReadTheNewActivitysFields()
+    public void AfterNewTheRulesReadTheNewActivitysFieldsAndAnIntegerWithoutAMaximumHasNone()
     {
-        var phone = servers.SignedIn("ed-new-rules");
+        var children = servers.Store.Forms["observation"].Descendants("intValue").First();
+        Phone phone;
+        try
+        {
+            children.SetAttributeValue("maxValue", null); // the new activity's template has none; the opened one has 30
+            phone = servers.SignedIn("ed-new-rules");
+        }
+        finally
+        {
+            children.SetAttributeValue("maxValue", "30");
+        }
         var vm = Open(phone, A1);
         var f = Fields(phone);
         phone.Run(() => vm.NewCommand.ExecuteAsync(null));
         var log = Capture();
         phone.Run(() => { ((ActivityTextField)f["obs-title"]).Text = "Water play"; ((ActivityIntField)f["obs-children"]).Text = "99"; });
+        Phone.Answers.Enqueue("Cancel");
+        phone.Run(() => vm.SaveCommand.ExecuteAsync(null));
+        Assert.Matches(@"\[alert\] Please fill in the required fields, or save the activity as a draft\. \| Area\s+\|", log.ToString());
+        phone.Run(() => ((ActivityIntField)f["obs-children"]).Text = "0");
         Phone.Answers.Enqueue("Cancel");
         phone.Run(() => vm.SaveCommand.ExecuteAsync(null));
         Assert.Matches(@"\[alert\] Please fill in the required fields, or save the activity as a draft\. \| Area\s+Children present\s+\|", log.ToString());
