@@ -103,6 +103,9 @@ public class SyncTests(Servers servers)
         using var seen = new Printed();
         var phone = SignIn("sync-not-found", servers.DiscoveryUrl + "/SelvaroWs");
         Assert.True(phone.WaitUntil(() => seen.Has($"[alert] {AppResources.Error} | {AppResources.AccountError}") && !Servers.SyncRunning(phone), 30));
+        // The start goes on with the NLP sign-in, which ends before another phone starts.
+        Assert.True(phone.WaitUntil(() => App.UserManager.GetCurrentUser()?.NLPMetaData != null));
+        Servers.Settled(phone);
     }
 
     [Fact]
