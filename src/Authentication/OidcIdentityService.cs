@@ -71,9 +71,7 @@ public class OidcIdentityService
                 var userDetail = App.UserManager.GetCurrentUser();
                 if (userDetail != null)
                 {
-                    var accessToken = userDetail.AccessTokenShort;
-                    var refreshTokenLocal = userDetail.RefreshTokenShort;
-                    CrossFirebaseCrashlytics.Current.Log("access token: " + accessToken + ", refresh token: " + refreshTokenLocal);
+                    CrossFirebaseCrashlytics.Current.Log("access token: " + userDetail.AccessTokenShort + ", refresh token: " + userDetail.RefreshTokenShort);
                     CrossFirebaseCrashlytics.Current.Log("Error: " + result.Error + ", Description: " + result.ErrorDescription);
                 }
             }

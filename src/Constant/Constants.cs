@@ -4,7 +4,7 @@ public class Constants
 {
     public const int MaxSummariesForSync = 2500;
     public const int ActivityDetailSyncPageSize = 25;
-    public const int RecentActivtiesCount = 10;
+    public const int RecentActivitiesCount = 10;
     public const int NUM_LOAD_MORE_ACTIVITIES = 50;
     public const int Multiple_Account_Limit = 5;
     public const int EncryptionKeyBits = 256;

@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 
-using FileFormEnvelopeBody = Selvaro.Model.API.FetchFormsApiModel.EnvelopeBody;
+using FetchFormsEnvelopeBody = Selvaro.Model.API.FetchFormsApiModel.EnvelopeBody;
 using FetchActivityResponse = Selvaro.Model.API.FetchActivityDetailApiModel.FetchActivityResponse;
 using FetchListsEnvelopeBody = Selvaro.Model.API.FetchListsApiModel.EnvelopeBody;
 using SaveActivityResponse = Selvaro.Model.API.SaveActivityResponse.SaveActivityResponse;
@@ -17,11 +17,11 @@ namespace Selvaro.Interface
     {
         Task GetActivitySummaryList(string page, System.DateTime lastSyncTime, System.Action<FetchActivitySummariesResponse, System.Exception> callback);
         void GetActivitiesDetail(List<string> guidList, System.Action<FetchActivitiesResponse, System.Exception> callback);
-        void GetFormsList(System.Action<FileFormEnvelopeBody, System.Exception> callback);
+        void GetFormsList(System.Action<FetchFormsEnvelopeBody, System.Exception> callback);
         void GetFormDetail(string formId, System.Action<FetchActivityResponse, System.Exception> callback);
         void GetListsForForm(string formId, System.Action<FetchListsEnvelopeBody, System.Exception> callback);
         void DeleteActivity(string activityGuid, System.Action<bool, System.Exception> callback);
-        void SaveActivity(string activityGuid, System.Action<SaveActivityResponse, System.Exception> callback);
+        void SaveActivity(string activityString, System.Action<SaveActivityResponse, System.Exception> callback);
         // for push notifications
         void RegisterDevice(string token, System.Action<object, System.Exception> callback);
         //NLP

@@ -50,7 +50,7 @@ namespace Selvaro.Services
                 string minDateSyncString = lastSyncTime != DateTime.MinValue ? $"<minDate>{lastSyncTime:yyyy-MM-dd}</minDate>" : "";
 
                 envelope +=
-                    $@"    <v:Body><fetchActivitySummariesRequest rpp='{2500}' evalFilter='any' page='{page}' xmlns='http://vendor.example/selvaro/ws/1.0' {filterLastSync}>
+                    $@"    <v:Body><fetchActivitySummariesRequest rpp='{Constants.MaxSummariesForSync}' evalFilter='any' page='{page}' xmlns='http://vendor.example/selvaro/ws/1.0' {filterLastSync}>
     {minDateSyncString}
     </fetchActivitySummariesRequest></v:Body></v:Envelope>";
 
@@ -313,7 +313,7 @@ namespace Selvaro.Services
         public void RegisterDevice(string token, Action<object, Exception?> callback)
         {
             App.Log(" -> API Request: RegisterDevice : token - " + token);
-            var deviceType = DeviceInfo.Platform == DevicePlatform.Android ? "gcm" : "apns";
+            var deviceType = DeviceInfo.Platform == DevicePlatform.Android ? Constants.PUSH_NOTIFICATION_FRAMEWORK_ANDROID : Constants.PUSH_NOTIFICATION_FRAMEWORK_IOS;
             string envelope = HeaderApi.ReturnHeaderRequest("http://vendor.example/selvaro/ws/1.0/RegisterDevice");
             envelope += "<v:Body><registerDeviceRequest xmlns='http://vendor.example/selvaro/ws/1.0' token='" + token + "'  deviceType='" + deviceType + "'  ></registerDeviceRequest></v:Body></v:Envelope>";
 
@@ -336,10 +336,10 @@ namespace Selvaro.Services
                             FirebaseAnalytics.ProgramName = programName;
 
                             // Save the program name to the user settings.
-                            UserDetail? settings = App.UserManager.GetCurrentUser();
-                            if (settings != null)
+                            UserDetail? currentUser = App.UserManager.GetCurrentUser();
+                            if (currentUser != null)
                             {
-                                settings.ProgramName = programName;
+                                currentUser.ProgramName = programName;
                                 await App.UserManager.StoreCurrentUserChanges();
                             }
                         }
@@ -494,7 +494,7 @@ namespace Selvaro.Services
                 return;
             }
 
-            if (error == "new-agreement")
+            if (error == ErrorCodes.NEW_AGREEMENT_ERROR)
             {
                 if (response is BooleanSuccessResponse booleanResponse && !string.IsNullOrEmpty(booleanResponse.UserAgreement))
                 {
@@ -525,7 +525,7 @@ namespace Selvaro.Services
                     }
                     else
                     {
-                        callback(null, new NLPException("user-agreement-declined"));
+                        callback(null, new NLPException(ErrorCodes.USER_AGREEMENT_DECLINED_ERROR));
                     }
                 }
                 else

@@ -353,8 +353,7 @@ namespace Selvaro.Services
                             // Get version token from list
                             if (string.IsNullOrEmpty(list.VersionToken) || string.IsNullOrEmpty(list.Id) || list.Item == null)
                             {
-                                var log = CrossFirebaseCrashlytics.Current;
-                                log.Log($"Error fetching list for form '{formId}': VersionToken: {list.VersionToken}, Id: {list.Id}, Items: {list.Item?.Count ?? -1}");
+                                CrossFirebaseCrashlytics.Current.Log($"Error fetching list for form '{formId}': VersionToken: {list.VersionToken}, Id: {list.Id}, Items: {list.Item?.Count ?? -1}");
                                 return;
                             }
                             // Check if the list has been modified
@@ -399,8 +398,8 @@ namespace Selvaro.Services
                             await Task.WhenAll(list.Item.Select((item, index) => new { subitem = item, index }).ToList()
                                 .Select(async item =>
                                 {
-                                    var ItemParseData = item.subitem;
-                                    ListItemSqlModel newListItem = new(ItemParseData, ordinal, formId, list.Id, null);
+                                    var apiItem = item.subitem;
+                                    ListItemSqlModel newListItem = new(apiItem, ordinal, formId, list.Id, null);
                                     if (existingListItemsDict.TryGetValue(newListItem.ItemID, out var dbListItem))
                                     {
                                         if (!newListItem.Equals(dbListItem))
@@ -415,9 +414,9 @@ namespace Selvaro.Services
                                     }
 
                                     ordinal++;
-                                    if (ItemParseData.Children != null && ItemParseData.Children.Count > 0)
+                                    if (apiItem.Children != null && apiItem.Children.Count > 0)
                                     {
-                                        await UpdateChildItems(ItemParseData, formId, list.Id, existingListItemsDict, newListItems, existingListItems);
+                                        await UpdateChildItems(apiItem, formId, list.Id, existingListItemsDict, newListItems, existingListItems);
                                     }
                                 }));
 
@@ -523,15 +522,15 @@ namespace Selvaro.Services
             }
         }
 
-        public async Task<bool> InsertIntoActivityTombStone(ActivityWrapperSqlModel activityContentsSqlModel)
+        public async Task<bool> InsertIntoActivityTombStone(ActivityWrapperSqlModel activityWrapperSqlModel)
         {
             try
             {
                 ActivityTombstone activityTombStoneSqlModel = new()
                 {
-                    Guid = activityContentsSqlModel.Guid,
-                    LastModifiedDate = activityContentsSqlModel.LastModifiedDate,
-                    LastRemoteVersionToken = activityContentsSqlModel.LastRemoteVersionToken
+                    Guid = activityWrapperSqlModel.Guid,
+                    LastModifiedDate = activityWrapperSqlModel.LastModifiedDate,
+                    LastRemoteVersionToken = activityWrapperSqlModel.LastRemoteVersionToken
                 };
 
                 await SQLServices.InsertIntoActivityTombStone(activityTombStoneSqlModel);
@@ -630,8 +629,8 @@ namespace Selvaro.Services
                 {
                     if (ex != null)
                     {
-                        var token2 = (token.Length >= 20) ? token[..10] + "..." + token[^10..] : token;
-                        CrossFirebaseCrashlytics.Current.Log("token: " + token2);
+                        var shortToken = (token.Length >= 20) ? token[..10] + "..." + token[^10..] : token;
+                        CrossFirebaseCrashlytics.Current.Log("token: " + shortToken);
                         FirebaseEventTrackerCaller.SendException(ex);
                     }
 
@@ -685,7 +684,7 @@ namespace Selvaro.Services
                 App.Log(" -> AuthenticateWithNLPServer: " + response);
                 if (response != null && response.Success)
                 {
-                    if (response.Error != null && response.Error == "update-app")
+                    if (response.Error != null && response.Error == ErrorCodes.UPDATE_APP_ERROR)
                     {
                         App.IsUsingMinimumNLPVersion = false;
                     }

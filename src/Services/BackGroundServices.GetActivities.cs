@@ -36,9 +36,9 @@ namespace Selvaro.Services
             return activityTombstonesList;
         }
 
-        public async Task<List<ActivityWrapperSqlModel>> RecentActivtiesList()
+        public async Task<List<ActivityWrapperSqlModel>> RecentActivitiesList()
         {
-            offlineActivityWrappers = await SQLServices.RecentActivties();
+            offlineActivityWrappers = await SQLServices.RecentActivities();
             return offlineActivityWrappers;
         }
 
@@ -110,9 +110,9 @@ namespace Selvaro.Services
                     }
 
                     var data = p.Notification.Data;
-                    foreach (KeyValuePair<string, string> dict in data)
+                    foreach (KeyValuePair<string, string> pair in data)
                     {
-                        App.Log(dict.Key + " : " + dict.Value);
+                        App.Log(pair.Key + " : " + pair.Value);
                     }
 
                     if (!data.TryGetValue("user", out string usernameOrEmail) ||
@@ -171,9 +171,7 @@ namespace Selvaro.Services
                             Dictionary<string, object> dict = ParseToDictionary(activityNotification);
                             activityNotification = JsonConvert.SerializeObject(dict);
                         }
-                        var tmpJSON = JsonConvert.DeserializeObject(activityNotification);
-
-                        if (tmpJSON is not JObject jObject)
+                        if (JsonConvert.DeserializeObject(activityNotification) is not JObject jObject)
                         {
                             return;
                         }
@@ -357,7 +355,7 @@ namespace Selvaro.Services
 
             // Uses the get api detail service to fetch activity details.
             // This should be called incrementally within a recursive routine as there are limitations to this service.
-            var pendingFetchActivityGuidsDistinctActivitiesBatch = pendingFetchActivityGuidsDistinct.Skip(ActivityCount).Take(25).ToList();
+            var pendingFetchActivityGuidsDistinctActivitiesBatch = pendingFetchActivityGuidsDistinct.Skip(ActivityCount).Take(Constants.ActivityDetailSyncPageSize).ToList();
 
             if (pendingFetchActivityGuidsDistinctActivitiesBatch == null || pendingFetchActivityGuidsDistinctActivitiesBatch.Count == 0)
             {

@@ -34,7 +34,7 @@ public class FirebaseEventTracker: IFirebaseEventTracker
         {
             { "ExceptionName", exception.GetType().Name },
             { "ExceptionReason", exception.Message },
-            { "ExceptionCallStack", exception.StackTrace?.ToString() ?? string.Empty },
+            { "ExceptionCallStack", exception.StackTrace ?? string.Empty },
         });
         CrossFirebaseCrashlytics.Current.RecordException(exception);
     }

@@ -249,16 +249,16 @@ namespace Selvaro.Services
                 return [];
             }
         }
-        public async Task<List<ActivityWrapperSqlModel>> RecentActivties()
+        public async Task<List<ActivityWrapperSqlModel>> RecentActivities()
         {
             try
             {
-                var activities = (await GetActivitiesList()).Take(10).ToList();
+                var activities = (await GetActivitiesList()).Take(Constants.RecentActivitiesCount).ToList();
                 return activities;
             }
             catch (Exception ex)
             {
-                App.Log($" -> SQL: RecentActivties: Error: {ex}");
+                App.Log($" -> SQL: RecentActivities: Error: {ex}");
                 return [];
             }
         }
@@ -299,7 +299,7 @@ namespace Selvaro.Services
         {
             try
             {
-                var evaluations = (await GetEvaluationList()).Take(10).ToList();
+                var evaluations = (await GetEvaluationList()).Take(Constants.RecentActivitiesCount).ToList();
                 return evaluations;
             }
             catch (Exception ex)
@@ -724,8 +724,8 @@ namespace Selvaro.Services
         {
             try
             {
-                var activitiesIds = await Database.Table<ActivityContentsSqlModel>().ToListAsync();
-                return new HashSet<string>(activitiesIds.Select(x => x.ID));
+                var activityContents = await Database.Table<ActivityContentsSqlModel>().ToListAsync();
+                return new HashSet<string>(activityContents.Select(x => x.ID));
             }
             catch (Exception ex)
             {
@@ -737,8 +737,7 @@ namespace Selvaro.Services
         {
             try
             {
-                var activitiesIds = await Database.Table<ActivityContentsSqlModel>().FirstOrDefaultAsync(x => x.ID == activityGUID);
-                return activitiesIds;
+                return await Database.Table<ActivityContentsSqlModel>().FirstOrDefaultAsync(x => x.ID == activityGUID);
             }
             catch (Exception ex)
             {
@@ -912,11 +911,11 @@ namespace Selvaro.Services
         }
 
         // Activity Tombstone
-        public async Task InsertIntoActivityTombStone(ActivityTombstone activityTombstones)
+        public async Task InsertIntoActivityTombStone(ActivityTombstone activityTombstone)
         {
             try
             {
-                await Database.InsertOrReplaceAsync(activityTombstones);
+                await Database.InsertOrReplaceAsync(activityTombstone);
             }
             catch (Exception ex)
             {

@@ -374,9 +374,8 @@ public class ServiceCaller : IServiceCaller
                 if (requestData.MethodName == HostServices.AuthenticateWithNLPServer)
                 {
                     requestData.Data["access_token"] = currentUser.AccessToken;
-                    requestData.Data["nlp_version"] = "8";
-                    StringContent authPayload = new(JsonConvert.SerializeObject(requestData.Data), Encoding.UTF8, "application/json");
-                    request.Content = authPayload;
+                    requestData.Data["nlp_version"] = Constants.NLPVersion;
+                    request.Content = new StringContent(JsonConvert.SerializeObject(requestData.Data), Encoding.UTF8, "application/json");
                 }
                 else if (requestData.MethodName == HostServices.NoteDictationService)
                 {
@@ -497,7 +496,7 @@ public class ServiceCaller : IServiceCaller
                         App.IsNLPServiceAvailable = false;
                         WeakReferenceMessenger.Default.Send<UpdateNLPAvailabilityMessage>(new(false));
 
-                        callback.Invoke(jsonResponse, new NLPException("nlp-down"));
+                        callback.Invoke(jsonResponse, new NLPException(ErrorCodes.NLP_DOWN_ERROR));
                         break;
                     case HttpStatusCode.RequestTimeout:
                     case HttpStatusCode.GatewayTimeout:

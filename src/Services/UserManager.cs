@@ -58,22 +58,22 @@ public class UserManager
         {
             if (CurrentUser is not null)
             {
-                await SecureStorage.SetAsync("CurrentUser", JsonConvert.SerializeObject(CurrentUser));
+                await SecureStorage.SetAsync(Constants.CurrentUserKey, JsonConvert.SerializeObject(CurrentUser));
             }
             else
             {
-                await SecureStorage.SetAsync("CurrentUser", string.Empty);
+                await SecureStorage.SetAsync(Constants.CurrentUserKey, string.Empty);
             }
         }
         if (storeAllUsers)
         {
             if ((AllUsers is not null) && (AllUsers.Count > 0))
             {
-                await SecureStorage.SetAsync("UserList", JsonConvert.SerializeObject(AllUsers));
+                await SecureStorage.SetAsync(Constants.UserListKey, JsonConvert.SerializeObject(AllUsers));
             }
             else
             {
-                await SecureStorage.SetAsync("UserList", string.Empty);
+                await SecureStorage.SetAsync(Constants.UserListKey, string.Empty);
             }
         }
     }
@@ -194,7 +194,7 @@ public class UserManager
             return CurrentUser;
         }
 
-        var userDetailsString = await SecureStorage.GetAsync("CurrentUser");
+        var userDetailsString = await SecureStorage.GetAsync(Constants.CurrentUserKey);
         if (!string.IsNullOrEmpty(userDetailsString))
         {
             CurrentUser = JsonConvert.DeserializeObject<UserDetail>(userDetailsString);
@@ -211,7 +211,7 @@ public class UserManager
     {
         if (AllUsers.Count == 0)
         {
-            var allUsersString = await SecureStorage.GetAsync("UserList");
+            var allUsersString = await SecureStorage.GetAsync(Constants.UserListKey);
             if (!string.IsNullOrEmpty(allUsersString))
             {
                 AllUsers = JsonConvert.DeserializeObject<List<UserDetail>>(allUsersString) ?? new List<UserDetail>();
@@ -307,9 +307,9 @@ public class UserManager
 
     async Task UpdateIsCurrentUser()
     {
-        foreach (UserDetail iLastLoggedInUser in AllUsers.Where(x => x.IsCurrentUser))
+        foreach (UserDetail iCurrentUser in AllUsers.Where(x => x.IsCurrentUser))
         {
-            iLastLoggedInUser.IsCurrentUser = false;
+            iCurrentUser.IsCurrentUser = false;
         }
         if (CurrentUser is not null)
         {
@@ -332,16 +332,16 @@ public class UserManager
 
     public async Task SwitchAccount(UserDetail? userDetail = null, bool isRemovingCurrentUser = false)
     {
-        UserDetail? getUser = null;
+        UserDetail? targetUser = null;
         if (userDetail is null)
         {
             if (CurrentUser is not null)
             {
-                getUser = FindUser(CurrentUser.DisplayUserName!);
-                if (getUser is null)
+                targetUser = FindUser(CurrentUser.DisplayUserName!);
+                if (targetUser is null)
                 {
-                    getUser = FindLastLoginUser();
-                    if (getUser is null)
+                    targetUser = FindLastLoginUser();
+                    if (targetUser is null)
                     {
                         await App.ShowLoginPage();
                         return;
@@ -360,24 +360,24 @@ public class UserManager
             {
                 return;
             }
-            getUser = FindUser(userDetail.DisplayUserName!);
+            targetUser = FindUser(userDetail.DisplayUserName!);
         }
 
         /* Now switch account */
-        if (getUser is not null)
+        if (targetUser is not null)
         {
-            if (getUser != CurrentUser)
+            if (targetUser != CurrentUser)
             {
                 if (CurrentUser is null || isRemovingCurrentUser)
                 {
                     /* Either switching from no current user, or the last user is being removed */
-                    CurrentUser = getUser;
+                    CurrentUser = targetUser;
                     await UpdateLastLoginUser();
                 }
                 else
                 {
                     await UpdateLastLoginUser();
-                    CurrentUser = getUser;
+                    CurrentUser = targetUser;
                 }
             }
 
@@ -396,9 +396,9 @@ public class UserManager
                         if (!string.IsNullOrWhiteSpace(CurrentUser.Language))
                         {
                             CultureInfo language = new CultureInfo(CurrentUser.Language);
-                            string thredLanguage = CultureInfo.DefaultThreadCurrentCulture?.Name ?? string.Empty;
+                            string threadLanguage = CultureInfo.DefaultThreadCurrentCulture?.Name ?? string.Empty;
 
-                            if (string.IsNullOrEmpty(thredLanguage) || thredLanguage != language.Name)
+                            if (string.IsNullOrEmpty(threadLanguage) || threadLanguage != language.Name)
                             {
                                 CultureInfo.DefaultThreadCurrentCulture = language;
                                 CultureInfo.DefaultThreadCurrentUICulture = language;
@@ -427,8 +427,7 @@ public class UserManager
                             await StoreCurrentUserChanges();
                         }
 
-                        var userDetailsString = JsonConvert.SerializeObject(CurrentUser);
-                        await SecureStorage.SetAsync("CurrentUser", userDetailsString);
+                        await SecureStorage.SetAsync(Constants.CurrentUserKey, JsonConvert.SerializeObject(CurrentUser));
 
                         // Track EVENT_MOBILE_ACCOUNT_SELECTED event in Firebase Analytics
                         FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_MOBILE_ACCOUNT_SELECTED, FirebaseAnalytics.GetFireBasePreData(true), null);
@@ -495,10 +494,10 @@ public class UserManager
             bool isCurrentUserBeingRemoved = CurrentUser is not null && CurrentUser.DisplayUserName == userDetail.DisplayUserName;
             IdTokenToLogout = userDetail.IdToken;
 
-            UserDetail? getUser = FindUser(userDetail.DisplayUserName!);
-            if (getUser is not null)
+            UserDetail? storedUser = FindUser(userDetail.DisplayUserName!);
+            if (storedUser is not null)
             {
-                AllUsers.Remove(getUser);
+                AllUsers.Remove(storedUser);
 
                 if (removeData)
                 {
@@ -568,7 +567,7 @@ public class UserManager
                 AllUsers.Remove(oldUser);
             }
             AllUsers.Add(userDetail);
-            await SecureStorage.SetAsync("UserList", JsonConvert.SerializeObject(AllUsers));
+            await SecureStorage.SetAsync(Constants.UserListKey, JsonConvert.SerializeObject(AllUsers));
 
             // Track event: EVENT_MOBILE_ACCOUNT_ADDED (Firebase)
             FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_MOBILE_ACCOUNT_ADDED, FirebaseAnalytics.GetFireBasePreData(true), null);

@@ -121,7 +121,7 @@ public partial class DashboardTabViewModel : BaseListViewModel
         }
         else
         {
-            FullActivitySummaryList = await BackGroundServicesCaller.RecentActivtiesList();
+            FullActivitySummaryList = await BackGroundServicesCaller.RecentActivitiesList();
         }
 
         if (FullActivitySummaryList != null && FullActivitySummaryList.Count > 0)
