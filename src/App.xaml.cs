@@ -6,6 +6,7 @@ using Microsoft.Maui.Handlers;
 using Plugin.Firebase.CloudMessaging;
 using Plugin.Firebase.CloudMessaging.EventArgs;
 using Plugin.Firebase.Crashlytics;
+using Selvaro.Constant;
 using Selvaro.Interface;
 using Selvaro.Model;
 using Selvaro.Model.API;
@@ -37,8 +38,8 @@ public partial class App : Application
     public static string DeviceToken = string.Empty;
 
     // Flag for when app is minimized
-    //_IsInForeground will be true when the app is opened or resumed
-    //_IsInForeground will be false when the app is closed or minimized
+    //IsInForeground will be true when the app is opened or resumed
+    //IsInForeground will be false when the app is closed or minimized
     public static bool IsInForeground { get; set; } = false;
 
     // Default font for the App - set in Settings
@@ -95,9 +96,9 @@ public partial class App : Application
     public static bool IsTextFormFillingVisible { get; set; } = false;
 
     // Bus size this is used to send Audio files to 3T-API
-    public static int MaxFileSize { get; set; } = 6000000;
+    public static int MaxFileSize { get; set; } = Constants.MAX_FILE_SIZE;
 
-    public static int MaxImageDimension { get; set; } = 4000;
+    public static int MaxImageDimension { get; set; } = Constants.MAX_IMAGE_DIMENSION;
 
     public readonly BackGroundServices BackGroundServicesCaller;
 
@@ -278,18 +279,18 @@ public partial class App : Application
     /// </summary>
     public static void ReadSettings()
     {
-        DefaultFont = Preferences.Default.Get<string>("DefaultFont", "Roboto");
+        DefaultFont = Preferences.Default.Get<string>(Constants.DefaultFontKey, "Roboto");
         Current.Resources["DefaultFont"] = DefaultFont;
 
-        ShowProgressBar = Preferences.Default.Get<bool>("ShowProgressBar", true);
+        ShowProgressBar = Preferences.Default.Get<bool>(Constants.ShowProgressBarKey, true);
 
-        HighlightRequiredFields = Preferences.Default.Get<bool>("HighlightRequiredFields", false);
-        HideOptionalFields = Preferences.Default.Get<bool>("HideOptionalFields", false);
-        HighContrastSectionTitles = Preferences.Default.Get<bool>("HighContrastSectionTitles", true);
+        HighlightRequiredFields = Preferences.Default.Get<bool>(Constants.HighlightRequiredFieldsKey, false);
+        HideOptionalFields = Preferences.Default.Get<bool>(Constants.HideOptionalFieldsKey, false);
+        HighContrastSectionTitles = Preferences.Default.Get<bool>(Constants.HighContrastSectionTitlesKey, true);
         Current.Resources["SectionTitleBackground"] = HighContrastSectionTitles ? Colours["TitleHighlight"] : Colors.Transparent;
 
-        ShowEvaluationsOnDashboard = Preferences.Default.Get<bool>("ShowEvaluationsOnDashboard", false);
-        IsFFADisabled = Preferences.Default.Get<bool>("OptOutFFA", false);
+        ShowEvaluationsOnDashboard = Preferences.Default.Get<bool>(Constants.ShowEvaluationsOnDashboardKey, false);
+        IsFFADisabled = Preferences.Default.Get<bool>(Constants.OptOutFFAKey, false);
     }
 
     /// <summary>
@@ -355,15 +356,15 @@ public partial class App : Application
         Brand.NLPUrl = nlpUrl;
         if (!string.IsNullOrEmpty(discoveryUrl))
         {
-            Preferences.Default.Set("DISCOVERYURL", discoveryUrl);
+            Preferences.Default.Set(Constants.Discovery_Url, discoveryUrl);
         }
         if (!string.IsNullOrEmpty(serverUrl))
         {
-            Preferences.Default.Set("SERVERURL", serverUrl);
+            Preferences.Default.Set(Constants.Server_Url, serverUrl);
         }
         if (!string.IsNullOrEmpty(nlpUrl))
         {
-            Preferences.Default.Set("NLPURL", nlpUrl);
+            Preferences.Default.Set(Constants.Nlp_Url, nlpUrl);
         }
     }
 
@@ -374,7 +375,7 @@ public partial class App : Application
     {
         try
         {
-            var tempDiscoveryUrl = Preferences.Default.Get("DISCOVERYURL", string.Empty);
+            var tempDiscoveryUrl = Preferences.Default.Get(Constants.Discovery_Url, string.Empty);
             if (string.IsNullOrEmpty(tempDiscoveryUrl))
             {
                 Brand.DiscoveryURL = Brand.DefaultDiscoveryURL;
@@ -383,7 +384,7 @@ public partial class App : Application
             {
                 Brand.DiscoveryURL = tempDiscoveryUrl;
             }
-            var tempServerUrl = Preferences.Default.Get("SERVERURL", string.Empty);
+            var tempServerUrl = Preferences.Default.Get(Constants.Server_Url, string.Empty);
             if (string.IsNullOrEmpty(tempServerUrl))
             {
                 Brand.ServerURL = Brand.DefaultServerURL;
@@ -392,7 +393,7 @@ public partial class App : Application
             {
                 Brand.ServerURL = tempServerUrl;
             }
-            var tempNlpUrl = Preferences.Default.Get("NLPURL", string.Empty);
+            var tempNlpUrl = Preferences.Default.Get(Constants.Nlp_Url, string.Empty);
             if (string.IsNullOrEmpty(tempNlpUrl))
             {
                 Brand.NLPUrl = Brand.DefaultNLPUrl;

@@ -47,7 +47,7 @@ public class FirebaseAnalytics
         {
             userType = currentUser.UserType.ToString();
         }
-        var prop1 = new Dictionary<string, object>
+        return new Dictionary<string, object>
         {
             { User_Type, userType },
             { Program, ProgramName },
@@ -55,6 +55,5 @@ public class FirebaseAnalytics
             { Success, isSuccess? "YES" : "NO"},
             { Exception, exception }
         };
-        return prop1;
     }
 }

@@ -9,11 +9,11 @@ namespace Selvaro.Constant;
 public class HostServices
 {
     public const string ForgotPassword = $"{{0}}/Pages/RequestPasswordResetPage.aspx";
-    public const string DATEFORMATE_DD_MMM_YYYY = "dd-MMM-yyyy";
-    public const string DATEFORMATE_MMMM_DD_YYYY = "MMMM dd, yyyy";
+    public const string DATEFORMAT_DD_MMM_YYYY = "dd-MMM-yyyy";
+    public const string DATEFORMAT_MMMM_DD_YYYY = "MMMM dd, yyyy";
 
     public const string BaseUrl = "http://briletia.com/selvaro/ws/1.0";
-    public const string FetchFormURl = $"{BaseUrl}/FetchForms";
+    public const string FetchForms = $"{BaseUrl}/FetchForms";
     public const string FetchActivitySummaries = $"{BaseUrl}/FetchActivitySummaries";
     public const string FetchActivity = $"{BaseUrl}/FetchActivity";
     public const string FetchActivities = $"{BaseUrl}/FetchActivities";

@@ -123,9 +123,9 @@ namespace Selvaro.Services
                             App.Log(" -> API Error: GetActivitiesDetail: " + ex);
                             callback(null, ex);
                         }
-                        else if (response != null && response.Body != null && response.Body.fetchActivityResponse != null)
+                        else if (response != null && response.Body != null && response.Body.fetchActivitiesResponse != null)
                         {
-                            callback(response.Body.fetchActivityResponse, null);
+                            callback(response.Body.fetchActivitiesResponse, null);
                         }
                         else
                         {

@@ -37,7 +37,7 @@ public static class HelperSearchSummaryText
                     else
                     {
                         var valuesWithHint = field.fieldValue.listValue.value
-                            .Where(listValue => listValue.id != "-1")
+                            .Where(listValue => listValue.id != ActivitySectionFieldValueListValue.SelectPlaceholderId)
                             .Select((listValue) => listValue.hint);
                         sb.AppendLine(string.Join(", ", valuesWithHint));
                     }

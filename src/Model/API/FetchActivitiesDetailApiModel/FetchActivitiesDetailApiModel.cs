@@ -14,7 +14,7 @@ public class FetchActivitiesResponseXML
 public class FetchActivitiesResponseBody
 {
     [XmlElement("fetchActivitiesResponse", Namespace = Ns.Ws)]
-    public FetchActivitiesResponse fetchActivityResponse { get; set; }
+    public FetchActivitiesResponse fetchActivitiesResponse { get; set; }
 }
 
 [XmlType(Namespace = Ns.Ws)]
