@@ -261,7 +261,7 @@ namespace Selvaro.ViewModel
                 App.Log(" -> SHELL: Reset AppShellViewModel - New User Login with User Name " + currentUser?.UserName + " ***");
                 if (currentUser?.UserType == Constant.CommonClass.UserType.Teacher)
                 {
-                    App.ShowEvaluationsOnDashboard = Preferences.Default.Get<bool>("ShowEvaluationsOnDashboard", false);
+                    App.ShowEvaluationsOnDashboard = Preferences.Default.Get<bool>(Constant.Constants.ShowEvaluationsOnDashboardKey, false);
                 }
                 else
                 {

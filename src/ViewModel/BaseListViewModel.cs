@@ -58,7 +58,7 @@ namespace Selvaro.ViewModel
         public ObservableCollection<EvalClass> evaluationStatusList;
 
         [ObservableProperty]
-        private ObservableCollection<string> evaltuionStatusNameList;
+        private ObservableCollection<string> evaluationStatusNameList;
 
         [ObservableProperty]
         private bool isSearchOpen;
@@ -96,7 +96,7 @@ namespace Selvaro.ViewModel
         {
             IsSyncVisible = App.IsConnected;
             EvaluationStatusList = new(EvalStatusList());
-            EvaltuionStatusNameList = new(EvalNameList());
+            EvaluationStatusNameList = new(EvalNameList());
 
             BackGroundServicesCaller.PropertyChanged += BackGroundServices_PropertyChanged;
             BackGroundServicesCaller.ProgressBarEvent += UpdateProgressBar;
@@ -309,7 +309,7 @@ namespace Selvaro.ViewModel
             // Filters must be reset before LoadMoreActivities, because a still-set IsFilterApply
             // makes it return without loading; with the list cleared it refills the first 50
             // cached items.
-            ResetSearchParamteres();
+            ResetSearchParameters();
             ActivitySummaryList.Clear();
             LoadMoreActivities();
             PageTitleRefresh();
@@ -492,7 +492,7 @@ namespace Selvaro.ViewModel
             FirebaseEventTrackerCaller.SendEvent(Constant.FirebaseAnalytics.EVENT_LOAD_MORE_ACTIVITIES, Constant.FirebaseAnalytics.GetFireBasePreData(true));
             isLoading = true;
             // Pages are 50 items: with 100 shown, this takes cached items 101 to 150.
-            var paginatedData = FullActivitySummaryList.Skip(ActivitySummaryList.Count).Take(50); // for pagination we need to set amount(50)
+            var paginatedData = FullActivitySummaryList.Skip(ActivitySummaryList.Count).Take(Constants.NUM_LOAD_MORE_ACTIVITIES); // for pagination we need to set amount(50)
             if (paginatedData != null && paginatedData.Any())
             {
                 // Refresh the list with all data while remaining on the same position in list scroll view
@@ -505,7 +505,7 @@ namespace Selvaro.ViewModel
             isLoading = false;
         }
 
-        public void ResetSearchParamteres()
+        public void ResetSearchParameters()
         {
             IsFilterApply = false;
             IsSearchOpen = false;
@@ -610,7 +610,7 @@ namespace Selvaro.ViewModel
         {
             try
             {
-                var isDelete = await ((Page)Shell.Current).DisplayAlert(string.Empty,
+                var isDelete = await Shell.Current.DisplayAlert(string.Empty,
                                                                     Resx.AppResources.Confirm_delete_activity,
                                                                     Resx.AppResources.Yes,
                                                                     Resx.AppResources.No);
@@ -635,7 +635,7 @@ namespace Selvaro.ViewModel
                         App.DisplayToastAsync(Resx.AppResources.EvaluationStatusActivityDeleted);
                     else
                     {
-                        _ = ((Page)Shell.Current).DisplayAlert(
+                        _ = Shell.Current.DisplayAlert(
                                 Resx.AppResources.Error,
                                 Resx.AppResources.DeleteActivityError,
                                 Resx.AppResources.Ok);
@@ -692,7 +692,7 @@ namespace Selvaro.ViewModel
                     App.Log(" -> SUMMARIES: Error opening activity for editing: activity not found");
 
                     IsBusy = false;
-                    _ = ((Page)Shell.Current).DisplayAlert(string.Empty,
+                    _ = Shell.Current.DisplayAlert(string.Empty,
                                                             Resx.AppResources.MissingActivityOffline,
                                                             Resx.AppResources.Ok);
                 }

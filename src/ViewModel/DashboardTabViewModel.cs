@@ -16,7 +16,7 @@ namespace Selvaro.ViewModel;
 public partial class DashboardTabViewModel : BaseListViewModel
 {
     private readonly IPopupService PopupService;
-    private int activtiesCount = 0;
+    private int activitiesCount = 0;
 
     [ObservableProperty]
     private string activityCount = App.ShowEvaluationsOnDashboard ? AppResources.Evaluations : AppResources.Activities;
@@ -98,9 +98,9 @@ public partial class DashboardTabViewModel : BaseListViewModel
                     }
                 }
 
-                activtiesCount = Math.Max(0, App.ShowEvaluationsOnDashboard ? activityEvaluationCount.EvaluationCount : activityEvaluationCount.ActivityCount);
+                activitiesCount = Math.Max(0, App.ShowEvaluationsOnDashboard ? activityEvaluationCount.EvaluationCount : activityEvaluationCount.ActivityCount);
 
-                ActivityCount = activtiesCount.ToString() + " " + (App.ShowEvaluationsOnDashboard ? AppResources.Evaluations : AppResources.Activities);
+                ActivityCount = activitiesCount.ToString() + " " + (App.ShowEvaluationsOnDashboard ? AppResources.Evaluations : AppResources.Activities);
             }
         }
         catch (Exception ex)
@@ -147,7 +147,7 @@ public partial class DashboardTabViewModel : BaseListViewModel
     public override void PageTitleRefresh()
     {
         PageTitle = UserName;
-        ActivityCount = activtiesCount.ToString() + " " + (App.ShowEvaluationsOnDashboard ? AppResources.Evaluations : AppResources.Activities);
+        ActivityCount = activitiesCount.ToString() + " " + (App.ShowEvaluationsOnDashboard ? AppResources.Evaluations : AppResources.Activities);
         IsShowingEvaluations = App.ShowEvaluationsOnDashboard;
         AddActivity = App.ShowEvaluationsOnDashboard ? AppResources.AddEvaluation : AppResources.AddActivity;
         RecentActivities = App.ShowEvaluationsOnDashboard ? AppResources.RecentEvaluations : AppResources.RecentActivities;

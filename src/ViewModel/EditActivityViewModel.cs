@@ -331,9 +331,7 @@ public partial class EditActivityViewModel : BaseViewModel
         {
             await popup.CloseAsync();
 
-            object? bindingContext = Shell.Current?.BindingContext;
-
-            if (bindingContext is AppShellViewModel shellViewModel && !string.IsNullOrEmpty(responseActivity?.guid))
+            if (Shell.Current?.BindingContext is AppShellViewModel shellViewModel && !string.IsNullOrEmpty(responseActivity?.guid))
             {
                 ActivityWrapperSqlModel? activityWrapper = await BackGroundServicesCaller.ActivityWrapperByGuid(responseActivity.guid);
 
@@ -622,13 +620,13 @@ public partial class EditActivityViewModel : BaseViewModel
     }
 
     [RelayCommand]
-    void ToggleHightlightRequiredFields()
+    void ToggleHighlightRequiredFields()
     {
         bool newValue = !App.HighlightRequiredFields;
 
         App.HighlightRequiredFields = newValue;
 
-        Preferences.Set("HighlightRequiredFields", newValue);
+        Preferences.Set(Constants.HighlightRequiredFieldsKey, newValue);
 
         foreach (ViewInForm formField in FormFields.Values)
         {
@@ -647,7 +645,7 @@ public partial class EditActivityViewModel : BaseViewModel
 
         App.HideOptionalFields = newValue;
 
-        Preferences.Set("HideOptionalFields", newValue);
+        Preferences.Set(Constants.HideOptionalFieldsKey, newValue);
 
         // Toggle individual fields
         foreach (ViewInForm formField in FormFields.Values)
@@ -686,7 +684,7 @@ public partial class EditActivityViewModel : BaseViewModel
 
         App.HighContrastSectionTitles = newValue;
 
-        Preferences.Set("HighContrastSectionTitles", newValue);
+        Preferences.Set(Constants.HighContrastSectionTitlesKey, newValue);
 
         foreach (IView child in MainContent!.Children)
         {
@@ -858,11 +856,11 @@ public partial class EditActivityViewModel : BaseViewModel
 
         slider.Value = newValue;
 
-        FetchActivityDetailApiModel.ResponseActivitySectionField? getScaleBinding = slider.BindingContext as FetchActivityDetailApiModel.ResponseActivitySectionField;
+        FetchActivityDetailApiModel.ResponseActivitySectionField? scaleField = slider.BindingContext as FetchActivityDetailApiModel.ResponseActivitySectionField;
 
         string formId = responseActivity?.form?.Id ?? string.Empty;
 
-        string listId = getScaleBinding?.fieldValue?.listValue?.listRef?.id ?? string.Empty;
+        string listId = scaleField?.fieldValue?.listValue?.listRef?.id ?? string.Empty;
 
         List<ListItemSqlModel> listItems = await BackGroundServicesCaller.GetAllListItems(formId, listId);
 
@@ -874,13 +872,13 @@ public partial class EditActivityViewModel : BaseViewModel
 
                 if (listItem is not null)
                 {
-                    if (getScaleBinding?.fieldValue?.listValue is not null)
+                    if (scaleField?.fieldValue?.listValue is not null)
                     {
                         // The scale stores its choice in the first list entry, overwriting its id
                         // and hint.
-                        getScaleBinding.fieldValue.listValue.AddSelectPlaceholderIfNeeded();
-                        getScaleBinding.fieldValue.listValue.value[0].id = listItem.ItemID;
-                        getScaleBinding.fieldValue.listValue.value[0].hint = listItem.Name;
+                        scaleField.fieldValue.listValue.AddSelectPlaceholderIfNeeded();
+                        scaleField.fieldValue.listValue.value[0].id = listItem.ItemID;
+                        scaleField.fieldValue.listValue.value[0].hint = listItem.Name;
                     }
                 }
             }
@@ -1010,9 +1008,7 @@ public partial class EditActivityViewModel : BaseViewModel
 
         if (!string.IsNullOrWhiteSpace(oldObject))
         {
-            string response = responseActivity.SerializeXml();
-
-            return !oldObject.Equals(response);
+            return !oldObject.Equals(responseActivity.SerializeXml());
         }
 
         return false;
@@ -1124,9 +1120,9 @@ public partial class EditActivityViewModel : BaseViewModel
 
         // The flag is cleared before the alert, so the notice appears once per install whether or
         // not it is dismissed.
-        if (Preferences.Get("FFAEnabledFirstTime", true) && IsNLPServiceVisible)
+        if (Preferences.Get(Constants.FirstTimeFFAEnabledKey, true) && IsNLPServiceVisible)
         {
-            Preferences.Set("FFAEnabledFirstTime", false);
+            Preferences.Set(Constants.FirstTimeFFAEnabledKey, false);
 
             Shell.Current.DisplayAlert(AppResources.FormFillAssistant, AppResources.FFAFirstTimeVisible, AppResources.Ok);
         }
@@ -1334,7 +1330,7 @@ public partial class EditActivityViewModel : BaseViewModel
                 return string.Empty;
             }
 
-            int maxSize = App.MaxImageDimension > 0 ? App.MaxImageDimension : 4000;
+            int maxSize = App.MaxImageDimension > 0 ? App.MaxImageDimension : Constants.MAX_IMAGE_DIMENSION;
 
             if (image.Width > maxSize || image.Height > maxSize)
             {
@@ -1359,7 +1355,7 @@ public partial class EditActivityViewModel : BaseViewModel
             FileInfo? fileInfo = new(imageFilePath);
 
             // The byte limit falls back to 6,000,000 when App.MaxFileSize is zero or negative.
-            int maxFileSizeBytes = App.MaxFileSize > 0 ? App.MaxFileSize : 6000000;
+            int maxFileSizeBytes = App.MaxFileSize > 0 ? App.MaxFileSize : Constants.MAX_FILE_SIZE;
 
             // after the first attempt of shrinking the file, try again but with a smaller dimention, and compression
             maxSize /= 2;
@@ -1408,11 +1404,11 @@ public partial class EditActivityViewModel : BaseViewModel
         }
 
         // The notice is repeated until it is accepted once. Declining cancels the photo.
-        if (!Preferences.Get("ImageDictationCheck", false))
+        if (!Preferences.Get(Constants.ImageDictationCheck, false))
         {
             if (await Shell.Current.DisplayAlert(AppResources.FormFillAssistant, AppResources.NLPFAQ, AppResources.Accept, AppResources.Close))
             {
-                Preferences.Set("ImageDictationCheck", true);
+                Preferences.Set(Constants.ImageDictationCheck, true);
             }
             else
             {
@@ -1560,7 +1556,7 @@ public partial class EditActivityViewModel : BaseViewModel
                 else
                 {
                     // The format is a four-digit year with zero-padded month and day.
-                    value = date.Value.ToString("yyyy-MM-dd");
+                    value = date.Value.ToString(Constants.DATE_YYYY_MM_DD);
                 }
                 break;
             case fieldDataType.integer:
@@ -1600,7 +1596,7 @@ public partial class EditActivityViewModel : BaseViewModel
                 // or "no list at all", and both drop this field's extraction entries. The null
                 // case cannot throw here because listValue already fell back to an empty
                 // collection.
-                if (listValue.Count == 1 && listValue.First().id == "-1" || fieldValue.listValue == null)
+                if (listValue.Count == 1 && listValue.First().id == ActivitySectionFieldValueListValue.SelectPlaceholderId || fieldValue.listValue == null)
                 {
                     Extraction.Fields.RemoveAll(x => x.FieldId == fieldId);
                 }

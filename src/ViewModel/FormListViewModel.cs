@@ -28,9 +28,7 @@ namespace Selvaro.ViewModel
             {
                 return;
             }
-            List<FormWrapperSqlModel> formWrapperList = query["FormList"] as List<FormWrapperSqlModel> ??[];
-
-            FormWrapperList = new ObservableCollection<FormWrapperSqlModel>(formWrapperList);  
+            FormWrapperList = new ObservableCollection<FormWrapperSqlModel>(query["FormList"] as List<FormWrapperSqlModel> ?? []);  
         }
 
         [RelayCommand]

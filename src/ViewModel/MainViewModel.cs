@@ -48,8 +48,8 @@ public partial class MainViewModel : BaseViewModel
     {
         try
         {
-            List<Model.SQL.UserDetail> list = await App.UserManager.LoadAllUsers();
-            Model.SQL.UserDetail userDetail = await App.UserManager.LoadCurrentUser();
+            await App.UserManager.LoadAllUsers();
+            await App.UserManager.LoadCurrentUser();
             await App.UserManager.InitializeDisplayName();
             await App.UserManager.SwitchAccount(null, false);
 
@@ -119,7 +119,7 @@ public partial class MainViewModel : BaseViewModel
     {
         try
         {
-            if (Preferences.Default.Get("PROPERTIESMIGRATIONSUCCESSFUL", false))
+            if (Preferences.Default.Get(Constant.Constants.PropertiesMigrationSuccessful, false))
             {
                 return;
             }
@@ -133,7 +133,7 @@ public partial class MainViewModel : BaseViewModel
                 }
             }
             App.GetServerUrls();
-            Preferences.Default.Set("PROPERTIESMIGRATIONSUCCESSFUL", true);
+            Preferences.Default.Set(Constant.Constants.PropertiesMigrationSuccessful, true);
         }
         catch (Exception ex)
         {
@@ -147,7 +147,7 @@ public partial class MainViewModel : BaseViewModel
     {
         try
         {
-            if (Preferences.Default.Get("SECURESTORAGEMIGRATIONSUCCESSFUL", false))
+            if (Preferences.Default.Get(Constant.Constants.SecureStorageMigrationSuccessful, false))
             {
                 return;
             }
@@ -174,7 +174,7 @@ public partial class MainViewModel : BaseViewModel
                 }
             }
 
-            Preferences.Default.Set("SECURESTORAGEMIGRATIONSUCCESSFUL", true);
+            Preferences.Default.Set(Constant.Constants.SecureStorageMigrationSuccessful, true);
         }
         catch (Exception ex)
         {

@@ -33,9 +33,9 @@ public partial class ProfilePopupViewModel : BaseViewModel
     {
         await Close();
 
-        if (App.UserManager.GetUserCount() >= 5)
+        if (App.UserManager.GetUserCount() >= Constants.Multiple_Account_Limit)
         {
-            string warning = string.Format(AppResources.MultipleAccountWarning, 5);
+            string warning = string.Format(AppResources.MultipleAccountWarning, Constants.Multiple_Account_Limit);
 
             Shell.Current.DisplayAlert(string.Empty, warning, AppResources.Ok);
             FirebaseEventTrackerCaller.SendEvent(FirebaseAnalytics.EVENT_MOBILE_ACCOUNT_ADDED, FirebaseAnalytics.GetFireBasePreData(false));
@@ -75,8 +75,8 @@ public partial class ProfilePopupViewModel : BaseViewModel
             appShell.FlyoutIsPresented = false;
             if (appShell.BindingContext is AppShellViewModel model)
             {
-                model.ActivityTabViewModel?.ResetSearchParamteres();
-                model.EvaluationTabViewModel?.ResetSearchParamteres();
+                model.ActivityTabViewModel?.ResetSearchParameters();
+                model.EvaluationTabViewModel?.ResetSearchParameters();
             }
 
             await App.UserManager.SwitchAccount(userDetail, false);

@@ -70,7 +70,7 @@ public partial class SettingsTabViewModel : BaseViewModel
     }
 
     partial void OnDefaultFontChanged(string value) => ChangeDefaultFont(null);
-    partial void OnShowProgressBarChanged(bool value) => ToggleProgressBarVisiblity();
+    partial void OnShowProgressBarChanged(bool value) => ToggleProgressBarVisibility();
     partial void OnHighlightRequiredFieldsChanged(bool value) => ToggleHighlightRequiredFields();
     partial void OnHideOptionalFieldsChanged(bool value) => ToggleHideOptionalFields();
     partial void OnHighContrastSectionTitlesChanged(bool value) => ToggleHighContrastSectionTitles();
@@ -92,7 +92,7 @@ public partial class SettingsTabViewModel : BaseViewModel
     }
 
     [RelayCommand]
-    void ToggleProgressBarVisiblity()
+    void ToggleProgressBarVisibility()
     {
         if (ShowProgressBar == App.ShowProgressBar) return;
         App.ShowProgressBar = ShowProgressBar;

@@ -95,7 +95,7 @@ public class BindNlpFieldsPage : Popup
         DynamicColumn.RowDefinitions.RemoveAt(DynamicColumn.RowDefinitions.Count - 1);
     }
 
-    public List<CheckboxGroup> reGroupCheckboxs() => groups;
+    public List<CheckboxGroup> GetCheckboxGroups() => groups;
 
     /// <summary>Two columns; views are added to the current row, spanning both columns.</summary>
     public class BindFieldsGrid : Grid

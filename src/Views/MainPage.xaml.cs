@@ -23,7 +23,7 @@ namespace Selvaro.Views
 
             WeakReferenceMessenger.Default.Register<SwitchToTabMessage>(
                 this,
-                (_, m) => SwitchtoTab(m.Value));
+                (_, m) => SwitchToTab(m.Value));
 
             HandlerChanged += HandlerChangedHandler;
 
@@ -40,7 +40,7 @@ namespace Selvaro.Views
             SettingsTabItem.Header = AppResources.Settings;
         }
 
-        public void SwitchtoTab(int tabIndex)
+        public void SwitchToTab(int tabIndex)
         {
             Dispatcher.Dispatch(() =>
             {

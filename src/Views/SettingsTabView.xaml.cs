@@ -5,7 +5,7 @@ using Selvaro.Utilities;
 namespace Selvaro.Views;
 
 /// <summary>
-/// The Settings tab. Its page is built in code (SettingsTabView.2.xaml.cs); MainPage sets its BindingContext to the
+/// The Settings tab. Its page is built in code (SettingsTabView.Layout.cs); MainPage sets its BindingContext to the
 /// SettingsTabViewModel.
 /// </summary>
 public partial class SettingsTabView : ContentView {

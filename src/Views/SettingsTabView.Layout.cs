@@ -97,7 +97,7 @@ public partial class SettingsTabView : ContentView
 		PckDefaultFont.Items.Add("PT Serif");
 		settingsStack.Children.Add(PckDefaultFont);
 
-		var showProgressBarCheckBox = CreateCheckBox("ToggleProgressBarVisiblityCommand", "ShowProgressBar", "ShowProgressBar");
+		var showProgressBarCheckBox = CreateCheckBox("ToggleProgressBarVisibilityCommand", "ShowProgressBar", "ShowProgressBar");
 		showProgressBarCheckBox.Margin = new Thickness(0, 10, 0, 0);
 		settingsStack.Children.Add(showProgressBarCheckBox);
 

@@ -17,7 +17,7 @@ public partial class EditActivityPage : ContentPage
 {
     string? _lastNLPNoteState;
 
-    async Task ShowNLPExtractionBindingPartial1(
+    async Task UpdateLastNLPNoteState(
         ResponseActivity activity,
         Dictionary<string, List<FieldValueModel>> fieldUsage)
     {
@@ -61,7 +61,7 @@ public partial class EditActivityPage : ContentPage
         var sections = activity.sections?.Take(4).ToList() ?? [];
         var page = new BindNlpFieldsPage();
 
-        // The key change was to keep track of only the values of those that are already marked as FillForm by the sideview on this page
+        // Keep track of only the values of those that are already marked as FillForm by the sideview on this page
         var alreadyUsedFieldIds =
             fieldUsage.Keys.ToHashSet();
 
@@ -70,9 +70,7 @@ public partial class EditActivityPage : ContentPage
             vm.Extraction?.Fields ?? [];
         
         // Sections of type 0 to 3
-        var validSections = sections;
-
-        foreach (var section in validSections)
+        foreach (var section in sections)
         {
             // Show only the fields marked as extraction
             var extractionFields = section.field?.ToList() ?? [];
@@ -121,15 +119,15 @@ public partial class EditActivityPage : ContentPage
 
                     page.DynamicColumn.Add(fieldLabel, 0);
 
-                    BoxView boxView2 = new BoxView
+                    BoxView sectionBackground = new BoxView
                     {
                         Color = color.bgColor,
                         CornerRadius = 10
                     };
 
-                    page.DynamicColumn.Add(boxView2, 0, 0);
+                    page.DynamicColumn.Add(sectionBackground, 0, 0);
 
-                    Label node1headerLabel = new Label
+                    Label sectionHeaderLabel = new Label
                     {
                         Text = section.name,
                         FontSize = 14,
@@ -138,7 +136,7 @@ public partial class EditActivityPage : ContentPage
                     };
 
 
-                    page.DynamicColumn.Add(node1headerLabel, 0);
+                    page.DynamicColumn.Add(sectionHeaderLabel, 0);
 
                 }
 
@@ -159,7 +157,7 @@ public partial class EditActivityPage : ContentPage
             }
         }
 
-        if (!page.reGroupCheckboxs().Any(g => g.Checkboxes.Count > 0))
+        if (!page.GetCheckboxGroups().Any(g => g.Checkboxes.Count > 0))
         {
             tcs.SetResult(false);
             return tcs.Task;

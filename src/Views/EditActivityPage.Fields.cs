@@ -194,12 +194,12 @@ public partial class EditActivityPage : ContentPage
                 }
             }
 
-            var item2 = await vm.BackGroundServicesCaller.GetListItem(vm.responseActivity?.form?.Id, listField.FieldListId, listField.FieldValue?.ListItemId);
+            var extractedItem = await vm.BackGroundServicesCaller.GetListItem(vm.responseActivity?.form?.Id, listField.FieldListId, listField.FieldValue?.ListItemId);
 
             // Highlight the list item that was selected from the extraction
-            if (item2 is not null)
+            if (extractedItem is not null)
             {
-                var menuItem = listFieldView.ListContent?.Children.Cast<View>().FirstOrDefault(x => x.ClassId == item2.ItemID);
+                var menuItem = listFieldView.ListContent?.Children.Cast<View>().FirstOrDefault(x => x.ClassId == extractedItem.ItemID);
                 if (menuItem is Grid menuItemGrid)
                 {
                     if(fieldToMap.fieldValue.listValue.isMultiSelect)
@@ -265,22 +265,22 @@ public partial class EditActivityPage : ContentPage
 
             if (!String.IsNullOrEmpty(oldListItemId))
             {
-                var fieldListIem = fieldToMap.fieldValue!.listValue?.value.FirstOrDefault(x => x.id == oldListItemId); // Find the existing value using the old list item ID
-                if (fieldListIem is not null)
+                var fieldListItem = fieldToMap.fieldValue!.listValue?.value.FirstOrDefault(x => x.id == oldListItemId); // Find the existing value using the old list item ID
+                if (fieldListItem is not null)
                 {
-                    fieldListIem.id = itemValue.id;
-                    fieldListIem.hint = itemValue.hint;
+                    fieldListItem.id = itemValue.id;
+                    fieldListItem.hint = itemValue.hint;
                 }
             }
             else
             {
                 
-                var lstFld = fieldToMap.fieldValue?.listValue;
-                if (lstFld is not null && fieldToMap.fieldValue?.listValue is not null)
+                var listValue = fieldToMap.fieldValue?.listValue;
+                if (listValue is not null && fieldToMap.fieldValue?.listValue is not null)
                 {
-                    if (!lstFld.isMultiSelect)
+                    if (!listValue.isMultiSelect)
                         fieldToMap.fieldValue.listValue.value.Clear();
-                    else if (lstFld.value.FirstOrDefault()?.id == "-1")
+                    else if (listValue.value.FirstOrDefault()?.id == ActivitySectionFieldValueListValue.SelectPlaceholderId)
                         fieldToMap.fieldValue.listValue.value.Clear();
                     //We don't need to add a blank value here, because it will have already been added when the dropdown is filled with "None"
                     if (!fieldToMap.fieldValue.listValue.value.Contains(itemValue))
