@@ -29,7 +29,7 @@ namespace Selvaro.Controls
         public static readonly BindableProperty IsMicButtonVisibleProperty = BindableProperty.Create(
             nameof(IsMicButtonVisible), typeof(bool), typeof(FormFillEditor), false);
 
-        public static readonly BindableProperty IsImageFormFillingButtonVisibleProperty = BindableProperty.Create(
+        public static readonly BindableProperty IsImageFormFillingVisibleProperty = BindableProperty.Create(
             nameof(IsImageFormFillingVisible), typeof(bool), typeof(FormFillEditor), false);
 
         public static readonly BindableProperty ReadOnlyProperty = BindableProperty.Create(nameof(ReadOnly),
@@ -87,8 +87,8 @@ namespace Selvaro.Controls
 
         public bool IsImageFormFillingVisible
         {
-            get => (bool)GetValue(IsImageFormFillingButtonVisibleProperty);
-            set => SetValue(IsImageFormFillingButtonVisibleProperty, value);
+            get => (bool)GetValue(IsImageFormFillingVisibleProperty);
+            set => SetValue(IsImageFormFillingVisibleProperty, value);
         }
 
         public bool ReadOnly

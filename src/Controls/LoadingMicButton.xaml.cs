@@ -55,7 +55,7 @@ public partial class LoadingMicButton : Grid, IDisposable
     public LoadingMicButton()
     {
         InitializeComponent();
-        HandlerChanged += gestione_HandlerChanged;
+        HandlerChanged += LoadingMicButton_HandlerChanged;
 
         // Set Visibility
         if (App.IsFFADisabled || !App.IsNLPServiceVisible || !App.IsDictationVisible)
@@ -102,7 +102,7 @@ public partial class LoadingMicButton : Grid, IDisposable
     /// Services are only reachable once a handler is attached; until then Recorder and the other
     /// fields stay null.
     /// </summary>
-    private void gestione_HandlerChanged(object s, EventArgs e)
+    private void LoadingMicButton_HandlerChanged(object s, EventArgs e)
     {
         if (Handler?.MauiContext?.Services is null)
         {
@@ -290,9 +290,8 @@ public partial class LoadingMicButton : Grid, IDisposable
                 // Start the Recording
                 StartAnimation();
                 audioTaskCompletionSource = new TaskCompletionSource<string>();
-                // Hard limit of 120000 ms, i.e. two minutes, after which the token fires and stops
-                // the recording.
-                audioCancellationTokenSource = new CancellationTokenSource(120000);
+                // Hard limit of two minutes, after which the token fires and stops the recording.
+                audioCancellationTokenSource = new CancellationTokenSource(Constants.MAX_AUDIO_LENGTH);
                 audioCancellationTokenSource.Token.Register(() =>
                 {
                     // StopRecording sets this flag before it cancels the token, and Cancel runs

@@ -18,8 +18,8 @@ public partial class EditorPopup
 
         editor.TextChanged += (s, e) =>
         {
-            if(e.NewTextValue.Length >= 256)
-                App.DisplayToastAsync(string.Format(AppResources.TextTooLong, 256), ToastDuration.Short);
+            if(e.NewTextValue.Length >= Constant.Constants.EditorMaxLength)
+                App.DisplayToastAsync(string.Format(AppResources.TextTooLong, Constant.Constants.EditorMaxLength), ToastDuration.Short);
         };
 
         loadingMicButton.RecordCommand = new Command(() =>
