@@ -102,11 +102,11 @@ namespace Selvaro.ViewModel
             BackGroundServicesCaller.ProgressBarEvent += UpdateProgressBar;
 
             //registred WeakReferenceMessenger for setting visibility of progress bar
-            WeakReferenceMessenger.Default.Register<Utilities.ShowProgressBarMessage>(this, (sender, IsVisible) =>
+            WeakReferenceMessenger.Default.Register<Utilities.ShowProgressBarMessage>(this, (sender, message) =>
             {
                 // The bar is shown only when the app-wide setting and the message value are both
                 // true.
-                ShowProgressBar = App.ShowProgressBar && IsVisible.Value;
+                ShowProgressBar = App.ShowProgressBar && message.Value;
             });
         }
         #endregion

@@ -192,7 +192,7 @@ public partial class EditActivityPage
             try
             {
                 // The deferral is taken before the first await, while the navigation still waits for it.
-                var wait = vm.skipClosingProcess ? null : e.GetDeferral();
+                var deferral = vm.skipClosingProcess ? null : e.GetDeferral();
                 if (!vm.IsExtraction && hasIsExpandedChanged)
                 {
                     Dictionary<string, bool> updatedSectionCollapseState = [];
@@ -212,10 +212,10 @@ public partial class EditActivityPage
                 }
                     
 
-                if (wait != null)
+                if (deferral != null)
                 {
                     await vm.GoBack();
-                    wait.Complete();
+                    deferral.Complete();
                 }
 
                 WeakReferenceMessenger.Default.UnregisterAll(this);
