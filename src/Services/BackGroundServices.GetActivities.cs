@@ -526,7 +526,7 @@ namespace Selvaro.Services
         {
             try
             {
-                IEnumerable<string> distinctGuidList = pendingSaveActivityGuids.Distinct();
+                List<string> distinctGuidList = pendingSaveActivityGuids.Distinct().ToList();
 
                 if (distinctGuidList != null && distinctGuidList.Any())
                 {
